@@ -1,0 +1,15 @@
+using System;
+
+namespace GalteMex.ActiveDirectory.GUI.Import
+{
+	internal class ImportYubikeyHosted : Importer
+	{
+		/// <summary>
+		/// Not available yet; Import catches this exception and reports it as a failed import.
+		/// </summary>
+		protected override void DoImport(ProgressCallback progressCallback)
+		{
+			throw new NotImplementedException();
+		}
+	}
+}
