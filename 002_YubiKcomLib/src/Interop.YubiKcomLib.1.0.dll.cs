@@ -364,4 +364,45 @@ namespace YubiKcomLib
         ykUID_SIZE = 6,
         ykKEY_SIZE = 16, // 0x00000010
     }
+    
+    /// <summary>
+    /// The events interface of the coclass. It declares no members here: the provider below
+    /// exposes its add_/remove_ methods directly, which C# cannot use to implement events.
+    /// </summary>
+    [global::System.Runtime.InteropServices.ComEventInterface(typeof(_IYubiKeyConfigEvents), typeof(_IYubiKeyConfigEvents_EventProvider))]
+    [global::System.Runtime.InteropServices.TypeLibType(global::System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
+    [global::System.Runtime.InteropServices.ComVisible(false)]
+    public interface _IYubiKeyConfigEvents_Event
+    {
+    }
+    
+    /// <summary>
+    /// The coclass interface: what "new YubiKeyConfig()" creates is a YubiKeyConfigClass.
+    /// </summary>
+    [global::System.Runtime.InteropServices.Guid("04D0D046-9531-4A2F-A870-43FC656C7223")]
+    [global::System.Runtime.InteropServices.CoClass(typeof(YubiKeyConfigClass))]
+    [global::System.Runtime.InteropServices.ComImport]
+    public interface YubiKeyConfig : IYubiKeyConfig, _IYubiKeyConfigEvents_Event
+    {
+    }
+    
+    internal sealed partial class _IYubiKeyConfigEvents_EventProvider
+    {
+        /// <summary>
+        /// Ends every connection still advised and releases the connection point; Dispose calls it.
+        /// </summary>
+        public void Finalize()
+        {
+            lock (this)
+            {
+                if (m_ConnectionPoint == null)
+                    return;
+                foreach (_IYubiKeyConfigEvents_SinkHelper sinkHelper in m_aEventSinkHelpers)
+                    m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                global::System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+                m_ConnectionPoint = null;
+                m_aEventSinkHelpers = null;
+            }
+        }
+    }
 }

@@ -12,12 +12,13 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
 		/// </summary>
 		static void Main(string[] args)
 		{
+			log4net.Config.XmlConfigurator.Configure();
 			log.Debug("Service starting");
 			if (Environment.UserInteractive)
 			{
 				Action<string[]> execute = ConsoleStart;
 
-				var p = new NDesk.Options.OptionSet
+				var p = new Mono.Options.OptionSet
 					{
 						{ 
 							"run-service", 
@@ -34,7 +35,7 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
 	
 					p.Parse(args);
 				}
-				catch (NDesk.Options.OptionException e)
+				catch (Mono.Options.OptionException e)
 				{
 					Console.Write("GalteMex WCF Service: ");
 					Console.WriteLine(e.Message);
