@@ -81,6 +81,15 @@
               return D1;
           }
   
+          /// <summary>
+          /// The mobile provisioning site: registry value "Mobile Provisioning Site" of the API
+          /// Service key when set (e.g. a local site), else the public one.
+          /// </summary>
+          static String ProvisioningSite()
+          {
+              return Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GalteMex\API Service", "Mobile Provisioning Site", null) as String ?? "https://mobile.vendor.example/";
+          }
+  
           public static String makev4Token(GalteMexPartition partition, ref String init)
           {
               if (partition == null)
@@ -115,7 +124,7 @@
                   // then turns that into null.
                   IToken newToken = ontarget.GetTokens("(galtemexSerialNumber=" + tokenSerialNumber.ToString("D") + ")").Single();
   
-                  String address = "https://mobile.vendor.example/4/";
+                  String address = ProvisioningSite() + "4/";
                   HostedSoftTokenRequest HSTR = new HostedSoftTokenRequest(kekid, address, UserSelectedDeviceType.AndroidPawnProduction, tp, serial, tokenSerialNumber, DateTime.Now);
   
                   // The provisioning link goes back through init; it is only set when the method
@@ -142,7 +151,7 @@
               if (ontarget == null)
                   return null;
   
-              String address = "https://mobile.vendor.example/5a/Default.aspx";
+              String address = ProvisioningSite() + "5a/Default.aspx";
   
               String p2 = LoadURL(address + "?type=intranet&action=query&id=" + init);
               // A reply from the site counts as success only when it starts with "s"; the rest is

@@ -29,20 +29,20 @@
                   {
                       //we don't have a cached ApiClient, create one now
                       var sc = System.ServiceModel.ServiceSecurityContext.Current;
-                      // Any missing security context, authorization context or claim sets means
-                      // the caller gave no certificate, and the request fails with a sender fault.
-                      if (sc == null || sc.AuthorizationContext == null || sc.AuthorizationContext.ClaimSets == null)
-                          throw new NoClientCertificateFault();
+                      // A missing security context, authorization context or claim sets leaves
+                      // only the message's supporting tokens (where Mono puts the caller's
+                      // certificate); with no certificate there either, the request fails with a
+                      // sender fault.
                       // SingleOrDefault throws if more than one certificate claim set is present,
                       // so only a request with exactly one certificate reaches the lookup.
-                      var cert = sc.AuthorizationContext.ClaimSets.OfType<System.IdentityModel.Claims.X509CertificateClaimSet>().SingleOrDefault();
-                      if (cert == null)
+                      var cert = (sc == null || sc.AuthorizationContext == null || sc.AuthorizationContext.ClaimSets == null) ? null
+                          : sc.AuthorizationContext.ClaimSets.OfType<System.IdentityModel.Claims.X509CertificateClaimSet>().SingleOrDefault();
+                      var certificate = cert != null ? cert.X509Certificate : GetSupportingTokenCertificate(ctx);
+                      if (certificate == null)
                           throw new NoClientCertificateFault();
-                      var certificate = cert.X509Certificate;
   
-                      // The configuration set is read again from the registry on each request that
-                      // has no cached client, so a change to the directory server setting is
-                      // picked up without a restart.
+                      // The directory server setting is read again from the registry on each request
+                      // that has no cached client, so a change to it is picked up without a restart.
                       GetConfigSet();
                       var newClient = ConfigSet.ApiClients.GetClient(certificate);
                       // A valid certificate that no configured API client matches gets its own
@@ -58,6 +58,15 @@
               }
           }
   
+          private static System.Security.Cryptography.X509Certificates.X509Certificate2 GetSupportingTokenCertificate(OperationContext ctx)
+          {
+              var security = ctx.IncomingMessageProperties.Security;
+              if (security == null || security.IncomingSupportingTokens == null)
+                  return null;
+              var token = security.IncomingSupportingTokens.Select(t => t.SecurityToken).OfType<X509SecurityToken>().SingleOrDefault();
+              return token == null ? null : token.Certificate;
+          }
+
           private class CachedApiClient : IExtension<OperationContext>
           {
               public ApiClient ApiClient { get; set; }
@@ -82,7 +91,8 @@
                   var adamServerString = subKey.GetValue("ADAM server") as string;
                   if (string.IsNullOrEmpty(adamServerString))
                       throw new Exception("Could not open registry key " + configKey);
-                   ConfigSet = new GalteMexConfigurationSet(adamServerString);
+                  if (ConfigSet == null || ConfigSet.HostAndPort != adamServerString)
+                      ConfigSet = new GalteMexConfigurationSet(adamServerString);
               }
           }
       }
@@ -131,7 +141,7 @@
       {
           public ClientUnauthorizedForUserLookupFault()
               : base(new FaultReason(new FaultReasonText("This client is not allowed to look up tokens from Active Directory (i.e. to use TokenLookupKeyType.DirectoryUsername).")),
-              System.ServiceModel.FaultCode.CreateSenderFaultCode("ClientUnauthorizedForUserLookupFault ", "http://vendor.example/schemas/API"))
+              System.ServiceModel.FaultCode.CreateSenderFaultCode("ClientUnauthorizedForUserLookupFault", "http://vendor.example/schemas/API"))
           {
           }
       }
@@ -167,7 +177,7 @@
       {
           public SmsNotSupportedFault()
               : base(new FaultReason(new FaultReasonText("EnableSMS can't be set unless TokenLookupKeyType is DirectoryUsername.")),
-              System.ServiceModel.FaultCode.CreateSenderFaultCode("SmsNotSupportedFault ", "http://vendor.example/schemas/API"))
+              System.ServiceModel.FaultCode.CreateSenderFaultCode("SmsNotSupportedFault", "http://vendor.example/schemas/API"))
           {
           }
       }

@@ -175,7 +175,7 @@ namespace GalteMex.ActiveDirectory.Library
         /// Exactly one value must exist and must come back as a string; values returned as byte
         /// arrays throw AttributeNotString.
         /// </summary>
-        public static string GetSingleStringAttribute(SearchResultEntry entry, string name)
+        public static string GetSingleStringAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -196,7 +196,7 @@ namespace GalteMex.ActiveDirectory.Library
         /// <summary>
         /// A missing attribute gives an empty array, never null.
         /// </summary>
-        public static string[] GetMultiValuedStringAttribute(SearchResultEntry entry, string name)
+        public static string[] GetMultiValuedStringAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -205,7 +205,7 @@ namespace GalteMex.ActiveDirectory.Library
             return attr.AsStrings();
         }
 
-        public static string GetSingleOptionalStringAttribute(SearchResultEntry entry, string name)
+        public static string GetSingleOptionalStringAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -226,7 +226,7 @@ namespace GalteMex.ActiveDirectory.Library
             }
         }
 
-        public static byte[] GetSingleBinaryAttribute(SearchResultEntry entry, string name)
+        public static byte[] GetSingleBinaryAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -241,7 +241,7 @@ namespace GalteMex.ActiveDirectory.Library
             return (byte[])attr.GetValues(typeof(byte[]))[0];
         }
 
-        public static byte[] GetSingleOptionalBinaryAttribute(SearchResultEntry entry, string name)
+        public static byte[] GetSingleOptionalBinaryAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -255,7 +255,7 @@ namespace GalteMex.ActiveDirectory.Library
             return (byte[])attr.GetValues(typeof(byte[]))[0];
         }
 
-        public static int GetSingleIntAttribute(SearchResultEntry entry, string name)
+        public static int GetSingleIntAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -271,7 +271,7 @@ namespace GalteMex.ActiveDirectory.Library
             return int.Parse((string)attr.GetValues(typeof(string))[0]);
         }
 
-        public static int? GetSingleOptionalIntAttribute(SearchResultEntry entry, string name)
+        public static int? GetSingleOptionalIntAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -285,7 +285,7 @@ namespace GalteMex.ActiveDirectory.Library
             return int.Parse((string)attr.GetValues(typeof(string))[0]);
         }
 
-        public static DateTime? GetSingleOptionalDateTimeAttribute(SearchResultEntry entry, string name)
+        public static DateTime? GetSingleOptionalDateTimeAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)
@@ -307,9 +307,9 @@ namespace GalteMex.ActiveDirectory.Library
             // Try the date time format in AD for effectiveTime attributes in GPOs first
             try
             {
-                // Matches directory times like "20240101120000.0Z". The result is not marked as
-                // UTC, and the fallback uses the current culture.
-                returnValue = DateTime.ParseExact((string)values[0], "yyyyMMddHHmmss.0Z", null);
+                // Matches directory times like "20240101120000.0Z", which are UTC; the result is
+                // that moment in local time. The fallback uses the current culture.
+                returnValue = DateTime.ParseExact((string)values[0], "yyyyMMddHHmmss.0Z", null, System.Globalization.DateTimeStyles.AssumeUniversal);
             }
             catch (Exception)
             {
@@ -327,7 +327,7 @@ namespace GalteMex.ActiveDirectory.Library
         }
         #endregion
 
-        public static UInt32? GetSingleOptionalUIntAttribute(SearchResultEntry entry, string name)
+        public static UInt32? GetSingleOptionalUIntAttribute(this SearchResultEntry entry, string name)
         {
             DirectoryAttribute attr = entry.Attributes[name];
             if (attr == null || attr.Count == 0)

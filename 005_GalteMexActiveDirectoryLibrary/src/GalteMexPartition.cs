@@ -91,8 +91,10 @@ namespace GalteMex.ActiveDirectory.Library
                 {
                     string current = Encoding.Default.GetString(b);
                     if (current.Split(':')[2] == wkguid)
+                    {
                         dn = current.Split(':')[3];
-                    count++;
+                        count++;
+                    }
                 }
                 if (count == 0)
                     throw new SchemaMismatch(partitionDN);
@@ -139,7 +141,7 @@ namespace GalteMex.ActiveDirectory.Library
                 searchSortedBySerialNumberReverse.SizeLimit = 1;
                 searchSortedBySerialNumberReverse.Scope = SearchScope.Subtree;
                 searchSortedBySerialNumberReverse.Attributes.Add("galtemexserialnumber");
-                searchSortedBySerialNumberReverse.Controls.Add(new SortRequestControl("galtemexSerialNumber", false));
+                searchSortedBySerialNumberReverse.Controls.Add(new SortRequestControl("galtemexSerialNumber", true));
                 searchResponse = (SearchResponse)conn.SendRequest(searchSortedBySerialNumberReverse);
             }
             catch (DirectoryOperationException e)
@@ -148,6 +150,8 @@ namespace GalteMex.ActiveDirectory.Library
                 if (searchResponse.ResultCode != ResultCode.SizeLimitExceeded)
                     throw;
             }            
+            if (searchResponse.Entries.Count == 0)
+                return 1;
             String hexSerial = searchResponse.Entries[0].GetSingleStringAttribute("galtemexserialnumber");
             Int64 serial = Int64.Parse(hexSerial, System.Globalization.NumberStyles.HexNumber);
             return serial + 1;

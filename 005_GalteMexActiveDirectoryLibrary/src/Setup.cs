@@ -7,8 +7,7 @@ using log4net;
 using System.DirectoryServices.Protocols;
 using SecurityMasks = System.DirectoryServices.SecurityMasks;
 using System.Linq;
-using GalteMex.ActiveDirectory.Library.misc_extensions;
-using GalteMex.ActiveDirectory.Library.sdsp;
+using System.Security.Cryptography;
 
 namespace GalteMex.ActiveDirectory.Library
 {
@@ -815,7 +814,7 @@ namespace GalteMex.ActiveDirectory.Library
                         var keys = new DirectoryEntry(CreateSimpleObject(log, adamPrefix, "Keys", galtemexContainer,
                                                                          "container")))
                     {
-                        CreateSimpleObject(log, adamPrefix, "Installation Keypair", keys, "galtemexKey");
+                        CreateInstallationKeypair(log, CreateSimpleObject(log, adamPrefix, "Installation Keypair", keys, "galtemexKey"));
                         CreateSimpleObject(log, adamPrefix, "SMS", keys, "galtemexKey");
 
                         // These keys are collected so the provisioning group can be given read
@@ -1194,6 +1193,47 @@ namespace GalteMex.ActiveDirectory.Library
             // These two SIDs are the configuration-set groups. ConfigureApplicationPartition
             // places them in its own same-named groups through ConfigurationPartitionSIDS.
             return new ConfigurationPartitionSIDS(provisioningIntranetHostedSid, galtemexReportingServicesSid);
+        }
+
+        /// <summary>
+        /// Gives the installation its identity once: an RSA key pair with a self-signed
+        /// certificate (CN=Installation Keypair). galtemexPublicKey holds the certificate (DER),
+        /// whose SHA1 hash licences are bound to; galtemexBlob holds the private key as a CSP
+        /// blob. A keypair already present is kept, so a rerun does not orphan issued licences.
+        /// </summary>
+        private static void CreateInstallationKeypair(ILog log, string keypairPath)
+        {
+            using (var keypair = new DirectoryEntry(keypairPath))
+            {
+                if (keypair.Properties["galtemexPublicKey"].Count > 0)
+                {
+                    log.Info("installation keypair already present");
+                    return;
+                }
+
+                using (var rsa = new RSACryptoServiceProvider(2048))
+                {
+                    byte[] serial = Guid.NewGuid().ToByteArray();
+                    serial[0] &= 0x7F; // keeps the serial number positive
+                    var builder = new Mono.Security.X509.X509CertificateBuilder(3)
+                    {
+                        SerialNumber = serial,
+                        IssuerName = "CN=Installation Keypair",
+                        SubjectName = "CN=Installation Keypair",
+                        NotBefore = DateTime.UtcNow.AddDays(-1),
+                        NotAfter = DateTime.UtcNow.AddYears(100),
+                        SubjectPublicKey = rsa,
+                        Hash = "SHA256"
+                    };
+                    byte[] privateKey = rsa.ExportCspBlob(true);
+                    keypair.Properties["galtemexPublicKey"].Value = builder.Sign(rsa);
+                    keypair.Properties["galtemexBlob"].Value = privateKey;
+                    keypair.CommitChanges();
+                    Array.Clear(privateKey, 0, privateKey.Length);
+                    rsa.PersistKeyInCsp = false;
+                }
+                log.Info("installation keypair created");
+            }
         }
 
         /// <summary>

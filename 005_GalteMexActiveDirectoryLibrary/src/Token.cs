@@ -171,13 +171,13 @@ namespace GalteMex.ActiveDirectory.Library
 			// The checks run in a fixed order, so an entry carrying several of these object
 			// classes maps to the first match: mobile soft token, then HOTP, then TOTP, then
 			// YubiKey. Anything else gives null.
-			if ((matchIndex = Array.IndexOf(objectClasses, "galtemexMobileSoftToken")) > 0)
+			if ((matchIndex = Array.IndexOf(objectClasses, "galtemexMobileSoftToken")) >= 0)
 				return typeof(MobileSoftToken);
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexHOTPToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexHOTPToken")) >= 0)
 				return typeof(HOTPToken);
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexTOTPToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexTOTPToken")) >= 0)
 				return typeof(TOTPToken);
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexYubiKeyToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexYubiKeyToken")) >= 0)
 				return typeof(YubiKeyToken);
 			else
 				return null;
@@ -189,13 +189,13 @@ namespace GalteMex.ActiveDirectory.Library
 			// Uses the same match order as GetTokenClass, so the friendly name agrees with the
 			// class chosen there. An unmatched entry gets a text listing all its object classes
 			// instead of null.
-			if ((matchIndex = Array.IndexOf(objectClasses, "galtemexMobileSoftToken")) > 0)
+			if ((matchIndex = Array.IndexOf(objectClasses, "galtemexMobileSoftToken")) >= 0)
 				return "Desktop soft-token";
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexHOTPToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexHOTPToken")) >= 0)
 				return HOTPToken.FriendlyTokenTypeStatic;
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexTOTPToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexTOTPToken")) >= 0)
 				return TOTPToken.FriendlyTokenTypeStatic;
-			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexYubiKeyToken")) > 0)
+			else if ((matchIndex = Array.IndexOf(objectClasses, "galtemexYubiKeyToken")) >= 0)
 				return "YubiKey";
 			else
 				return "unrecognized token type: " + String.Join(",", objectClasses);
@@ -279,15 +279,12 @@ namespace GalteMex.ActiveDirectory.Library
 					int deletedIndex = cn.LastIndexOf("DEL:");
 
 					if (deletedIndex > 0)
-						cn = cn.Substring(0, deletedIndex);
+						cn = cn.Substring(0, deletedIndex).TrimEnd('\n');
 					// The deleted account will still have the same username, but it will be named
 					// something like "John Smith\nDEL:somelongnumber"
 				}
 
-				if (!isDeletedBool)
-					token.AssignedUser = new AssignedUser(samAccountName, cn, isDeletedBool);
-				else
-					token.AssignedUser = default(AssignedUser);
+				token.AssignedUser = new AssignedUser(samAccountName, cn, isDeletedBool);
 			};
 
 			resolver.OnObjectNotFound += (IToken obj) =>
@@ -368,15 +365,12 @@ namespace GalteMex.ActiveDirectory.Library
 					int deletedIndex = cn.LastIndexOf("DEL:");
 
 					if (deletedIndex > 0)
-						cn = cn.Substring(0, deletedIndex);
+						cn = cn.Substring(0, deletedIndex).TrimEnd('\n');
 					// The deleted account will still have the same username, but it will be named
 					// something like "John Smith\nDEL:somelongnumber"
 				}
 
-				if (!isDeletedBool)
-					token.AdditionalAssignedUser = new AssignedUser(samAccountName, cn, isDeletedBool);
-				else
-					token.AdditionalAssignedUser = default(AssignedUser);
+				token.AdditionalAssignedUser = new AssignedUser(samAccountName, cn, isDeletedBool);
 			};
 
 			resolver.OnObjectNotFound += (IToken obj) =>
@@ -511,6 +505,20 @@ namespace GalteMex.ActiveDirectory.Library
 
 		}
 
+		/// <summary>
+		/// For an entry that failed to load: only the DN is taken from it, the serial is "ERROR"
+		/// (GetTokenListing leaves such entries out) and the description carries the error text.
+		/// </summary>
+		protected Token(LdapConnection conn, string distinguishedName, string error)
+		{
+			this.conn = conn;
+			DistinguishedName = distinguishedName;
+			RDN = DisplayName = distinguishedName;
+			Serial = "ERROR";
+			Description = error;
+			Epoch = uint.MaxValue;
+		}
+
 
 		/// <summary>
 		/// Returns the value of the galtemexNote attribute.
@@ -521,7 +529,7 @@ namespace GalteMex.ActiveDirectory.Library
 		{
 			// The note is not among SearchAttributes, so this costs a separate directory read on
 			// every call.
-			Dictionary<string, List<object>> attributes = DirectoryUtils.GetAttributes(DistinguishedName, conn, new[] { "galtemexNote" });
+			var attributes = DirectoryUtils.GetAttributes(DistinguishedName, conn, new[] { "galtemexNote" });
 			return attributes.GetSingleOptionalStringAttribute("galtemexNote") ?? "";
 		}
 

@@ -587,22 +587,20 @@ namespace GalteMex.ActiveDirectory.Library
 		{
 			try
 			{
-				if ( Array.IndexOf(objectClasses, ObjectClass.galtemexMobileSoftToken) > 0 )
+				if ( Array.IndexOf(objectClasses, ObjectClass.galtemexMobileSoftToken) >= 0 )
 					return new MobileSoftToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexHOTPToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexHOTPToken) >= 0 )
 					return new HOTPToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexTOTPToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexTOTPToken) >= 0 )
 					return new TOTPToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexBLEToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexBLEToken) >= 0 )
 					return new BLEToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexYubiKeyToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexYubiKeyToken) >= 0 )
 					return new YubiKeyToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexMicroLatchToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexMicroLatchToken) >= 0 )
 					return new MicroLatchToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexSAEToken) > 0 )
+				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexSAEToken) >= 0 )
 					return new TOTPToken(conn, entry);
-				else if ( Array.IndexOf(objectClasses, ObjectClass.galtemexMicroLatchToken) > 0 )
-					return new MicroLatchToken(conn, entry);
 				else
 				{
 					throw new UnrecognisedToken(entry.DistinguishedName, objectClasses);

@@ -39,7 +39,7 @@ namespace GalteMex.RADIUS.Heartbeat_Helper
                     licensing.UpdateLicensingStatus();
 
                     LicensingStatus status = licensing.GetStoredLicensingStatus();
-                    if (status != null && status.State == LicensingStatus.States.Expired)
+                    if (status != null && status.State == LicensingStatus.States.TOO_MANY_USERS)
                     {
                         SetUserCountExceedsLicense(true);
                     }

@@ -54,7 +54,7 @@ namespace GalteMex.EventCollectorService.Native
 
 		public override string ToString()
 		{
-			return string.Format("record {0} event {1} {2} at {3:u} ({4}): [{5}]",
+			return string.Format("record {0} event {1} {2} at {3:yyyy-MM-dd HH:mm:ss} ({4}): [{5}]",
 				RecordNumber, EventId, EventType, TimeGenerated, TimestampGenerated,
 				string.Join("|", Strings ?? new string[0]));
 		}

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 
-using Microsoft.ManagementConsole;
 using GalteMex.ActiveDirectory.Library;
 
 namespace GalteMex.ActiveDirectory.GUI

@@ -213,7 +213,10 @@ namespace GalteMex.ActiveDirectory.GUI
                 .Select(c => c.OwningRow).Distinct();
             // Going down, only rows with index below RowCount - 3 move, so a row never lands in
             // the last two places. With 5 rows, only rows 0 and 1 can move down.
+            // Rows move one at a time: top-down for Up and bottom-up for Down, so adjacent
+            // selected rows do not swap back with each other.
             var rows = gridCells.Where(r => !IsPseudoGroup((r.Cells[0].Value as string)) && (direction == eDirection.Up || r.Index < groupActionGrid.RowCount - 3))
+                .OrderBy(r => direction == eDirection.Up ? r.Index : -r.Index)
                 .ToList();
             MoveRows(rows, direction);
             ReselectRows(gridCells.ToList());

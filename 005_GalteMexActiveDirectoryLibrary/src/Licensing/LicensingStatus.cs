@@ -15,7 +15,7 @@ namespace GalteMex.ActiveDirectory.Library.Licensing
         /// The order here carries no meaning; each method below maps states explicitly, so adding a
         /// state needs a case in every switch or it falls to the default.
         /// </summary>
-        public enum States { TRIAL, UNLICENSED, TOO_MANY_USERS, TOO_MANY_USERS_SOON, ERROR, NOT_YET_VALID, EXPIRED_OVER_GRACE, EXPIRED_WITHIN_GRACE, VALID }
+        public enum States { TRIAL, UNLICENSED, TOO_MANY_USERS, TOO_MANY_USERS_SOON, ERROR, NOT_YET_VALID, EXPIRED_OVER_GRACE, EXPIRED_WITHIN_GRACE, VALID, LicensingIsMissing, NeverRun }
         public States State { get; set; }
 
         public enum Severity { NONE, WARNING, ERROR}
@@ -45,6 +45,8 @@ namespace GalteMex.ActiveDirectory.Library.Licensing
                 case States.EXPIRED_OVER_GRACE: return false;
                 case States.EXPIRED_WITHIN_GRACE: return true;
                 case States.VALID: return true;
+                case States.LicensingIsMissing: return false;
+                case States.NeverRun: return true;
                 default: return true;
             }
         }
@@ -66,6 +68,8 @@ namespace GalteMex.ActiveDirectory.Library.Licensing
                 case States.EXPIRED_OVER_GRACE: return Severity.ERROR;
                 case States.EXPIRED_WITHIN_GRACE: return Severity.WARNING;
                 case States.VALID: return Severity.NONE;
+                case States.LicensingIsMissing: return Severity.WARNING;
+                case States.NeverRun: return Severity.NONE;
                 default: return Severity.NONE;
             }
         }
@@ -110,8 +114,8 @@ namespace GalteMex.ActiveDirectory.Library.Licensing
         public LicensingStatus() { }
 
         /// <summary>
-        /// Every state except UNLICENSED and ERROR dereferences bestLicense, so passing null with
-        /// those states throws NullReferenceException.
+        /// Every state except UNLICENSED, ERROR, LicensingIsMissing and NeverRun dereferences
+        /// bestLicense, so passing null with those states throws NullReferenceException.
         /// </summary>
         public LicensingStatus(States state, InstallationLicense bestLicense /*which may be null*/, int uniqueUsersWithTokens)
         {
@@ -181,6 +185,16 @@ namespace GalteMex.ActiveDirectory.Library.Licensing
                         bestLicense.UniqueUsersWithTokens, uniqueUsersWithTokens);
                     this.ActionText = "Upgrade license...";
                     this.ActionUrl = "http://www.token-vendor.example/order-form";
+                    break;
+
+                case States.LicensingIsMissing:
+                    this.ShortMessage = "Licensing is not set up.";
+                    this.Message = "This installation has no licence object. Please run the GalteMex configuration setup again.";
+                    break;
+
+                case States.NeverRun:
+                    this.ShortMessage = "Licensing status not yet computed";
+                    this.Message = "The licensing status has not been computed yet.";
                     break;
 
                 // ERROR is meant for the exception constructors; reaching it here means the wrong

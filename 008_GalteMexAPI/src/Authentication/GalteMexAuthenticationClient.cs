@@ -20,12 +20,15 @@ namespace GalteMex.API.Authentication {
     /// </summary>
     private static Binding GetConfiguredBinding {
       get {
-        if (GalteMexAuthenticationClientSection.Instance.httpEndpoint != null) {
+        var config = GalteMexAuthenticationClientSection.Instance;
+        // An endpoint element counts as configured when it has an address; https carries the
+        // same certificate-signed messages over TLS.
+        if (IsConfigured(config.httpEndpoint) || IsConfigured(config.httpsEndpoint)) {
           // can't use basicHttpBinding because its security framework doesn't interop well with WCF messages that are labelled wsse
           return new WSHttpBinding {
             ReliableSession = { Enabled = false },
             Security = {
-              Mode = SecurityMode.Message,
+              Mode = IsConfigured(config.httpEndpoint) ? SecurityMode.Message : SecurityMode.TransportWithMessageCredential,
               Message = {
                 ClientCredentialType = MessageCredentialType.Certificate,
                 EstablishSecurityContext = true,
@@ -42,11 +45,11 @@ namespace GalteMex.API.Authentication {
       get {
         var config = GalteMexAuthenticationClientSection.Instance;
         // When both endpoints are configured, httpEndpoint wins and httpsEndpoint is ignored.
-        var endpoint = config.httpEndpoint ?? config.httpsEndpoint;
-        if (endpoint == null) {
+        var endpoint = IsConfigured(config.httpEndpoint) ? config.httpEndpoint : config.httpsEndpoint;
+        if (!IsConfigured(endpoint)) {
           throw new System.Configuration.ConfigurationErrorsException("Neither httpEndpoint nor httpsEndpoint are configured");
         }
-        // A missing or malformed address throws here rather than on the first call.
+        // A malformed address throws here rather than on the first call.
         Uri uri = new Uri(endpoint.address);
         if (!String.IsNullOrEmpty(endpoint.serverCert)) {
           // serverCert holds the certificate as base64, so the client expects this exact server
@@ -56,6 +59,10 @@ namespace GalteMex.API.Authentication {
         }
         return new EndpointAddress(uri);
       }
+    }
+
+    private static bool IsConfigured(Endpoint endpoint) {
+      return endpoint != null && !String.IsNullOrEmpty(endpoint.address);
     }
 
     public GalteMexAuthenticationClient(string endpointConfigurationName) : base(endpointConfigurationName) { }

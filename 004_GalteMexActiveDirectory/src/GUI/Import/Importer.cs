@@ -331,10 +331,10 @@ namespace GalteMex.ActiveDirectory.GUI.Import
 			
 			switch (r)
 			{
-				case TokensContainer.ImportResult.Imported:
+				case TokensContainer.ImportResult.IMPORTED:
 					this.NumImported++;
 					break;
-				case TokensContainer.ImportResult.AlreadyExisting:
+				case TokensContainer.ImportResult.ALREADY_EXISTS:
 					this.NumAlreadyExisting++;
 					break;
 				default:

@@ -207,7 +207,7 @@ namespace GalteMex.API.CertificateUtils
 
                     //Associate cryptographic details
                     csm.ImportCspBlob(privateKey);
-                    publicCert.PrivateKey = csm;
+                    publicCert = publicCert.CopyWithPrivateKey(csm);
 
                     //Enroll certificate into the machine store
                     log.WriteLine("Adding to certificate store...");

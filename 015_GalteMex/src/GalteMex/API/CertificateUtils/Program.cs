@@ -3,7 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using GalteMex.ActiveDirectory.Library;
-using NDesk.Options;
+using Mono.Options;
 
 namespace GalteMex.API.CertificateUtils
 {
@@ -134,7 +134,7 @@ namespace GalteMex.API.CertificateUtils
         {
             if (string.IsNullOrEmpty(certSubjectPrefix))
             {
-                throw new ArgumentOutOfRangeException("Please specifiy --for-client or --for-server");
+                throw new ArgumentOutOfRangeException("certSubjectPrefix", "Please specifiy --for-client or --for-server");
             }
             return certSubjectPrefix;
         }

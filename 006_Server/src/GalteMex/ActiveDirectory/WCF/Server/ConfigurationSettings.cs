@@ -13,6 +13,35 @@ namespace GalteMex.ActiveDirectory.WCF.Server {
 		private static readonly Int32 _minIOthreads;
 		private static readonly Int32 _generateOtpLen;
 
+		/// <summary>
+		/// Reads the process-wide switches once, from the same key as the instances (and as 003
+		/// and 009). A missing key or value keeps its default: no function skips the session
+		/// check, version 4 OTP caches, no raw mode, no thread-pool change, 8-digit OTPs.
+		/// "Skip Verification" lists function names or numbers (multi-string, or one string split
+		/// at commas); the others are DWORDs.
+		/// </summary>
+		static ConfigurationSettings() {
+			_keyName = @"SOFTWARE\GalteMex\API Service";
+			_SkipVerification = new ConcurrentDictionary<Int32, Int32>();
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_keyName, false)) {
+				if (key == null) {
+					return;
+				}
+				Object skip = key.GetValue("Skip Verification");
+				String[] names = skip as String[] ?? (skip as String ?? "").Split(',');
+				foreach (String name in names) {
+					APIFunctionID id;
+					if (Enum.TryParse(name.Trim(), true, out id)) {
+						_SkipVerification[(Int32)id] = (Int32)id;
+					}
+				}
+				_otpCacheV5 = key.GetValue("OTP Cache V5") as Int32? > 0;
+				_rawModeDefault = key.GetValue("Raw Mode Default") as Int32? > 0;
+				_minIOthreads = key.GetValue("Min IO Threads") as Int32? ?? 0;
+				_generateOtpLen = key.GetValue("Generate OTP Length") as Int32? ?? 8;
+			}
+		}
+
 		internal ConfigurationSettings() {
 			// The key is opened read-only, and a missing key throws here, so every instance that
 			// exists holds an open key for the value getters.

@@ -26,12 +26,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
     [ServiceBehavior(InstanceContextMode=InstanceContextMode.Single, ConcurrencyMode=ConcurrencyMode.Multiple, UseSynchronizationContext=false)]
     public partial class GalteMexAuthenticationServiceImpl : IGalteMexAuthentication, IGalteMexAuthenticationOverRawHttp, IDisposable
     {
-        /// <summary>
-        /// This is one native pointer for the whole process. With a single service instance and
-        /// concurrent calls, every request shares it.
-        /// </summary>
-        private static unsafe DomainAccess *_domainAccess = (DomainAccess *)null;
-
         protected virtual void Dispose(bool disposing) {
             // _domainAccess is static, so disposing any instance releases the native object for
             // all of them.
@@ -49,21 +43,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
 
         private static bool _dummy;
         private static ManualResetEvent s_dummyEvent;
-
-        /// <summary>
-        /// The native object is torn down before its memory is freed, then the field is cleared, so
-        /// a second call does nothing.
-        /// </summary>
-        private unsafe void ReleaseDomainAccess() {
-            if (_domainAccess != null) {
-                DomainAccess* ptr = _domainAccess;
-                if (ptr != null) {
-                    Module1.DestroyDomainAccess(ptr);
-                    Module1.delete((void *)ptr);
-                }
-                _domainAccess = null;
-            }
-        }
 
         #region Interface Functions
 
@@ -609,14 +588,17 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 return new NameValueCollection();
             }
             var readerAtBodyContents = OperationContext.Current.RequestContext.RequestMessage.GetReaderAtBodyContents();
+            // Mono hands over the reader before its first node; this positions it on the element
+            // (on .NET it is already there).
+            readerAtBodyContents.MoveToContent();
             String s = readerAtBodyContents.ReadInnerXml();
             // An element with no inner text is treated like no body.
             if (string.IsNullOrEmpty(s)) {
                 return new NameValueCollection();
             }
-            // Decoded bytes are read with Encoding.Default, the system ANSI code page, not UTF-8.
+            // Decoded bytes are read as UTF-8, the same on every platform.
             // Text that is not valid base64 makes Convert.FromBase64String throw FormatException.
-            return HttpUtility.ParseQueryString(Encoding.Default.GetString(Convert.FromBase64String(s)));
+            return HttpUtility.ParseQueryString(Encoding.UTF8.GetString(Convert.FromBase64String(s)));
         }
         #endregion
 

@@ -20,7 +20,7 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
 		private System.ComponentModel.IContainer components;
 		private List<ServiceHost> _services = new List<ServiceHost>();
 		private TraceSource _traceSource = new TraceSource("GalteMex.ActiveDirectory.WCF.WindowsService.GalteMexWindowsService", SourceLevels.All);
-		private string CERT_STORE_NAME = "MY";
+		private string CERT_STORE_NAME = "My";
 		public GalteMexWindowsService()
 		{
 			InitializeComponent();
@@ -78,7 +78,11 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
 				}
 
 				_services.ForEach(s =>
-					s.Credentials.ServiceCertificate.Certificate = cert);
+				{
+					if (s.Description.Behaviors.Find<ServiceCredentials>() == null)
+						s.Description.Behaviors.Add(s.Credentials);
+					s.Description.Behaviors.Find<ServiceCredentials>().ServiceCertificate.Certificate = cert;
+				});
 
 				var configHelper = new ServiceHost(typeof(ConfigHelperWebpage));
 

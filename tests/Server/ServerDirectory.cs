@@ -1,0 +1,9 @@
+namespace Security.Tests.Server
+{
+    public partial class ServerSide
+    {
+        private void PrepareDirectory(string root)
+        {
+        }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using GalteMex.API.CertificateUtils;
+
+namespace Security.Tests.Service
+{
+    /// <summary>
+    /// Certificates made with CertificateUtils' generator and put, with their private keys, in Mono's
+    /// LocalMachine\My store (the service finds its certificate there; the client configurations
+    /// look theirs up there). Mono loads a stored certificate's key from the machine key container
+    /// named after the hash Mono.Security computes for the certificate. Everything added is removed
+    /// on Dispose.
+    /// </summary>
+    public class MachineCertificates : IDisposable
+    {
+        private readonly List<KeyValuePair<X509Certificate2, string>> added = new List<KeyValuePair<X509Certificate2, string>>();
+
+        public X509Certificate2 Add(string commonName)
+        {
+            byte[] privateKey;
+            X509Certificate2 cert;
+            DateTime from = DateTime.UtcNow.AddDays(-1);
+            CertUtils.CreateSelfSignedCertificate("CN=" + commonName + ",OU=GalteMex API", 2048, from, from.AddYears(1), out privateKey, out cert);
+
+            string container = KeyContainerName(cert);
+            using (var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore }))
+            {
+                rsa.PersistKeyInCsp = true;
+                rsa.ImportCspBlob(privateKey);
+            }
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(cert);
+            store.Close();
+            added.Add(new KeyValuePair<X509Certificate2, string>(cert, container));
+            return cert;
+        }
+
+        public void Dispose()
+        {
+            foreach (var entry in added)
+            {
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(entry.Key);
+                store.Close();
+                using (var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = entry.Value, Flags = CspProviderFlags.UseMachineKeyStore }))
+                {
+                    rsa.PersistKeyInCsp = false;
+                    rsa.Clear();
+                }
+            }
+            added.Clear();
+        }
+
+        private static string KeyContainerName(X509Certificate2 cert)
+        {
+            Type monoCert = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+            object parsed = Activator.CreateInstance(monoCert, new object[] { cert.RawData });
+            return BitConverter.ToString((byte[])monoCert.GetProperty("Hash").GetValue(parsed)).Replace("-", "");
+        }
+    }
+}
