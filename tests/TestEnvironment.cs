@@ -22,7 +22,7 @@ namespace Security.Tests
                 if (root != null)
                     return;
                 root = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(root);
+                System.IO.Directory.CreateDirectory(root);
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(root, "eventlog"));
             }

@@ -395,9 +395,12 @@ namespace GalteMex.RADIUS.MMC
             try
             {
                 policiesKey = Utils.GetPoliciesKey();
-                var polsUsedBylocalMachine = new Dictionary<string, bool>(20);
+                // Registry key names are case-insensitive, so a key matches its policy whatever its case.
+                var polsUsedBylocalMachine = new Dictionary<string, bool>(20, StringComparer.OrdinalIgnoreCase);
 
                 this.ResultNodes.Clear();
+                // Drops the error node that an earlier failed refresh added.
+                this.ScopeNode.Children.Clear();
 
                 using (var mach = new LocalMachineSDO())
                 {

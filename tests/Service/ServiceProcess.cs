@@ -25,9 +25,9 @@ namespace Security.Tests.Service
         public ServiceProcess(string root)
         {
             folder = Path.Combine(root, "service-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            System.IO.Directory.CreateDirectory(folder);
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(bin))
+            foreach (string file in System.IO.Directory.GetFiles(bin))
                 if (file.EndsWith(".dll") || file.EndsWith(".exe") || file.EndsWith(".exe.config"))
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
 

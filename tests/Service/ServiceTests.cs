@@ -38,7 +38,7 @@ namespace Security.Tests.Service
             previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", Path.Combine(TestEnvironment.Root, "service-directory-" + Id + ".ldif"));
             AdamServer = ServiceDirectory.InstanceHostAndPort;
-            string partitionDN = Directory.Install.Installer.Install(AdamServer, TextWriter.Null);
+            string partitionDN = global::Directory.Install.Installer.Install(AdamServer, TextWriter.Null);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
             {
                 // 003 reads "ADAM server", 006 "ADAM Server": Mono's value names are case-sensitive.

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using GalteMex.ActiveDirectory.Library;
 
-namespace Directory.Install
+namespace InstallerStandIn
 {
 	public static class Installer
 	{

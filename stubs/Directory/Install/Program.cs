@@ -2,7 +2,7 @@
 using System;
 using System.IO;
 
-namespace Directory.Install
+namespace InstallerStandIn
 {
 	static class Program
 	{

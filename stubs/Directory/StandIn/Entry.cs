@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	/// <summary>An attribute: its name as first written, raw values, and whether it holds binary data
 	/// (learned from how it was written, since no schema is kept).</summary>
@@ -22,7 +22,7 @@ namespace Directory.StandIn
 		string dn, normDn;
 		public readonly List<Attr> Attrs = new List<Attr>();
 
-		public string Dn { get { return dn; } set { dn = value; normDn = value.Length == 0 ? "" : StandIn.Dn.Normalize(value); } }
+		public string Dn { get { return dn; } set { dn = value; normDn = value.Length == 0 ? "" : DN.Normalize(value); } }
 		public string NormDn { get { return normDn; } }
 
 		public Attr Get(string name)

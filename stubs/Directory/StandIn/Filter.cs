@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal sealed class Filter
 	{
@@ -121,15 +121,15 @@ namespace Directory.StandIn
 		/// <summary>Equality as AD applies it: same bytes, or the same text ignoring case, or the same DN.</summary>
 		public static bool Equal(string attr, byte[] stored, byte[] asserted)
 		{
-			if (Text.Same(stored, asserted)) return true;
-			string a = Text.Utf8OrNull(stored), b = Text.Utf8OrNull(asserted);
+			if (Codec.Same(stored, asserted)) return true;
+			string a = Codec.Utf8OrNull(stored), b = Codec.Utf8OrNull(asserted);
 			if (a == null || b == null) return false;
 			if (a.Equals(b, StringComparison.OrdinalIgnoreCase)) return true;
 			if (attr.Equals("objectCategory", StringComparison.OrdinalIgnoreCase) && !b.Contains("="))
-				return Dn.Parse(a).Select(r => r.Value).FirstOrDefault()?.Equals(b, StringComparison.OrdinalIgnoreCase) == true;
+				return (DN.Parse(a).Select(r => r.Value).FirstOrDefault() ?? "").Replace("-", "").Equals(b.Replace("-", ""), StringComparison.OrdinalIgnoreCase);
 			if (a.Contains("=") && b.Contains("="))
 			{
-				string na = Dn.TryNormalize(a), nb = Dn.TryNormalize(b);
+				string na = DN.TryNormalize(a), nb = DN.TryNormalize(b);
 				return na != null && na == nb;
 			}
 			return false;
@@ -138,7 +138,7 @@ namespace Directory.StandIn
 		/// <summary>Ordering: numbers by value, text ignoring case.</summary>
 		public static int Compare(byte[] x, byte[] y)
 		{
-			string a = Text.Utf8OrNull(x) ?? "", b = Text.Utf8OrNull(y) ?? "";
+			string a = Codec.Utf8OrNull(x) ?? "", b = Codec.Utf8OrNull(y) ?? "";
 			long la, lb;
 			if (long.TryParse(a, out la) && long.TryParse(b, out lb)) return la.CompareTo(lb);
 			return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
@@ -146,7 +146,7 @@ namespace Directory.StandIn
 
 		bool Substring(byte[] v)
 		{
-			string s = Text.Utf8OrNull(v);
+			string s = Codec.Utf8OrNull(v);
 			if (s == null) return false;
 			int at = 0;
 			for (int i = 0; i < parts.Count; i++)
@@ -165,7 +165,7 @@ namespace Directory.StandIn
 			long stored, asserted;
 			if (rule == "1.2.840.113556.1.4.803" || rule == "1.2.840.113556.1.4.804")
 			{
-				if (!long.TryParse(Text.Utf8OrNull(v), out stored) || !long.TryParse(Encoding.UTF8.GetString(value), out asserted))
+				if (!long.TryParse(Codec.Utf8OrNull(v), out stored) || !long.TryParse(Encoding.UTF8.GetString(value), out asserted))
 					return false;
 				return rule.EndsWith("803") ? (stored & asserted) == asserted : (stored & asserted) != 0;
 			}

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal sealed class Identity
 	{
@@ -49,7 +49,7 @@ namespace Directory.StandIn
 			DomainInfo ud = t.DomainOf(user.NormDn);
 			return new Identity
 			{
-				Sid = Text.Sid(user.FirstBytes("objectSid")),
+				Sid = Codec.Sid(user.FirstBytes("objectSid")),
 				Account = ud.NetBios + "\\" + user.First("sAMAccountName"),
 				Dn = user.NormDn,
 				primaryGroupSid = ud.Sid + "-" + user.Long("primaryGroupID", 513),
@@ -76,7 +76,7 @@ namespace Directory.StandIn
 			return sids;
 		}
 
-		static string Dn2(string dn) { return StandIn.Dn.Normalize(dn); }
+		static string Dn2(string dn) { return DN.Normalize(dn); }
 
 		static void Closure(Data d, IEnumerable<Entry> groupEntries, HashSet<string> sids, HashSet<string> dns)
 		{
@@ -86,16 +86,16 @@ namespace Directory.StandIn
 				changed = false;
 				foreach (Entry g in groups)
 				{
-					string gsid = Text.Sid(g.FirstBytes("objectSid"));
+					string gsid = Codec.Sid(g.FirstBytes("objectSid"));
 					if (dns.Contains(g.NormDn)) continue;
 					bool hit = sids.Contains(gsid);
 					foreach (string m in g.Strings("member"))
 					{
 						if (hit) break;
-						string nm = StandIn.Dn.TryNormalize(m);
+						string nm = DN.TryNormalize(m);
 						if (nm == null) continue;
 						Entry me = dns.Contains(nm) ? null : d.Find(nm);
-						hit = dns.Contains(nm) || (me != null && me.HasClass("foreignSecurityPrincipal") && sids.Contains(Text.Sid(me.FirstBytes("objectSid")) ?? ""));
+						hit = dns.Contains(nm) || (me != null && me.HasClass("foreignSecurityPrincipal") && sids.Contains(Codec.Sid(me.FirstBytes("objectSid")) ?? ""));
 					}
 					if (hit) { dns.Add(g.NormDn); sids.Add(gsid); changed = true; }
 				}
@@ -109,7 +109,7 @@ namespace Directory.StandIn
 			if (s.IsLds)
 			{
 				Entry admins = d.Find(Dn2("CN=Administrators,CN=Roles," + s.ConfigNc));
-				return admins != null && token.Contains(Text.Sid(admins.FirstBytes("objectSid")) ?? "");
+				return admins != null && token.Contains(Codec.Sid(admins.FirstBytes("objectSid")) ?? "");
 			}
 			return token.Contains("S-1-5-32-544") || token.Any(x => x.EndsWith("-512") || x.EndsWith("-519"));
 		}

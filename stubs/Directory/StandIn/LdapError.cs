@@ -2,7 +2,7 @@
 // API layers turn into the .NET exceptions of System.DirectoryServices(.Protocols).
 using System;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal sealed class LdapError : Exception
 	{

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal static class Ldif
 	{
@@ -63,7 +63,7 @@ namespace Directory.StandIn
 				sb.Append(":: ").Append(Convert.ToBase64String(v));
 			else
 			{
-				string s = Text.Utf8OrNull(v);
+				string s = Codec.Utf8OrNull(v);
 				if (s != null && Plain(s))
 					sb.Append(": ").Append(s);
 				else

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal sealed class SearchArgs
 	{
@@ -16,7 +16,7 @@ namespace Directory.StandIn
 		public int Scope;                 // 0 base, 1 one level, 2 subtree
 		public string[] Attrs;
 		public bool ShowDeleted;
-		public int SdFlags = Security.All;
+		public int SdFlags = Descriptors.All;
 		public int SizeLimit, PageSize = -1;
 		public string SortAttr;
 		public bool SortReverse;
@@ -59,9 +59,9 @@ namespace Directory.StandIn
 		/// <summary>The naming contexts this connection reaches (normalized); a GC reaches every domain.</summary>
 		List<string> Ncs(Data d, ServerInfo s)
 		{
-			var ncs = s.Ncs.Select(Dn.Normalize).ToList();
+			var ncs = s.Ncs.Select(DN.Normalize).ToList();
 			if (IsGc)
-				ncs.AddRange(d.Topology.Domains.Select(x => Dn.Normalize(x.Nc)).Where(x => !ncs.Contains(x)));
+				ncs.AddRange(d.Topology.Domains.Select(x => DN.Normalize(x.Nc)).Where(x => !ncs.Contains(x)));
 			return ncs;
 		}
 
@@ -82,8 +82,8 @@ namespace Directory.StandIn
 				string kind = inner.Substring(0, eq).ToUpperInvariant(), val = inner.Substring(eq + 1);
 				if (kind == "GUID")
 				{
-					byte[] g = val.Length == 32 ? Text.Hex(val) : new Guid(val).ToByteArray();
-					return d.Entries.FirstOrDefault(e => Visible(d, ncs, e, showDeleted) && e.Has("objectGUID") && Text.Same(e.FirstBytes("objectGUID"), g));
+					byte[] g = val.Length == 32 ? Codec.Hex(val) : new Guid(val).ToByteArray();
+					return d.Entries.FirstOrDefault(e => Visible(d, ncs, e, showDeleted) && e.Has("objectGUID") && Codec.Same(e.FirstBytes("objectGUID"), g));
 				}
 				if (kind == "SID")
 					return FindSid(d, ncs, SidText(val), showDeleted);
@@ -100,7 +100,7 @@ namespace Directory.StandIn
 				}
 				throw LdapError.BadDn(dn);
 			}
-			string norm = Dn.TryNormalize(dn);
+			string norm = DN.TryNormalize(dn);
 			if (norm == null) throw LdapError.BadDn(dn);
 			Entry found = d.Find(norm);
 			return found != null && Visible(d, ncs, found, showDeleted) ? found : null;
@@ -108,15 +108,15 @@ namespace Directory.StandIn
 
 		static string SidText(string v)
 		{
-			return v.StartsWith("S-", StringComparison.OrdinalIgnoreCase) ? v : Text.Sid(Text.Hex(v));
+			return v.StartsWith("S-", StringComparison.OrdinalIgnoreCase) ? v : Codec.Sid(Codec.Hex(v));
 		}
 
 		/// <summary>The principal with this SID; a foreignSecurityPrincipal only when no real principal has it.</summary>
 		Entry FindSid(Data d, List<string> ncs, string sid, bool showDeleted)
 		{
 			if (sid == null) return null;
-			byte[] b = Text.Sid(sid);
-			var hits = d.Entries.Where(e => Visible(d, ncs, e, showDeleted) && e.Has("objectSid") && Text.Same(e.FirstBytes("objectSid"), b)).ToList();
+			byte[] b = Codec.Sid(sid);
+			var hits = d.Entries.Where(e => Visible(d, ncs, e, showDeleted) && e.Has("objectSid") && Codec.Same(e.FirstBytes("objectSid"), b)).ToList();
 			return hits.FirstOrDefault(e => !e.HasClass("foreignSecurityPrincipal")) ?? hits.FirstOrDefault();
 		}
 
@@ -144,8 +144,8 @@ namespace Directory.StandIn
 					if (b == null) throw LdapError.NoSuchObject(a.Base);
 					string nc = d.Topology.NcOf(b.NormDn);
 					if (a.Scope == 0) candidates = new[] { b };
-					else if (a.Scope == 1) candidates = d.Entries.Where(e => Dn.Parent(e.NormDn) == b.NormDn && Visible(d, ncs, e, a.ShowDeleted));
-					else candidates = d.Entries.Where(e => Dn.IsUnder(e.NormDn, b.NormDn) && Visible(d, ncs, e, a.ShowDeleted) && (IsGc || d.Topology.NcOf(e.NormDn) == nc));
+					else if (a.Scope == 1) candidates = d.Entries.Where(e => DN.Parent(e.NormDn) == b.NormDn && Visible(d, ncs, e, a.ShowDeleted));
+					else candidates = d.Entries.Where(e => DN.IsUnder(e.NormDn, b.NormDn) && Visible(d, ncs, e, a.ShowDeleted) && (IsGc || d.Topology.NcOf(e.NormDn) == nc));
 				}
 				var hits = candidates.Where(e => f.Match(e, (x, n) => Values(d, s, x, n))).ToList();
 				if (a.SortAttr != null)
@@ -176,7 +176,7 @@ namespace Directory.StandIn
 
 		static Filter Parse(string filter)
 		{
-			try { return StandIn.Filter.Parse(filter); }
+			try { return DirectoryStandIn.Filter.Parse(filter); }
 			catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException)
 			{ throw new LdapError(87, "The search filter is invalid."); }
 		}
@@ -198,11 +198,11 @@ namespace Directory.StandIn
 			foreach (Attr at in e.Attrs)
 			{
 				if (at.Name.Equals("nTSecurityDescriptor", StringComparison.OrdinalIgnoreCase) && Wanted(attrs, at.Name))
-					r.Set(at.Name, new[] { Security.Select(at.Values[0], sdFlags) }, true);
+					r.Set(at.Name, new[] { Descriptors.Select(at.Values[0], sdFlags) }, true);
 				else if (!hidden.Contains(at.Name, StringComparer.OrdinalIgnoreCase) && (all || Wanted(attrs, at.Name)))
 					r.Attrs.Add(at.Clone());
 			}
-			foreach (string c in new[] { "distinguishedName", "name" })
+			foreach (string c in new[] { "distinguishedName", "name", "memberOf" })
 				if (!r.Has(c) && (all || Wanted(attrs, c)))
 					r.Set(c, Values(d, s, e, c), false);
 			foreach (string c in new[] { "allowedAttributesEffective", "tokenGroups", "canonicalName", "createTimeStamp", "modifyTimeStamp" })
@@ -220,21 +220,24 @@ namespace Directory.StandIn
 			switch (name.ToLowerInvariant())
 			{
 				case "unicodepwd": return new byte[0][];
-				case "distinguishedname": return new[] { Text.Bytes(e.Dn) };
-				case "name": return e.Dn.Length == 0 ? new byte[0][] : new[] { Text.Bytes(Dn.Parse(e.Dn)[0].Value) };
+				case "distinguishedname": return new[] { Codec.Bytes(e.Dn) };
+				case "name": return e.Dn.Length == 0 ? new byte[0][] : new[] { Codec.Bytes(DN.Parse(e.Dn)[0].Value) };
 				case "createtimestamp": return e.Get("whenCreated")?.Values ?? new List<byte[]>();
 				case "modifytimestamp": return e.Get("whenChanged")?.Values ?? new List<byte[]>();
-				case "canonicalname": return new[] { Text.Bytes(Canonical(e.Dn)) };
+				case "canonicalname": return new[] { Codec.Bytes(Canonical(e.Dn)) };
+				case "memberof":
+					if (!e.Has("objectSid")) return new byte[0][];
+					return d.Entries.Where(g => !g.IsDeleted && g.Strings("member").Any(m => DN.TryNormalize(m) == e.NormDn)).Select(g => Codec.Bytes(g.Dn)).ToList();
 				case "tokengroups":
 					if (e.Dn.Length > 0) return new byte[0][];
 					HashSet<string> token = User.Token(d, s);
 					token.Remove(User.Sid);
-					return token.Select(Text.Sid).ToList();
+					return token.Select(Codec.Sid).ToList();
 				case "allowedattributeseffective":
 					if (e.Dn.Length == 0) return new byte[0][];
 					HashSet<string> tk = User.Token(d, s);
-					bool write = User.IsAdmin(d, s, tk) || Security.GrantsWrite(e.FirstBytes("nTSecurityDescriptor"), tk);
-					return write ? AllAttributeNames(d).Select(Text.Bytes).ToList() : new List<byte[]>();
+					bool write = User.IsAdmin(d, s, tk) || Descriptors.GrantsWrite(e.FirstBytes("nTSecurityDescriptor"), tk);
+					return write ? AllAttributeNames(d).Select(Codec.Bytes).ToList() : new List<byte[]>();
 			}
 			Attr a = e.Get(name);
 			return a == null ? (IList<byte[]>)new byte[0][] : a.Values;
@@ -252,7 +255,7 @@ namespace Directory.StandIn
 
 		static string Canonical(string dn)
 		{
-			var rdns = Dn.Parse(dn);
+			var rdns = DN.Parse(dn);
 			string dom = string.Join(".", rdns.Where(r => r.Key.Equals("DC", StringComparison.OrdinalIgnoreCase)).Select(r => r.Value));
 			var rest = rdns.Where(r => !r.Key.Equals("DC", StringComparison.OrdinalIgnoreCase)).Select(r => r.Value).Reverse();
 			return dom + "/" + string.Join("/", rest);
@@ -263,24 +266,24 @@ namespace Directory.StandIn
 		{
 			var r = new Entry { Dn = "" };
 			List<string> ncs = s.Ncs.ToList();
-			r.Set("currentTime", Text.Time(DateTime.UtcNow));
+			r.Set("currentTime", Codec.Time(DateTime.UtcNow));
 			r.Set("subschemaSubentry", "CN=Aggregate," + s.SchemaNc);
 			r.Set("dsServiceName", s.DsaDn);
-			r.Set("namingContexts", ncs.Select(Text.Bytes), false);
+			r.Set("namingContexts", ncs.Select(Codec.Bytes), false);
 			if (s.DefaultNc != null) { r.Set("defaultNamingContext", s.DefaultNc); r.Set("rootDomainNamingContext", d.Topology.Domains[0].Nc); }
 			r.Set("configurationNamingContext", s.ConfigNc);
 			r.Set("schemaNamingContext", s.SchemaNc);
-			r.Set("supportedControl", new[] { "1.2.840.113556.1.4.319", "1.2.840.113556.1.4.801", "1.2.840.113556.1.4.473", "1.2.840.113556.1.4.417", "1.2.840.113556.1.4.805" }.Select(Text.Bytes), false);
-			r.Set("supportedLDAPVersion", new[] { "3", "2" }.Select(Text.Bytes), false);
-			r.Set("supportedExtension", new[] { "1.3.6.1.4.1.4203.1.11.3" }.Select(Text.Bytes), false);
+			r.Set("supportedControl", new[] { "1.2.840.113556.1.4.319", "1.2.840.113556.1.4.801", "1.2.840.113556.1.4.473", "1.2.840.113556.1.4.417", "1.2.840.113556.1.4.805" }.Select(Codec.Bytes), false);
+			r.Set("supportedLDAPVersion", new[] { "3", "2" }.Select(Codec.Bytes), false);
+			r.Set("supportedExtension", new[] { "1.3.6.1.4.1.4203.1.11.3" }.Select(Codec.Bytes), false);
 			r.Set("highestCommittedUSN", d.Usn.ToString());
-			r.Set("supportedSASLMechanisms", new[] { "GSSAPI", "GSS-SPNEGO", "EXTERNAL", "DIGEST-MD5" }.Select(Text.Bytes), false);
+			r.Set("supportedSASLMechanisms", new[] { "GSSAPI", "GSS-SPNEGO", "EXTERNAL", "DIGEST-MD5" }.Select(Codec.Bytes), false);
 			r.Set("dnsHostName", s.HostName);
 			r.Set("serverName", s.ServerDn);
 			string[] caps = s.IsLds
 				? new[] { "1.2.840.113556.1.4.1851", "1.2.840.113556.1.4.1670", "1.2.840.113556.1.4.1791", "1.2.840.113556.1.4.1935", "1.2.840.113556.1.4.2080", "1.2.840.113556.1.4.2237" }
 				: new[] { "1.2.840.113556.1.4.800", "1.2.840.113556.1.4.1670", "1.2.840.113556.1.4.1791", "1.2.840.113556.1.4.1935", "1.2.840.113556.1.4.2080", "1.2.840.113556.1.4.2237" };
-			r.Set("supportedCapabilities", caps.Select(Text.Bytes), false);
+			r.Set("supportedCapabilities", caps.Select(Codec.Bytes), false);
 			r.Set("isSynchronized", "TRUE");
 			if (!s.IsLds) r.Set("isGlobalCatalogReady", s.IsGc ? "TRUE" : "FALSE");
 			if (attrs != null && Wanted(attrs, "tokenGroups"))

@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal static class Settings
 	{

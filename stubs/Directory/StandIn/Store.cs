@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	/// <summary>The directory's contents in memory.</summary>
 	internal sealed class Data

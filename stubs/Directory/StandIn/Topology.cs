@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
 	internal sealed class ServerInfo
 	{
@@ -32,21 +32,21 @@ namespace Directory.StandIn
 			NcHeads = d.Entries.Where(e => e.IsNcHead).Select(e => e.NormDn).ToList();
 			foreach (Entry dsa in d.Entries.Where(e => e.HasClass("nTDSDSA") && !e.IsDeleted))
 			{
-				var s = new ServerInfo { DsaDn = dsa.Dn, ServerDn = Dn.Parent(dsa.Dn) };
-				Entry server = d.Find(Dn.Normalize(s.ServerDn));
+				var s = new ServerInfo { DsaDn = dsa.Dn, ServerDn = DN.Parent(dsa.Dn) };
+				Entry server = d.Find(DN.Normalize(s.ServerDn));
 				s.HostName = server == null ? null : server.First("dNSHostName");
 				s.Port = (int)dsa.Long("msDS-PortLDAP", 389);
 				s.IsGc = (dsa.Long("options", 0) & 1) != 0;
 				s.ConfigNc = d.Find(NcOf(dsa.NormDn)).Dn;
-				Entry schema = d.Find(Dn.Normalize("CN=Schema," + s.ConfigNc));
+				Entry schema = d.Find(DN.Normalize("CN=Schema," + s.ConfigNc));
 				s.SchemaNc = schema == null ? null : schema.Dn;
 				s.Ncs.Add(s.ConfigNc);
 				if (s.SchemaNc != null) s.Ncs.Add(s.SchemaNc);
-				string partitions = Dn.Normalize("CN=Partitions," + s.ConfigNc);
-				foreach (Entry cr in d.Entries.Where(e => e.HasClass("crossRef") && Dn.Parent(e.NormDn) == partitions))
+				string partitions = DN.Normalize("CN=Partitions," + s.ConfigNc);
+				foreach (Entry cr in d.Entries.Where(e => e.HasClass("crossRef") && DN.Parent(e.NormDn) == partitions))
 				{
 					string nc = cr.First("nCName");
-					Entry head = nc == null ? null : d.Find(Dn.Normalize(nc));
+					Entry head = nc == null ? null : d.Find(DN.Normalize(nc));
 					long flags = cr.Long("systemFlags", 0);
 					if (head == null || (flags & 1) == 0 || s.Ncs.Contains(head.Dn)) continue;
 					s.Ncs.Add(head.Dn);
@@ -55,7 +55,7 @@ namespace Directory.StandIn
 						s.DefaultNc = s.DefaultNc ?? head.Dn;
 						if (!Domains.Any(x => x.Nc == head.Dn))
 						{
-							Domains.Add(new DomainInfo { Nc = head.Dn, DnsName = cr.First("dnsRoot"), NetBios = cr.First("nETBIOSName"), Sid = Text.Sid(head.FirstBytes("objectSid")) });
+							Domains.Add(new DomainInfo { Nc = head.Dn, DnsName = cr.First("dnsRoot"), NetBios = cr.First("nETBIOSName"), Sid = Codec.Sid(head.FirstBytes("objectSid")) });
 							if (ForestName == null) ForestName = cr.First("dnsRoot");
 						}
 					}
@@ -70,7 +70,7 @@ namespace Directory.StandIn
 		{
 			string best = null;
 			foreach (string h in NcHeads)
-				if (Dn.IsUnder(normDn, h) && (best == null || h.Length > best.Length))
+				if (DN.IsUnder(normDn, h) && (best == null || h.Length > best.Length))
 					best = h;
 			return best;
 		}
@@ -78,7 +78,7 @@ namespace Directory.StandIn
 		public DomainInfo DomainOf(string normDn)
 		{
 			string nc = NcOf(normDn);
-			return Domains.FirstOrDefault(x => Dn.Normalize(x.Nc) == nc);
+			return Domains.FirstOrDefault(x => DN.Normalize(x.Nc) == nc);
 		}
 
 		public DomainInfo DomainNamed(string name)

@@ -31,7 +31,8 @@ namespace MmcHost
 			c.Window = this;
 			Text = "Console Root - MmcHost";
 			Size = new Size(1000, 650);
-			var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 260 };
+			var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
+			Load += delegate { split.SplitterDistance = 260; };
 			split.Panel1.Controls.Add(tree);
 			split.Panel2.Controls.Add(result);
 			split.Panel2.Controls.Add(actions);

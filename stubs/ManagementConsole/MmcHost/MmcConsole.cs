@@ -141,6 +141,8 @@ namespace MmcHost
 		{
 			Run(CloseView);
 			if (SnapIn != null) Run(SnapIn.Shutdown);
+			if (driver != null) driver.Dispose();
+			driver = null;
 		}
 
 		// ---- running things the way the console does ----
@@ -149,7 +151,11 @@ namespace MmcHost
 		public void Run(System.Action op)
 		{
 			depth++;
-			try { op(); }
+			try
+			{
+				op();
+				if (depth == 1) Prune();
+			}
 			catch (Exception e)
 			{
 				Errors++;
@@ -157,8 +163,6 @@ namespace MmcHost
 				System.Console.Error.WriteLine(e);
 			}
 			finally { depth--; }
-			if (rowsSelected && ListView != null && ListView.SelectedNodes.Except(Rows).Any())
-				Run(() => SelectRows(ListView.SelectedNodes.Intersect(Rows).ToList()));
 			if (depth == 0 && pendingSelect != null)
 			{
 				ScopeNode n = pendingSelect;
@@ -226,6 +230,13 @@ namespace MmcHost
 				rows.AddRange(lv.ResultNodes);
 				return rows;
 			}
+		}
+
+		/// <summary>Rows the snap-in removed leave the selection, which the snap-in is told about.</summary>
+		void Prune()
+		{
+			if (rowsSelected && ListView != null && ListView.SelectedNodes.Except(Rows).Any())
+				SelectRows(ListView.SelectedNodes.Intersect(Rows).ToList());
 		}
 
 		public void SelectRows(IEnumerable<Node> nodes)
@@ -510,11 +521,12 @@ namespace MmcHost
 
 		void Tick()
 		{
-			if (Step() || !scripted || script.Count > 0 || DateTime.Now < resumeAt) return;
+			if (Step() || !(scripted || Window == null) || script.Count > 0 || DateTime.Now < resumeAt) return;
 			Form top = TopForm();
 			if (top != null && top.Modal)
 			{
 				// A dialog the script does not answer would block the run: cancel it and say so.
+				Errors++;
 				Out.WriteLine("! unanswered dialog \"{0}\" cancelled", top.Text);
 				top.DialogResult = DialogResult.Cancel;
 			}
@@ -548,6 +560,7 @@ namespace MmcHost
 		public void PrintState()
 		{
 			if (Selected == null) return;
+			Prune();
 			Out.WriteLine("node: {0} [{1}] verbs: {2}", PathOf(Selected), Selected.ImageIndex, Selected.EnabledStandardVerbs);
 			foreach (ScopeNode c in Selected.Children) Out.WriteLine("  child: {0} [{1}]", c.DisplayName, c.ImageIndex);
 			if (View == null) Out.WriteLine("view: none");

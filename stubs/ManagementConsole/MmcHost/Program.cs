@@ -66,16 +66,21 @@ commands: tree view select:PATH expand:PATH rows:I,J open:ROW action:NAME[/SUB] 
 			foreach (string f in fail) console.FailShared(f);
 			Type type = MmcConsole.FindSnapInType(Assembly.LoadFrom(dll), snapin);
 			console.Enqueue(commands);
-			if (!window)
+			ConsoleWindow form = window ? new ConsoleWindow(console) : null;
+			if (form != null) form.Show();
+			try { console.Load(type, nodeType, primary, children); }
+			catch (Exception e)
 			{
-				console.Load(type, nodeType, primary, children);
+				Console.WriteLine("! the snap-in failed to load: " + e.GetType().Name + ": " + e.Message);
+				Console.Error.WriteLine(e);
+				return 1;
+			}
+			if (form == null)
+			{
 				console.RunScript(new string[0]);
 				console.Shutdown();
 				return console.Errors > 0 ? 1 : 0;
 			}
-			var form = new ConsoleWindow(console);
-			form.Show();
-			console.Load(type, nodeType, primary, children);
 			console.ExitWhenDone = commands.Count > 0 && !stay;
 			Application.Run(form);
 			console.Shutdown();

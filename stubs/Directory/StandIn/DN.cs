@@ -3,9 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
-	internal static class Dn
+	internal static class DN
 	{
 		/// <summary>Splits a DN into (type, unescaped value) pairs, leaf first.</summary>
 		public static List<KeyValuePair<string, string>> Parse(string dn)

@@ -5,9 +5,9 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
-	internal static class Security
+	internal static class Descriptors
 	{
 		public const int Owner = 1, Group = 2, Dacl = 4, Sacl = 8, All = 15;
 

@@ -3,9 +3,9 @@ using System;
 using System.Security.Principal;
 using System.Text;
 
-namespace Directory.StandIn
+namespace DirectoryStandIn
 {
-	internal static class Text
+	internal static class Codec
 	{
 		static readonly UTF8Encoding strict = new UTF8Encoding(false, true);
 

@@ -1,0 +1,72 @@
+// Stand-in for System.DirectoryServices.AccountManagement (absent from Mono): a domain context of the stand-in
+// directory, its credential check against the seed's passwords, and finding users and groups.
+using System.Linq;
+using System.Net;
+using DirectoryStandIn;
+
+namespace System.DirectoryServices.AccountManagement
+{
+	public enum ContextType { Machine = 0, Domain = 1, ApplicationDirectory = 2 }
+
+	public enum IdentityType { SamAccountName = 0, Name = 1, UserPrincipalName = 2, DistinguishedName = 3, Sid = 4, Guid = 5 }
+
+	[Serializable]
+	public class PrincipalException : Exception
+	{
+		public PrincipalException() { }
+		public PrincipalException(string message) : base(message) { }
+		public PrincipalException(string message, Exception inner) : base(message, inner) { }
+	}
+
+	[Serializable]
+	public class PrincipalServerDownException : PrincipalException
+	{
+		public PrincipalServerDownException() { }
+		public PrincipalServerDownException(string message) : base(message) { }
+		public PrincipalServerDownException(string message, Exception inner) : base(message, inner) { }
+	}
+
+	public class PrincipalContext : IDisposable
+	{
+		readonly string name;
+		internal readonly Session Session;
+		internal readonly string DomainNc;
+
+		public PrincipalContext(ContextType contextType) : this(contextType, null) { }
+
+		/// <summary>A domain context: name is a domain (NetBIOS or DNS) or a server, null for the current domain.</summary>
+		public PrincipalContext(ContextType contextType, string name)
+		{
+			if (contextType != ContextType.Domain) throw new NotSupportedException("only domain contexts are stood in");
+			this.name = name;
+			try
+			{
+				Session = Session.Open(name, 389, null);
+				DomainNc = Session.Search(new SearchArgs { Base = "", Scope = 0, Attrs = new[] { "defaultNamingContext" } }).Entries[0].First("defaultNamingContext");
+			}
+			catch (LdapError e) { throw new PrincipalServerDownException("The server could not be contacted.", e); }
+		}
+
+		public ContextType ContextType { get { return ContextType.Domain; } }
+
+		public bool ValidateCredentials(string userName, string password)
+		{
+			string domain = name != null && Store.Run(d => d.Topology.DomainNamed(name)) != null ? name : null;
+			try
+			{
+				Session.Open(name, 389, new NetworkCredential(userName, password, userName.Contains("\\") || userName.Contains("@") ? null : domain));
+				return true;
+			}
+			catch (LdapError e) when (e.Code == LdapError.InvalidCredentials) { return false; }
+			catch (LdapError e) { throw new PrincipalServerDownException("The server could not be contacted.", e); }
+		}
+
+		internal Entry FindOne(string filter)
+		{
+			var o = Session.Search(new SearchArgs { Base = DomainNc, Scope = 2, Filter = filter, Attrs = new[] { "name", "sAMAccountName", "objectGUID", "objectSid" } });
+			return o.Entries.FirstOrDefault();
+		}
+
+		public void Dispose() { }
+	}
+}

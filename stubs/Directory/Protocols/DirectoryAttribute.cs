@@ -1,0 +1,171 @@
+// Stand-in for System.DirectoryServices.Protocols.DirectoryAttribute and its collections. As in .NET, a value
+// read from the server is held as bytes: the indexer gives a string when the bytes are valid UTF-8 (else the
+// bytes), GetValues gives a real string[] or byte[][], and enumerating gives the raw values.
+using System.Collections;
+using System.Globalization;
+using System.Text;
+
+namespace System.DirectoryServices.Protocols
+{
+	public class DirectoryAttribute : CollectionBase
+	{
+		static readonly UTF8Encoding strict = new UTF8Encoding(false, true);
+		internal bool isSearchResult;
+		string name = "";
+
+		public DirectoryAttribute() { }
+
+		public DirectoryAttribute(string name, string value) : this(name, (object)value) { }
+
+		public DirectoryAttribute(string name, byte[] value) : this(name, (object)value) { }
+
+		public DirectoryAttribute(string name, Uri value) : this(name, (object)value) { }
+
+		public DirectoryAttribute(string name, params object[] values)
+		{
+			Name = name;
+			if (values != null) foreach (object v in values) Add(v);
+		}
+
+		public string Name
+		{
+			get { return name; }
+			set { if (value == null) throw new ArgumentNullException("value"); name = value; }
+		}
+
+		public object this[int index]
+		{
+			get
+			{
+				object v = List[index];
+				byte[] b = v as byte[];
+				if (!isSearchResult || b == null) return v;
+				try { return strict.GetString(b); } catch (ArgumentException) { return v; }
+			}
+			set { List[index] = value; }
+		}
+
+		public object[] GetValues(Type valuesType)
+		{
+			if (valuesType == typeof(byte[]))
+			{
+				var r = new byte[Count][];
+				for (int i = 0; i < Count; i++)
+					r[i] = List[i] as byte[] ?? Encoding.UTF8.GetBytes(List[i].ToString());
+				return r;
+			}
+			if (valuesType == typeof(string))
+			{
+				var r = new string[Count];
+				for (int i = 0; i < Count; i++)
+					r[i] = List[i] is byte[] ? Encoding.UTF8.GetString((byte[])List[i]) : List[i].ToString();
+				return r;
+			}
+			throw new ArgumentException("The value type is not valid.", "valuesType");
+		}
+
+		public int Add(byte[] value) { return Add((object)value); }
+
+		public int Add(string value) { return Add((object)value); }
+
+		public int Add(Uri value) { return Add((object)value); }
+
+		int Add(object value)
+		{
+			if (value == null) throw new ArgumentNullException("value");
+			if (!(value is string || value is byte[] || value is Uri)) throw new ArgumentException("The value type is not valid.", "value");
+			return List.Add(value);
+		}
+
+		public void AddRange(object[] values) { foreach (object v in values) Add(v); }
+
+		public bool Contains(object value) { return List.Contains(value); }
+
+		public int IndexOf(object value) { return List.IndexOf(value); }
+
+		public void Remove(object value) { List.Remove(value); }
+
+		/// <summary>The values as the stand-in server takes them (bytes; binary when given as byte[]).</summary>
+		internal DirectoryStandIn.Attr ToAttr()
+		{
+			var a = new DirectoryStandIn.Attr { Name = Name };
+			foreach (object v in List)
+			{
+				a.Values.Add(v as byte[] ?? Encoding.UTF8.GetBytes(v.ToString()));
+				a.Binary |= v is byte[];
+			}
+			return a;
+		}
+
+		internal static DirectoryAttribute FromServer(DirectoryStandIn.Attr a)
+		{
+			var r = new DirectoryAttribute { Name = a.Name, isSearchResult = true };
+			foreach (byte[] v in a.Values) r.List.Add((byte[])v.Clone());
+			return r;
+		}
+	}
+
+	public class DirectoryAttributeModification : DirectoryAttribute
+	{
+		public DirectoryAttributeModification() { Operation = DirectoryAttributeOperation.Replace; }
+
+		public DirectoryAttributeOperation Operation { get; set; }
+	}
+
+	public class DirectoryAttributeCollection : CollectionBase
+	{
+		public DirectoryAttributeCollection() { }
+
+		public DirectoryAttribute this[int index] { get { return (DirectoryAttribute)List[index]; } set { List[index] = value; } }
+
+		public int Add(DirectoryAttribute attribute) { return List.Add(attribute); }
+
+		public void AddRange(DirectoryAttribute[] attributes) { foreach (var a in attributes) Add(a); }
+
+		public void AddRange(DirectoryAttributeCollection attributeCollection) { foreach (DirectoryAttribute a in attributeCollection) Add(a); }
+
+		public bool Contains(DirectoryAttribute value) { return List.Contains(value); }
+
+		public int IndexOf(DirectoryAttribute value) { return List.IndexOf(value); }
+
+		public void Remove(DirectoryAttribute value) { List.Remove(value); }
+	}
+
+	public class DirectoryAttributeModificationCollection : CollectionBase
+	{
+		public DirectoryAttributeModificationCollection() { }
+
+		public DirectoryAttributeModification this[int index] { get { return (DirectoryAttributeModification)List[index]; } set { List[index] = value; } }
+
+		public int Add(DirectoryAttributeModification attribute) { return List.Add(attribute); }
+
+		public void AddRange(DirectoryAttributeModification[] attributes) { foreach (var a in attributes) Add(a); }
+
+		public bool Contains(DirectoryAttributeModification value) { return List.Contains(value); }
+
+		public int IndexOf(DirectoryAttributeModification value) { return List.IndexOf(value); }
+
+		public void Remove(DirectoryAttributeModification value) { List.Remove(value); }
+	}
+
+	/// <summary>The attributes of a search result entry, looked up by name ignoring case.</summary>
+	public class SearchResultAttributeCollection : DictionaryBase
+	{
+		internal SearchResultAttributeCollection() { }
+
+		public DirectoryAttribute this[string attributeName]
+		{
+			get { return (DirectoryAttribute)Dictionary[attributeName.ToLower(CultureInfo.InvariantCulture)]; }
+		}
+
+		public ICollection AttributeNames { get { return Dictionary.Keys; } }
+
+		public ICollection Values { get { return Dictionary.Values; } }
+
+		public bool Contains(string attributeName) { return Dictionary.Contains(attributeName.ToLower(CultureInfo.InvariantCulture)); }
+
+		public void CopyTo(DirectoryAttribute[] array, int index) { Dictionary.Values.CopyTo(array, index); }
+
+		internal void Add(DirectoryAttribute a) { Dictionary[a.Name.ToLower(CultureInfo.InvariantCulture)] = a; }
+	}
+}
