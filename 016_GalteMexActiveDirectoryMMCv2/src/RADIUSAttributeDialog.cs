@@ -96,7 +96,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
             string name = "";
             // The picker fills name only on success; a null result still clears any group chosen
             // before.
-            particularGroup = Library.Utils.ShowPickGroupDialog(this, ref name);
+            particularGroup = Utils.ShowPickGroupDialog(this, ref name);
 
             if (particularGroup != null)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GalteMex.ActiveDirectory.Library;
 using Microsoft.ManagementConsole;
 using log4net;
@@ -58,7 +59,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
             }
 
             // The action is added here and also yielded by GetActionPaneItems, so both paths must
-            // keep the same condition.
+            // keep the same condition. A reload first drops the one the last load added.
+            foreach (ActionsPaneItem old in ActionsPaneItems.OfType<SyncAction>().Where(a => a.DisplayName == "Generate temp-token...").ToList())
+                ActionsPaneItems.Remove(old);
             if (tempTokens > 0)
             {
                 ActionsPaneItems.Add(new SyncAction("Generate temp-token...", "Generates a new temporary token") { Checked = false, Tag = new NodeActionDelegate(OnNewTempToken) });

@@ -328,7 +328,8 @@ namespace GalteMex.ActiveDirectory.MMCv2
         private void btnAddRoles_Click(object sender, EventArgs e)
         {
             AddRoles addRolesForm = new AddRoles();
-            // A blank name means no role was entered, so nothing is created.
+            addRolesForm.ShowDialog(this);
+            // A blank name means no role was entered (or the dialog was cancelled), so nothing is created.
             if (!addRolesForm.RoleName.IsNullOrEmpty())
             {
                 string ccname;
@@ -390,10 +391,10 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 }
 
                 // Set the permissions of new role on the new directory entry
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.GaltemextokenIdentificationControl, true);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.GaltemexActiveSyncControl, true);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.GaltemextokenIdentificationControl, true);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.GaltemexActiveSyncControl, true);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
 
                 // Refresh the list of roles
                 {
@@ -424,7 +425,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
             try
             {
                 // A NullReferenceException is treated as having no selection.
-                selectedRole = lstBxRoles.Text;
+                selectedRole = lstBxRoles.SelectedItem.ToString();
                 valid = true;
             }
             catch (NullReferenceException)
@@ -455,8 +456,8 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 // First we need to remove all the permissions associated with this role!!!
 
                 // Remove permissions from the generic GalteMex containers!!!
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.GaltemextokenIdentificationControl, false);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.GaltemexActiveSyncControl, false);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
 
                 using (DirectoryEntry configurationRolesDirEntry = new DirectoryEntry(serverPrefix + @"CN=Roles," + ccname))
                 {
@@ -464,7 +465,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     SecurityIdentifier roleSID = null; // not actually used
                     // A failure here is only logged. Cleanup continues through the partitions and
                     // the list still drops the role.
-                    if (!PermissionsHelper.RemoveRole(serverPrefix, selectedRole, configurationRolesDirEntry, ref roleSID))
+                    if (!PermissionsHelper.RemoveRole(serverPrefix, selectedRole, configurationRolesDirEntry, out roleSID))
                     {
                         log.Error("Cannot remove role " + selectedRole);
                     }
@@ -475,13 +476,13 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 {
                     lastPartitionDN = partitionDNsEnumerator.Current.DN;
                     // Remove permissions from every GalteMex container!!!
-                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.GaltemextokenIdentificationControl, false);
-                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.GaltemexActiveSyncControl, false);
+                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
+                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
                     using (DirectoryEntry applicationRolesDirEntry = new DirectoryEntry(serverPrefix + string.Format("CN=Roles,{0}",lastPartitionDN)))
                     {
                         // Remove role from the Application Roles container
                         SecurityIdentifier roleSID = null; // not actually used
-                        if (!PermissionsHelper.RemoveRole(serverPrefix, selectedRole, applicationRolesDirEntry, ref roleSID))
+                        if (!PermissionsHelper.RemoveRole(serverPrefix, selectedRole, applicationRolesDirEntry, out roleSID))
                         {
                             log.Error("Cannot remove role " + selectedRole);
                         }

@@ -76,7 +76,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
             {
                 sDN = enumerator.Current.DN;
             }
-            PermissionsHelper.AvailablePermissions i = PermissionsHelper.AvailablePermissions.permission_token_search;
+            PermissionsHelper.AvailablePermissions i = PermissionsHelper.AvailablePermissions.Basic_Permissions;
             PermissionsHelper.UpdatePermissions(log, sLDAPnServer, null, sRole, i, bAllow);
             PermissionsHelper.UpdatePermissions(log, sLDAPnServer, sDN, sRole, i, bAllow);
         }
@@ -285,7 +285,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 ListViewItem.ListViewSubItem clickedItem = lstVwPermissions.HitTest(e.X, e.Y).SubItem;
                 Point pt = new Point(e.X, e.Y);
                 // Uses the selected row rather than the hit-test row; with MultiSelect off, a
-                // click selects its row first.
+                // click selects its row first. A click outside any sub-item or row does nothing.
+                if (clickedItem == null || lstVwPermissions.SelectedItems.Count == 0)
+                    return;
                 int index = lstVwPermissions.SelectedItems[0].Index;
 
                 // clicked item has a checkbox
@@ -318,7 +320,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
 
                     // Row indexes map directly onto the AvailablePermissions enum values, so the
                     // rows must stay in enum order.
-                    if ((PermissionsHelper.AvailablePermissions)index == PermissionsHelper.AvailablePermissions.permission_viewing && !bAllow)
+                    if ((PermissionsHelper.AvailablePermissions)index == PermissionsHelper.AvailablePermissions.View_Tokens && !bAllow)
                     {
                         DialogResult boxResult = MessageBox.Show(this, String.Format(
                         "Do you really want to revoke 'Viewing Token' from {0} role? Any members of this role will not be able to see tokens.", sRole),
@@ -334,7 +336,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
 
                     // For "all", every permission is written at both server and partition level, 2
                     // × Length directory updates.
-                    if ((PermissionsHelper.AvailablePermissions)index == PermissionsHelper.AvailablePermissions.permission_all)
+                    if ((PermissionsHelper.AvailablePermissions)index == PermissionsHelper.AvailablePermissions.Full_Control)
                     {
                         for (int i = 0; i < PermissionsHelper.strAvailablePermissions.Length; i++)
                         {

@@ -13,7 +13,6 @@ using System.Windows.Forms;
 using GalteMex.ActiveDirectory.MMCv2.Core;
 using GalteMex.ActiveDirectory.GUI;
 using GalteMex.ActiveDirectory.GUI.Import;
-using GalteMex.ActiveDirectory.MMCv2.Core.SDSP;
 
 namespace GalteMex.ActiveDirectory.MMCv2
 {
@@ -138,7 +137,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     DefaultDragAndDropVerb = DragAndDropVerb.Move;
 
                     // The shared item holds the container DN in UTF-16, the same encoding OnPaste
-                    // decodes. OnRename rewrites it because a rename changes the DN.
+                    // decodes. OnRename rewrites it because a rename changes the DN. A reload
+                    // replaces the item the last load added.
+                    SharedData.Remove("GalteMex_Container_DN");
                     SharedData.Add(new WritableSharedDataItem("GalteMex_Container_DN", false));
                     SharedData.GetItem("GalteMex_Container_DN").SetData(Encoding.Unicode.GetBytes(Container.BaseDN));
                 } 

@@ -55,9 +55,9 @@ namespace CristiPotlog.Controls
 		{
 			pages = new WizardPagesCollection(this);
 
-			btnBack = new Button { Text = "< Back", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-			btnNext = new Button { Text = "Next >", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-			btnCancel = new Button { Text = "Cancel", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+			btnBack = new Button { Name = "btnBack", Text = "< Back", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+			btnNext = new Button { Name = "btnNext", Text = "Next >", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+			btnCancel = new Button { Name = "btnCancel", Text = "Cancel", Size = new Size(75, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right };
 			btnBack.Click += delegate { Back(); };
 			btnNext.Click += delegate { Next(); };
 			btnCancel.Click += delegate

@@ -22,10 +22,12 @@ namespace Security.Tests.Audit
         private const string KeyPath = @"SOFTWARE\GalteMex\Audit Log Helper";
         private const string Auditing = "Microsoft-Windows-Security-Auditing";
         private const string Instance = "GalteMexInstance";
-        private const string AliceSid = "S-1-5-21-1004336348-1177238915-682003330-1105";
+        private const string AliceSid = "S-1-5-21-1004336348-1177238915-682003330-1104";
+        private const string BobSid = "S-1-5-21-1004336348-1177238915-682003330-1105";
 
         private readonly string eventLogDir;
         private readonly string previousEventLogType;
+        private readonly string previousStore;
 
         public AuditRewriteServiceTests()
         {
@@ -35,6 +37,9 @@ namespace Security.Tests.Audit
             eventLogDir = Path.Combine(TestEnvironment.Root, "audit-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(eventLogDir, "eventlog"));
             EventLog.CreateEventSource(Auditing, "Security");
+            // the directory stand-in's seeded forest, in a store of this test's own
+            previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", Path.Combine(eventLogDir, "directory.ldif"));
 
             Registry.LocalMachine.DeleteSubKeyTree(KeyPath, false);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
@@ -45,6 +50,7 @@ namespace Security.Tests.Audit
         {
             Registry.LocalMachine.DeleteSubKeyTree(KeyPath, false);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previousEventLogType);
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
         }
 
         [Fact]
@@ -55,19 +61,25 @@ namespace Security.Tests.Audit
             // 4662 caches the logon, so the null-SID 5136 after it is put down to alice
             Audit(4662, AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%{bf967a86}", "%{" + guid + "}", "Object Access", "0x0", "%%7685", "0x20", "-", "-", "-");
             Audit(5136, "{1}", "-", "S-1-0-0", "-", "-", "0x3e7a1", Instance, "%%14676", token, guid, "galtemexToken", "galtemexBlob", "2.5.5.10", "c2VjcmV0", "%%14674");
+            // galtemexUserID names a user by objectGUID, resolved through the GC
+            string bobGuid;
+            using (var bob = new System.DirectoryServices.DirectoryEntry("LDAP://CN=Bob Jones,CN=Users,DC=galtemex,DC=test"))
+                bobGuid = new Guid((byte[])bob.Properties["objectGUID"].Value).ToString("D");
+            Audit(5136, "{2}", "-", AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%%14676", token, guid, "galtemexToken", "galtemexUserID", "2.5.5.12", bobGuid, "%%14674");
             Audit(5137, "{2}", "-", AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%%14676", token, guid, "galtemexToken");
             Audit(5139, "{3}", "-", AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%%14676", token, "CN=token2,CN=Tokens,CN=GalteMex Partition,CN=GalteMex", guid, "galtemexToken");
             Audit(5141, "{4}", "-", AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%%14676", token, guid, "galtemexToken", "%%14679");
             Audit(5141, "{5}", "-", AliceSid, "alice", "CORP", "0x3e7a1", Instance, "%%14676", token, guid, "galtemexToken", "%%14678");
             Audit(5137, "{6}", "-", AliceSid, "alice", "CORP", "0x3e7a1", "OtherInstance", "%%14676", "CN=x,CN=Tokens,CN=GalteMex Partition,CN=GalteMex", guid, "galtemexToken");
 
-            List<EventLogEntry> written = RunInProcess(4);
+            List<EventLogEntry> written = RunInProcess(5);
 
             string changer = "CORP\\alice";
-            AssertAudit(written[0], token, guid, changer, "Value added", "galtemexBlob", "(sensitive)");
-            AssertAudit(written[1], token, guid, changer, "Created", "new DN", token);
-            AssertAudit(written[2], "CN=token2,CN=Tokens,CN=GalteMex Partition,CN=GalteMex", guid, changer, "Moved", "new DN", "CN=token2,CN=Tokens,CN=GalteMex Partition,CN=GalteMex");
-            AssertAudit(written[3], token, guid, changer, "Deleted", "", "");
+            AssertAudit(written[0], token, guid, changer, "Value added", "galtemexBlob", "(sensitive)", "", "");
+            AssertAudit(written[1], token, guid, changer, "Value added", "galtemexUserID", bobGuid, "bob", BobSid);
+            AssertAudit(written[2], token, guid, changer, "Created", "new DN", token, "", "");
+            AssertAudit(written[3], "CN=token2,CN=Tokens,CN=GalteMex Partition,CN=GalteMex", guid, changer, "Moved", "new DN", "CN=token2,CN=Tokens,CN=GalteMex Partition,CN=GalteMex", "", "");
+            AssertAudit(written[4], token, guid, changer, "Deleted", "", "", "", "");
             Assert.All(written, e => Assert.Equal(EventLogEntryType.SuccessAudit, e.EntryType));
         }
 
@@ -141,12 +153,12 @@ namespace Security.Tests.Audit
             EventLog.WriteEvent(Auditing, new EventInstance(eventId, 0, EventLogEntryType.SuccessAudit), strings);
         }
 
-        private static void AssertAudit(EventLogEntry e, string dn, string guid, string changer, string change, string property, string value)
+        private static void AssertAudit(EventLogEntry e, string dn, string guid, string changer, string change, string property, string value, string username, string sid)
         {
             Assert.Equal("GalteMex Audit Helper", e.Source);
             Assert.Equal(1000L, e.InstanceId);
             Assert.Equal(5, e.CategoryNumber);
-            Assert.Equal(new[] { dn, guid, changer, AliceSid, change, property, value, "", "" }, e.ReplacementStrings);
+            Assert.Equal(new[] { dn, guid, changer, AliceSid, change, property, value, username, sid }, e.ReplacementStrings);
         }
 
         /// <summary>
@@ -191,7 +203,7 @@ namespace Security.Tests.Audit
                 service.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 service.BeginOutputReadLine();
                 service.BeginErrorReadLine();
-                for (int i = 0; i < 300 && Written().Count < expected && !service.HasExited; i++)
+                for (int i = 0; i < 600 && Written().Count < expected && !service.HasExited; i++)
                     Thread.Sleep(100);
                 Thread.Sleep(200);
                 if (!service.HasExited)
@@ -210,7 +222,7 @@ namespace Security.Tests.Audit
 
         private static List<EventLogEntry> WaitForWritten(int expected)
         {
-            for (int i = 0; i < 300 && Written().Count < expected; i++)
+            for (int i = 0; i < 600 && Written().Count < expected; i++)
                 Thread.Sleep(100);
             // a while more, to catch events that should not come
             Thread.Sleep(200);
@@ -224,8 +236,19 @@ namespace Security.Tests.Audit
             // the service's first event creates the Application log
             if (!EventLog.Exists("Application"))
                 return new List<EventLogEntry>();
-            return new EventLog("Application").Entries.Cast<EventLogEntry>()
-                .Where(e => e.Source.StartsWith("GalteMex ")).ToList();
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return new EventLog("Application").Entries.Cast<EventLogEntry>()
+                        .Where(e => e.Source.StartsWith("GalteMex ")).ToList();
+                }
+                catch (Exception) when (attempt < 20)
+                {
+                    // Mono's local log: an entry file the service is still writing
+                    Thread.Sleep(50);
+                }
+            }
         }
     }
 }

@@ -117,6 +117,8 @@ namespace Security.Tests.Server
         {
             if (host != null)
                 host.Close();
+            if (previousDirectory != null)
+                Environment.CurrentDirectory = previousDirectory;
         }
     }
 }

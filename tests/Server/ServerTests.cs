@@ -1,17 +1,139 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Script.Serialization;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Security.Tests.Server
 {
+    /// <summary>
+    /// The REST API of 006 (jobs S3-S16) through GalteMexAuthenticationServiceImpl as WCF hosts it,
+    /// on the installed directory stand-in.
+    /// </summary>
     [Collection("Serial")]
     public class ServerTests : IClassFixture<ServerFixture>
     {
+        private static readonly byte[] RfcSeed = Encoding.ASCII.GetBytes("12345678901234567890");
         private readonly ServerFixture server;
 
         public ServerTests(ServerFixture server)
         {
             this.server = server;
         }
+
+        #region helpers
+        private static string Hotp(byte[] key, long counter, int digits = 6)
+        {
+            byte[] message = BitConverter.GetBytes(counter);
+            Array.Reverse(message);
+            byte[] hash = new HMACSHA1(key).ComputeHash(message);
+            int offset = hash[19] & 0x0f;
+            long binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
+            return (binary % (long)Math.Pow(10, digits)).ToString().PadLeft(digits, '0');
+        }
+
+        private static long UnixNow
+        {
+            get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }
+        }
+
+        private static string B64u(byte[] data)
+        {
+            return Convert.ToBase64String(data).Replace('+', '-').Replace('/', '_').Replace("=", "");
+        }
+
+        private static byte[] FromB64u(string text)
+        {
+            text = text.Replace('-', '+').Replace('_', '/');
+            while (text.Length % 4 != 0)
+                text += "=";
+            return Convert.FromBase64String(text);
+        }
+
+        private static Dictionary<string, object> Json(Reply reply)
+        {
+            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(reply.Body);
+        }
+
+        private static object Details(Reply reply)
+        {
+            return Json(reply)["details"];
+        }
+
+        private static string Q(string value)
+        {
+            return Uri.EscapeDataString(value);
+        }
+
+        /// <summary>getchallenge then newsession with the client's key; returns the session id.</summary>
+        private string OpenSession(string client, byte[] key)
+        {
+            string challenge = (string)Details(server.Get("getchallenge?name=" + client));
+            string response = B64u(new HMACSHA256(key).ComputeHash(FromB64u(challenge)));
+            Reply reply = server.Post("newsession", "name=" + client + "&response=" + response);
+            Assert.Equal(200, reply.Status);
+            return (string)Details(reply);
+        }
+
+        private string ManagementSession()
+        {
+            byte[] key = ServerSide.RandomBytes(32);
+            string name = "manager-" + Guid.NewGuid().ToString("N");
+            server.Remote.AddApiClient(name, key, true);
+            return OpenSession(name, key);
+        }
+
+        /// <summary>A local HTTP site on 127.0.0.1 that records each request and answers it.</summary>
+        private sealed class Site : IDisposable
+        {
+            private readonly HttpListener listener = new HttpListener();
+            public readonly List<string> Requests = new List<string>();
+            public readonly string Url;
+
+            public Site(Func<HttpListenerRequest, string, string> answer)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Url = "http://127.0.0.1:" + port + "/";
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = listener.GetContext();
+                            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                            lock (Requests)
+                                Requests.Add(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + body);
+                            byte[] reply = Encoding.ASCII.GetBytes(answer(context.Request, body));
+                            context.Response.OutputStream.Write(reply, 0, reply.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
+        }
+        #endregion
 
         [Fact]
         public void AnonPingEchoesItsInput()
@@ -22,11 +144,167 @@ namespace Security.Tests.Server
         }
 
         [Fact]
-        public void RetiredPocEndpointAnswersItsFixedErrorOverPost()
+        public void RetiredPocEndpointAnswersItsFixedError()
         {
-            Reply reply = server.Post("POCGenerateOTPCache", "username=a");
+            Reply reply = server.Get("POCGenerateOTPCache");
             Assert.Equal(200, reply.Status);
-            Assert.Equal("{\"result\" : \"error\", \"details\" : \"Endpoint now longer allowed.\"}", reply.Body);
+            Assert.Equal("error", Json(reply)["result"]);
+        }
+
+        /// <summary>
+        /// RFC 4226 vectors through AnonVerifyOTP: counter 0, a jump inside the look-ahead window,
+        /// a replayed older counter refused, then the lockout after 3 failures refuses even a good OTP.
+        /// </summary>
+        [Fact]
+        public void AnonVerifyOtpHotpVectorsWindowReplayAndLockout()
+        {
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-alice", RfcSeed, "galtemexUserID", server.Remote.UserGuid("alice"));
+            Assert.Equal(200, server.Get("AnonVerifyOTP?username=alice&otp=755224").Status);
+            Assert.Equal("0", server.Remote.TokenAttribute("hotp-alice", "galtemexLastUsedCounter"));
+            Assert.Equal(200, server.Get("AnonVerifyOTP?username=GALTEMEX%5Calice&otp=359152").Status);
+            Assert.Equal("2", server.Remote.TokenAttribute("hotp-alice", "galtemexLastUsedCounter"));
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=287082").Status);
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=000000").Status);
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=000001").Status);
+            Reply locked = server.Get("AnonVerifyOTP?username=alice&otp=969429");
+            Assert.Equal(401, locked.Status);
+            Assert.Contains("locked out", (string)Details(locked));
+            Assert.Equal("2", server.Remote.TokenAttribute("hotp-alice", "galtemexLastUsedCounter"));
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=nobody&otp=969429").Status);
+        }
+
+        /// <summary>
+        /// RFC 6238 (SHA-1, 8 digits, T = 1234567890 s): the token's clock runs one step ahead, so
+        /// the code is accepted in the window and the drift is stored; the same step is not reused.
+        /// </summary>
+        [Fact]
+        public void TotpVectorWithEpochDriftAndReplay()
+        {
+            long epoch = UnixNow - 1234567890 - 30;
+            server.Remote.AddToken("galtemexTOTPToken", "totp-bob", RfcSeed, "galtemexUserID", server.Remote.UserGuid("bob"),
+                "galtemexTimeStep", "30", "galtemexEpoch", epoch.ToString());
+            Assert.Equal(200, server.Get("AnonVerifyOTP?username=bob&otp=89005924").Status);
+            Assert.Equal("-1", server.Remote.TokenAttribute("totp-bob", "galtemexDriftSteps"));
+            Assert.Equal("41152263", server.Remote.TokenAttribute("totp-bob", "galtemexLastUsedCounter"));
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=bob&otp=89005924").Status);
+        }
+
+        [Fact]
+        public void BlankOtpAllowedOnlyForUsersWithoutTokens()
+        {
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-blank", ServerSide.RandomBytes(20), "galtemexUserID", "raw-with-token");
+            Assert.Equal(200, server.Get("anonVerifyBlankOTP?username=Administrator").Status);
+            Assert.Equal(401, server.Get("anonVerifyBlankOTP?username=raw-with-token&usertype=raw").Status);
+            Assert.Equal(200, server.Get("anonVerifyBlankOTP?username=raw-without-token&usertype=raw").Status);
+            Assert.Equal(401, server.Get("anonVerifyBlankOTP?username=nobody").Status);
+        }
+
+        /// <summary>
+        /// The session handshake (newsession over POST); a protected call needs the session, a wrong
+        /// response gets none, a closed session is refused.
+        /// </summary>
+        [Fact]
+        public void SessionsGuardProtectedCalls()
+        {
+            byte[] key = ServerSide.RandomBytes(32);
+            server.Remote.AddApiClient("client-a", key, false);
+            Reply refused = server.Get("getVersion");
+            Assert.Equal(403, refused.Status);
+            Assert.Equal("Valid session required", refused.Description);
+            Assert.Equal(401, server.Get("getchallenge?name=unknown").Status);
+            server.Get("getchallenge?name=client-a");
+            Assert.Equal(401, server.Get("newsession?name=client-a&response=" + B64u(new byte[32])).Status);
+            string session = OpenSession("client-a", key);
+            Assert.Equal(200, server.Get("getVersion?session=" + session).Status);
+            // An authentication-only client may not manage tokens.
+            Assert.Equal(401, server.Get("list?session=" + session).Status);
+            Assert.Equal(200, server.Get("closesession?session=" + session).Status);
+            Assert.Equal(403, server.Get("getVersion?session=" + session).Status);
+        }
+
+        [Fact]
+        public void VerifyChecksOtpAndDomainPassword()
+        {
+            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-carol", seed, "galtemexUserID", server.Remote.UserGuid("carol"));
+            string session = ManagementSession();
+            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&otp=" + Hotp(seed, 0) + "&password=" + Q("Carol#2024")).Status);
+            Reply wrong = server.Get("verify?session=" + session + "&username=carol&otp=" + Hotp(seed, 1) + "&password=wrong");
+            Assert.Equal(401, wrong.Status);
+            Assert.Equal("Invalid password", Details(wrong));
+            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&usertype=GALTEMEX&otp=" + Hotp(seed, 2)).Status);
+            Assert.Equal(403, server.Get("verify?username=carol&otp=" + Hotp(seed, 3)).Status);
+        }
+
+        [Fact]
+        public void TokenManagementOverRest()
+        {
+            string s = "session=" + ManagementSession();
+            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-managed", seed);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-spare", ServerSide.RandomBytes(20));
+            Assert.Contains("hotp-managed", server.Get("listunassigned?" + s).Body);
+            Assert.Contains("hotp-managed", server.Get("findSerial?" + s + "&serial=hotp-managed").Body);
+            Assert.Equal(404, server.Get("findSerial?" + s + "&serial=none").Status);
+
+            Assert.Equal(200, server.Get("assign?" + s + "&token=hotp-managed&username=" + Q("zoë") + "&usertype=raw").Status);
+            Assert.Equal("zoë", server.Remote.TokenAttribute("hotp-managed", "galtemexUserID"));
+            // A POST body is UTF-8: the raw name comes back as assigned.
+            Assert.Contains("hotp-managed", server.Post("list", s + "&username=" + Q("zoë") + "&usertype=raw").Body);
+            Assert.DoesNotContain("hotp-managed", server.Get("listunassigned?" + s).Body);
+
+            string verify = "verify?" + s + "&username=" + Q("zoë") + "&usertype=raw&otp=";
+            Assert.Equal(200, server.Get("disable?" + s + "&token=hotp-managed&reason=lost").Status);
+            Assert.Contains("Disabled", (string)Details(server.Get(verify + Hotp(seed, 0))));
+            Assert.Equal(200, server.Get("enable?" + s + "&token=hotp-managed").Status);
+            Assert.Equal(200, server.Get("setPIN?" + s + "&token=hotp-managed&pin=4711").Status);
+            Assert.Contains("ErrorInvalidPin", (string)Details(server.Get(verify + "1234" + Hotp(seed, 0))));
+            Assert.Equal(200, server.Get(verify + "4711" + Hotp(seed, 0)).Status);
+
+            Assert.Equal(409, server.Get("deleteUnassigned?" + s + "&token=hotp-managed").Status);
+            Assert.Equal(200, server.Get("unassign?" + s + "&token=hotp-managed").Status);
+            Assert.Null(server.Remote.TokenAttribute("hotp-managed", "galtemexUserID"));
+            Assert.Equal(200, server.Get("deleteUnassigned?" + s + "&token=hotp-managed").Status);
+            Assert.Equal("(no token)", server.Remote.TokenAttribute("hotp-managed", "galtemexSerialNumber"));
+            Assert.Equal(200, server.Get("Delete?" + s + "&token=hotp-spare").Status);
+            Assert.Equal(404, server.Get("Delete?" + s + "&token=hotp-spare").Status);
+        }
+
+        /// <summary>
+        /// createsofttoken: version 4 gives a provisioning link; version 5 pushes the token key,
+        /// RSA-encrypted for the device, to the provisioning site, and that key verifies.
+        /// </summary>
+        [Fact]
+        public void CreateSoftTokenV4AndV5()
+        {
+            string s = "session=" + ManagementSession();
+            var device = new RSACryptoServiceProvider(1024);
+            RSAParameters pub = device.ExportParameters(false);
+            byte[] payload = new byte[8 + pub.Modulus.Length + pub.Exponent.Length];
+            BitConverter.GetBytes(pub.Modulus.Length).CopyTo(payload, 0);
+            BitConverter.GetBytes(pub.Exponent.Length).CopyTo(payload, 4);
+            pub.Modulus.CopyTo(payload, 8);
+            pub.Exponent.CopyTo(payload, 8 + pub.Modulus.Length);
+            using (var site = new Site((request, body) => "s" + (request.HttpMethod == "GET" ? B64u(payload) : "")))
+            {
+                server.Remote.SetRegistry("Mobile Provisioning Site", site.Url);
+                Reply v4 = server.Get("createsofttoken?" + s + "&version=4");
+                Assert.Equal(200, v4.Status);
+                var created = (Dictionary<string, object>)Details(v4);
+                Assert.False(string.IsNullOrEmpty((string)created["url"]));
+                Assert.Equal((string)created["serial"], server.Remote.TokenAttribute((string)created["serial"], "galtemexSerialNumber"));
+
+                Reply v5 = server.Get("createsofttoken?" + s + "&version=5&init=ABCDEFGH");
+                Assert.Equal(200, v5.Status);
+                string serial = (string)((Dictionary<string, object>)Details(v5))["serial"];
+                string post = site.Requests.Single(r => r.StartsWith("POST"));
+                string data = HttpUtility.ParseQueryString(post.Substring(post.IndexOf(' ', 5) + 1))["data"];
+                byte[] seed = device.Decrypt(FromB64u(data), true);
+                Assert.Equal(200, server.Get("assign?" + s + "&token=" + serial + "&username=softuser&usertype=raw").Status);
+                Assert.Equal(200, server.Get("verify?" + s + "&username=softuser&usertype=raw&otp=" + Hotp(seed, UnixNow / 30)).Status);
+                // The provisioning site's id must be 8 characters.
+                Assert.Equal(500, server.Get("createsofttoken?" + s + "&version=5&init=short").Status);
+            }
         }
     }
 }

@@ -39,9 +39,10 @@ namespace Security.Tests.Service
         /// <summary>Runs the management calls in the order a tool would: returns what each gave.</summary>
         public string Manage(string endpoint, string userName, string tokenSerial)
         {
+            var log = new StringWriter();
             using (var client = new GalteMexManagementClient(endpoint))
+            try
             {
-                var log = new StringWriter();
                 string userId = client.GetUserGUID(userName);
                 log.WriteLine("guid " + userId);
                 log.WriteLine("list " + string.Join(",", client.ListTokens().Select(t => t.TokenSerial + "=" + t.AssignedUserId)));
@@ -53,8 +54,13 @@ namespace Security.Tests.Service
                 log.WriteLine("soft " + soft.Token.TokenSerial + " " + soft.DownloadUrl);
                 client.DeleteToken(soft.Token.TokenSerial);
                 log.WriteLine("after delete " + client.ListTokens().Any(t => t.TokenSerial == soft.Token.TokenSerial));
-                return log.ToString();
             }
+            catch (FaultException fault)
+            {
+                // Mono can't carry a FaultException across AppDomains: its text goes back instead.
+                log.WriteLine("fault " + fault.Message);
+            }
+            return log.ToString();
         }
 
         /// <summary>Any management call; the fault's reason when the service refuses it.</summary>

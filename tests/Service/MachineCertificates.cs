@@ -24,11 +24,18 @@ namespace Security.Tests.Service
             DateTime from = DateTime.UtcNow.AddDays(-1);
             CertUtils.CreateSelfSignedCertificate("CN=" + commonName + ",OU=GalteMex API", 2048, from, from.AddYears(1), out privateKey, out cert);
 
+            RSAParameters key;
+            using (var blob = new RSACryptoServiceProvider())
+            {
+                blob.ImportCspBlob(privateKey);
+                key = blob.ExportParameters(true);
+            }
+            // Mono keeps what the provider holds when PersistKeyInCsp is set: import first.
             string container = KeyContainerName(cert);
             using (var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore }))
             {
+                rsa.ImportParameters(key);
                 rsa.PersistKeyInCsp = true;
-                rsa.ImportCspBlob(privateKey);
             }
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);

@@ -11,8 +11,8 @@ namespace Security.Tests.Service
     {
         public const string InstanceHostAndPort = "localhost:50000";
         public const string UserName = "alice";
-        public const string UserPassword = "Passw0rd!";
-        public const string ConnectionString = "LDAP://localhost/DC=galtemex,DC=test";
+        public const string UserPassword = "Alice#2024";
+        public const string ConnectionString = "LDAP://localhost:389/DC=galtemex,DC=test";
 
         /// <summary>An HOTP token with the given seed (counter 0) in the partition, assigned to the user.</summary>
         public static void AddHotpToken(GalteMexConfigurationSet configSet, string partitionDN, string serial, byte[] seed, string userName)

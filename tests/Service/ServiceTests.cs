@@ -38,7 +38,7 @@ namespace Security.Tests.Service
             previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", Path.Combine(TestEnvironment.Root, "service-directory-" + Id + ".ldif"));
             AdamServer = ServiceDirectory.InstanceHostAndPort;
-            string partitionDN = global::Directory.Install.Installer.Install(AdamServer, TextWriter.Null);
+            string partitionDN = InstallerStandIn.Installer.Install(AdamServer, TextWriter.Null);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
             {
                 // 003 reads "ADAM server", 006 "ADAM Server": Mono's value names are case-sensitive.
@@ -52,8 +52,8 @@ namespace Security.Tests.Service
             X509Certificate2 authenticator = Certificates.Add("GalteMex API Client auth-" + Id);
             using (var configSet = new GalteMexConfigurationSet(AdamServer))
             {
-                configSet.ApiClients.Add(new ApiClient { ClientCertificate = manager.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true, AllowManagementCalls = true, TokensPartitionToIsolateIn = partitionDN });
-                configSet.ApiClients.Add(new ApiClient { ClientCertificate = authenticator.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true });
+                configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = manager.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true, AllowManagementCalls = true, TokensPartitionToIsolateIn = partitionDN });
+                configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = authenticator.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true });
                 ServiceDirectory.AddHotpToken(configSet, partitionDN, TokenSerial, Seed, ServiceDirectory.UserName);
             }
 

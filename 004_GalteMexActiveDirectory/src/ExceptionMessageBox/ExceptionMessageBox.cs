@@ -76,6 +76,7 @@ namespace GalteMex.ExceptionMessageBox
             txtDetails.ReadOnly = true;
             txtDetails.ScrollBars = ScrollBars.Both;
             txtDetails.Size = new Size(460, 200);
+            txtDetails.TabIndex = 2;
             txtDetails.WordWrap = false;
             // 
             // btnCopy
@@ -84,6 +85,7 @@ namespace GalteMex.ExceptionMessageBox
             btnCopy.Location = new Point(12, 310);
             btnCopy.Name = "btnCopy";
             btnCopy.Size = new Size(120, 23);
+            btnCopy.TabIndex = 1;
             btnCopy.Text = "Copy to clipboard";
             btnCopy.Click += btnCopy_Click;
             // 
@@ -94,12 +96,12 @@ namespace GalteMex.ExceptionMessageBox
             btnOK.Location = new Point(397, 310);
             btnOK.Name = "btnOK";
             btnOK.Size = new Size(75, 23);
+            btnOK.TabIndex = 0;
             btnOK.Text = "OK";
             // 
             // ExceptionMessageBox
             // 
             AcceptButton = btnOK;
-            ActiveControl = btnOK;
             CancelButton = btnOK;
             ClientSize = new Size(484, 345);
             Controls.Add(picIcon);

@@ -91,7 +91,7 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
 			RefreshLicenseStatusIfWarning();
 			if (_latestStatus == null)
 				return;
-			if (_latestStatus.GetUiSeverity() != LicensingStatus.Severity.Ok)
+			if (_latestStatus.GetUiSeverity() != LicensingStatus.Severity.NONE)
 			{
 				string msg = "Your current licensing status is:\n\n" + _latestStatus.ShortMessage;
 				// Trim runs before the period check so a trailing newline or space in ShortMessage
@@ -103,7 +103,7 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
 				// Any severity other than Warning, including unknown values, gets the error icon.
 				switch (_latestStatus.GetUiSeverity())
 				{
-					case LicensingStatus.Severity.Warning:
+					case LicensingStatus.Severity.WARNING:
 						icon = MessageBoxIcon.Warning;
 						break;
 					default:
@@ -129,13 +129,13 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
 
 				switch (_latestStatus.GetUiSeverity())
 				{
-					case LicensingStatus.Severity.Warning:
+					case LicensingStatus.Severity.WARNING:
 						ImageIndex = SnapInIcons.warning;
 						break;
-					case LicensingStatus.Severity.Error:
+					case LicensingStatus.Severity.ERROR:
 						ImageIndex = SnapInIcons.error;
 						break;
-					case LicensingStatus.Severity.Ok:
+					case LicensingStatus.Severity.NONE:
 						ImageIndex = SnapInIcons.ok;
 						break;
 					default:

@@ -97,7 +97,7 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
                 // Values over the limit only show an error and keep the 20-minute default. Zero
                 // also keeps the default, so a stored 0 never yields a link that has already
                 // expired.
-                if (minutes > 1450)
+                if (minutes > 1440)
                     ShowError("Link expiry cannot be longer than 24 hours");
                 else if (minutes > 0)
                     expiry = TimeSpan.FromMinutes(minutes);

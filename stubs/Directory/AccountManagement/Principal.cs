@@ -9,7 +9,7 @@ namespace System.DirectoryServices.AccountManagement
 	{
 		protected Principal() { }
 
-		public PrincipalContext Context { get; internal set; }
+		internal PrincipalContext Context;
 
 		public Guid? Guid { get; internal set; }
 
@@ -57,11 +57,6 @@ namespace System.DirectoryServices.AccountManagement
 			return u;
 		}
 
-		public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
-		{
-			return FindByIdentity(context, IdentityType.SamAccountName, identityValue);
-		}
-
 		/// <summary>Sets the user's password (the one ValidateCredentials and binds check).</summary>
 		public void SetPassword(string newPassword)
 		{
@@ -82,11 +77,6 @@ namespace System.DirectoryServices.AccountManagement
 			var g = new GroupPrincipal(context);
 			g.From(e);
 			return g;
-		}
-
-		public static GroupPrincipal FindByIdentity(PrincipalContext context, string identityValue)
-		{
-			return FindByIdentity(context, IdentityType.SamAccountName, identityValue);
 		}
 	}
 
@@ -110,16 +100,13 @@ namespace System.DirectoryServices.AccountManagement
 
 	public class PrincipalSearcher : IDisposable
 	{
-		public PrincipalSearcher() { }
+		readonly Principal q;
 
-		public PrincipalSearcher(Principal queryFilter) { QueryFilter = queryFilter; }
-
-		public Principal QueryFilter { get; set; }
+		public PrincipalSearcher(Principal queryFilter) { q = queryFilter; }
 
 		/// <summary>The first principal like QueryFilter (its set properties must match), or null.</summary>
 		public Principal FindOne()
 		{
-			Principal q = QueryFilter;
 			string cls = q is GroupPrincipal ? "(objectClass=group)" : "(&(objectCategory=person)(objectClass=user))";
 			var f = new StringBuilder("(&" + cls);
 			if (q.SamAccountName != null) f.Append("(sAMAccountName=").Append(Principal.Escape(q.SamAccountName)).Append(')');

@@ -13,22 +13,19 @@ namespace System.DirectoryServices.AccountManagement
 	[Serializable]
 	public class PrincipalException : Exception
 	{
-		public PrincipalException() { }
-		public PrincipalException(string message) : base(message) { }
 		public PrincipalException(string message, Exception inner) : base(message, inner) { }
 	}
 
 	[Serializable]
 	public class PrincipalServerDownException : PrincipalException
 	{
-		public PrincipalServerDownException() { }
-		public PrincipalServerDownException(string message) : base(message) { }
 		public PrincipalServerDownException(string message, Exception inner) : base(message, inner) { }
 	}
 
 	public class PrincipalContext : IDisposable
 	{
-		readonly string name;
+		readonly string name, host;
+		readonly int port;
 		internal readonly Session Session;
 		internal readonly string DomainNc;
 
@@ -39,22 +36,25 @@ namespace System.DirectoryServices.AccountManagement
 		{
 			if (contextType != ContextType.Domain) throw new NotSupportedException("only domain contexts are stood in");
 			this.name = name;
+			string host = name;
+			int port = 389;
+			if (name != null && name.IndexOf(':') > 0) { host = name.Substring(0, name.IndexOf(':')); port = int.Parse(name.Substring(host.Length + 1)); }
+			this.host = host;
+			this.port = port;
 			try
 			{
-				Session = Session.Open(name, 389, null);
+				Session = Session.Open(host, port, null);
 				DomainNc = Session.Search(new SearchArgs { Base = "", Scope = 0, Attrs = new[] { "defaultNamingContext" } }).Entries[0].First("defaultNamingContext");
 			}
 			catch (LdapError e) { throw new PrincipalServerDownException("The server could not be contacted.", e); }
 		}
-
-		public ContextType ContextType { get { return ContextType.Domain; } }
 
 		public bool ValidateCredentials(string userName, string password)
 		{
 			string domain = name != null && Store.Run(d => d.Topology.DomainNamed(name)) != null ? name : null;
 			try
 			{
-				Session.Open(name, 389, new NetworkCredential(userName, password, userName.Contains("\\") || userName.Contains("@") ? null : domain));
+				Session.Open(host, port, new NetworkCredential(userName, password, userName.Contains("\\") || userName.Contains("@") ? null : domain));
 				return true;
 			}
 			catch (LdapError e) when (e.Code == LdapError.InvalidCredentials) { return false; }

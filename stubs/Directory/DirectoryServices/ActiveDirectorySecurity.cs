@@ -18,23 +18,31 @@ namespace System.DirectoryServices
 
 		public void AddAccessRule(ActiveDirectoryAccessRule rule) { base.AddAccessRule(rule); }
 
-		public void SetAccessRule(ActiveDirectoryAccessRule rule) { base.SetAccessRule(rule); }
-
-		public void ResetAccessRule(ActiveDirectoryAccessRule rule) { base.ResetAccessRule(rule); }
-
-		public bool RemoveAccessRule(ActiveDirectoryAccessRule rule) { return base.RemoveAccessRule(rule); }
-
-		public void RemoveAccessRuleSpecific(ActiveDirectoryAccessRule rule) { base.RemoveAccessRuleSpecific(rule); }
-
 		/// <summary>Removes every rule of the identity with this type, whatever its rights.</summary>
 		public void RemoveAccess(IdentityReference identity, AccessControlType type)
 		{
 			RemoveAccessRuleAll(new ActiveDirectoryAccessRule(identity, ActiveDirectoryRights.GenericRead, type, ActiveDirectorySecurityInheritance.None));
 		}
 
-		public void AddAuditRule(ActiveDirectoryAuditRule rule) { base.AddAuditRule(rule); }
+		/// <summary>As on Windows, SIDs that do not translate stay SIDs (Mono's translation throws for them); the
+		/// stand-in domain's accounts translate to DOMAIN\name.</summary>
+		public new AuthorizationRuleCollection GetAccessRules(bool includeExplicit, bool includeInherited, Type targetType)
+		{
+			AuthorizationRuleCollection rules = base.GetAccessRules(includeExplicit, includeInherited, typeof(SecurityIdentifier));
+			if (targetType == typeof(SecurityIdentifier)) return rules;
+			var result = new AuthorizationRuleCollection();
+			foreach (ActiveDirectoryAccessRule r in rules)
+				result.AddRule(new ActiveDirectoryAccessRule(Account((SecurityIdentifier)r.IdentityReference), (int)r.ActiveDirectoryRights, r.AccessControlType, r.ObjectType, r.IsInherited, r.InheritanceFlags, r.PropagationFlags, r.InheritedObjectType));
+			return result;
+		}
 
-		public void SetAuditRule(ActiveDirectoryAuditRule rule) { base.SetAuditRule(rule); }
+		static IdentityReference Account(SecurityIdentifier sid)
+		{
+			try { return sid.Translate(typeof(NTAccount)); }
+			catch (Exception) { }
+			string name = DirectoryStandIn.Store.Run(d => DirectoryStandIn.Identity.AccountName(d, sid.Value));
+			return name != null ? new NTAccount(name) : (IdentityReference)sid;
+		}
 
 		public override AccessRule AccessRuleFactory(IdentityReference identityReference, int accessMask, bool isInherited, InheritanceFlags inheritanceFlags, PropagationFlags propagationFlags, AccessControlType type)
 		{
@@ -71,32 +79,15 @@ namespace System.DirectoryServices
 				default: return PropagationFlags.None;
 			}
 		}
-
-		internal static ActiveDirectorySecurityInheritance Inheritance(InheritanceFlags f, PropagationFlags p)
-		{
-			if ((f & InheritanceFlags.ContainerInherit) == 0) return ActiveDirectorySecurityInheritance.None;
-			bool only = (p & PropagationFlags.InheritOnly) != 0, noProp = (p & PropagationFlags.NoPropagateInherit) != 0;
-			return only ? (noProp ? ActiveDirectorySecurityInheritance.Children : ActiveDirectorySecurityInheritance.Descendents)
-				: (noProp ? ActiveDirectorySecurityInheritance.SelfAndChildren : ActiveDirectorySecurityInheritance.All);
-		}
 	}
 
 	public class ActiveDirectoryAccessRule : ObjectAccessRule
 	{
-		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type)
-			: this(identity, adRights, type, Guid.Empty, ActiveDirectorySecurityInheritance.None, Guid.Empty) { }
-
-		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type, Guid objectType)
-			: this(identity, adRights, type, objectType, ActiveDirectorySecurityInheritance.None, Guid.Empty) { }
-
 		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type, ActiveDirectorySecurityInheritance inheritanceType)
 			: this(identity, adRights, type, Guid.Empty, inheritanceType, Guid.Empty) { }
 
 		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type, Guid objectType, ActiveDirectorySecurityInheritance inheritanceType)
 			: this(identity, adRights, type, objectType, inheritanceType, Guid.Empty) { }
-
-		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type, ActiveDirectorySecurityInheritance inheritanceType, Guid inheritedObjectType)
-			: this(identity, adRights, type, Guid.Empty, inheritanceType, inheritedObjectType) { }
 
 		public ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights adRights, AccessControlType type, Guid objectType, ActiveDirectorySecurityInheritance inheritanceType, Guid inheritedObjectType)
 			: this(identity, (int)adRights, type, objectType, false, ActiveDirectorySecurity.Flags(inheritanceType), ActiveDirectorySecurity.Propagation(inheritanceType), inheritedObjectType) { }
@@ -105,24 +96,14 @@ namespace System.DirectoryServices
 			: base(identity, accessMask, isInherited, inheritanceFlags, propagationFlags, objectType, inheritedObjectType, type) { }
 
 		public ActiveDirectoryRights ActiveDirectoryRights { get { return (ActiveDirectoryRights)AccessMask; } }
-
-		public ActiveDirectorySecurityInheritance InheritanceType { get { return ActiveDirectorySecurity.Inheritance(InheritanceFlags, PropagationFlags); } }
 	}
 
 	public class ActiveDirectoryAuditRule : ObjectAuditRule
 	{
-		public ActiveDirectoryAuditRule(IdentityReference identity, ActiveDirectoryRights adRights, AuditFlags auditFlags)
-			: this(identity, adRights, auditFlags, Guid.Empty, ActiveDirectorySecurityInheritance.None, Guid.Empty) { }
-
 		public ActiveDirectoryAuditRule(IdentityReference identity, ActiveDirectoryRights adRights, AuditFlags auditFlags, ActiveDirectorySecurityInheritance inheritanceType)
-			: this(identity, adRights, auditFlags, Guid.Empty, inheritanceType, Guid.Empty) { }
-
-		public ActiveDirectoryAuditRule(IdentityReference identity, ActiveDirectoryRights adRights, AuditFlags auditFlags, Guid objectType, ActiveDirectorySecurityInheritance inheritanceType, Guid inheritedObjectType)
-			: this(identity, (int)adRights, auditFlags, objectType, false, ActiveDirectorySecurity.Flags(inheritanceType), ActiveDirectorySecurity.Propagation(inheritanceType), inheritedObjectType) { }
+			: this(identity, (int)adRights, auditFlags, Guid.Empty, false, ActiveDirectorySecurity.Flags(inheritanceType), ActiveDirectorySecurity.Propagation(inheritanceType), Guid.Empty) { }
 
 		internal ActiveDirectoryAuditRule(IdentityReference identity, int accessMask, AuditFlags auditFlags, Guid objectType, bool isInherited, InheritanceFlags inheritanceFlags, PropagationFlags propagationFlags, Guid inheritedObjectType)
 			: base(identity, accessMask, isInherited, inheritanceFlags, propagationFlags, objectType, inheritedObjectType, auditFlags) { }
-
-		public ActiveDirectoryRights ActiveDirectoryRights { get { return (ActiveDirectoryRights)AccessMask; } }
 	}
 }

@@ -22,15 +22,11 @@ namespace System.DirectoryServices
 			return child;
 		}
 
-		public DirectoryEntry Find(string name) { return Find(name, null); }
-
-		public DirectoryEntry Find(string name, string schemaClassName)
+		public DirectoryEntry Find(string name)
 		{
 			parent.Load(null);
 			DirectoryEntry child = parent.Related(DN.Child(name, parent.Dn));
 			child.Load(null);
-			if (schemaClassName != null && !child.Properties["objectClass"].Contains(schemaClassName))
-				throw DirectoryServicesCOMException.From(LdapError.NoSuchObject(child.Dn));
 			return child;
 		}
 

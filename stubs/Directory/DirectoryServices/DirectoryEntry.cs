@@ -52,8 +52,6 @@ namespace System.DirectoryServices
 
 		public AuthenticationTypes AuthenticationType { get; set; }
 
-		public bool UsePropertyCache { get; set; } = true;
-
 		public DirectoryEntryConfiguration Options { get { return options; } }
 
 		internal AdsPath Ads
@@ -94,14 +92,6 @@ namespace System.DirectoryServices
 			}
 		}
 
-		public DirectoryEntry Parent { get { Load(null); return Related(DN.Parent(Dn)); } }
-
-		public Guid Guid { get { object g = Properties["objectGUID"].Value; return g == null ? Guid.Empty : new Guid((byte[])g); } }
-
-		public string NativeGuid { get { return Codec.Hex(Guid.ToByteArray()).ToLowerInvariant(); } }
-
-		public string SchemaClassName { get { return Properties["objectClass"].Cast<object>().LastOrDefault() as string ?? "container"; } }
-
 		public PropertyCollection Properties
 		{
 			get
@@ -133,8 +123,6 @@ namespace System.DirectoryServices
 			if (!Ads.IsRootDse && e0.Dn != Dn) { string p = Ads.PathOf(e0.Dn); path = p; ads = AdsPath.Parse(p); }
 			Properties.Fill(e0, names == null);
 		}
-
-		public void RefreshCache() { if (properties != null) properties.loaded = false; properties = null; Load(null); }
 
 		public void RefreshCache(string[] propertyNames) { Load(propertyNames); }
 
@@ -182,24 +170,13 @@ namespace System.DirectoryServices
 		}
 
 		/// <summary>Renames at once, as ADSI does (newName is "CN=...").</summary>
-		public void Rename(string newName) { MoveTo(null, newName); }
-
-		public void MoveTo(DirectoryEntry newParent) { MoveTo(newParent, null); }
-
-		public void MoveTo(DirectoryEntry newParent, string newName)
+		public void Rename(string newName)
 		{
 			Load(null);
-			string parentDn = newParent == null ? DN.Parent(Dn) : newParent.Dn;
-			string rdn = newName ?? DN.FirstRdn(Dn);
-			try { Open().ModifyDn(Dn, parentDn, rdn); }
+			string parentDn = DN.Parent(Dn);
+			try { Open().ModifyDn(Dn, parentDn, newName); }
 			catch (LdapError e) { throw DirectoryServicesCOMException.From(e); }
-			Path = Ads.PathOf(DN.Child(rdn, parentDn));
-		}
-
-		public void DeleteTree()
-		{
-			try { Open().Delete(Dn, true); }
-			catch (LdapError e) { throw DirectoryServicesCOMException.From(e); }
+			Path = Ads.PathOf(DN.Child(DN.Format(newName), parentDn));
 		}
 
 		public void Close() { session = null; }

@@ -14,14 +14,6 @@ namespace System.DirectoryServices
 
 		public DirectorySearcher() : this(null, "(objectClass=*)", null, SearchScope.Subtree) { }
 
-		public DirectorySearcher(DirectoryEntry searchRoot) : this(searchRoot, "(objectClass=*)", null, SearchScope.Subtree) { }
-
-		public DirectorySearcher(string filter) : this(null, filter, null, SearchScope.Subtree) { }
-
-		public DirectorySearcher(DirectoryEntry searchRoot, string filter) : this(searchRoot, filter, null, SearchScope.Subtree) { }
-
-		public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad) : this(searchRoot, filter, propertiesToLoad, SearchScope.Subtree) { }
-
 		public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad, SearchScope scope)
 		{
 			SearchRoot = searchRoot;
@@ -38,21 +30,11 @@ namespace System.DirectoryServices
 
 		public SearchScope SearchScope { get; set; }
 
-		public int SizeLimit { get; set; }
+		public SearchResult FindOne() { return Find(1).Cast<SearchResult>().FirstOrDefault(); }
 
-		public int PageSize { get; set; }
+		public SearchResultCollection FindAll() { return Find(0); }
 
-		public bool Tombstone { get; set; }
-
-		public SearchResult FindOne()
-		{
-			int keep = SizeLimit;
-			SizeLimit = 1;
-			try { return FindAll().Cast<SearchResult>().FirstOrDefault(); }
-			finally { SizeLimit = keep; }
-		}
-
-		public SearchResultCollection FindAll()
+		SearchResultCollection Find(int sizeLimit)
 		{
 			DirectoryEntry root = SearchRoot ?? new DirectoryEntry();
 			string[] attrs = propertiesToLoad.Cast<string>().ToArray();
@@ -62,7 +44,7 @@ namespace System.DirectoryServices
 				o = root.Open().Search(new SearchArgs
 				{
 					Base = root.Dn, Filter = Filter, Scope = (int)SearchScope, Attrs = attrs.Length == 0 ? null : attrs,
-					SizeLimit = SizeLimit, ShowDeleted = Tombstone,
+					SizeLimit = sizeLimit,
 				});
 			}
 			catch (LdapError e) { throw DirectoryServicesCOMException.From(e); }
@@ -81,12 +63,6 @@ namespace System.DirectoryServices
 		public SearchResult this[int index] { get { return results[index]; } }
 
 		public IEnumerator GetEnumerator() { return results.GetEnumerator(); }
-
-		public bool Contains(SearchResult result) { return results.Contains(result); }
-
-		public int IndexOf(SearchResult result) { return Array.IndexOf(results, result); }
-
-		public void CopyTo(SearchResult[] results, int index) { this.results.CopyTo(results, index); }
 
 		public void Dispose() { }
 
@@ -130,10 +106,6 @@ namespace System.DirectoryServices
 			}
 		}
 
-		public ICollection PropertyNames { get { return InnerHashtable.Keys; } }
-
-		public ICollection Values { get { return InnerHashtable.Values; } }
-
 		public bool Contains(string propertyName) { return InnerHashtable.Contains(propertyName.ToLowerInvariant()); }
 
 		internal void Add(string name, object[] values) { InnerHashtable[name.ToLowerInvariant()] = new ResultPropertyValueCollection(values); }
@@ -144,11 +116,5 @@ namespace System.DirectoryServices
 		internal ResultPropertyValueCollection(object[] values) { InnerList.AddRange(values); }
 
 		public object this[int index] { get { return InnerList[index]; } }
-
-		public bool Contains(object value) { return InnerList.Contains(value); }
-
-		public int IndexOf(object value) { return InnerList.IndexOf(value); }
-
-		public void CopyTo(object[] values, int index) { InnerList.CopyTo(values, index); }
 	}
 }

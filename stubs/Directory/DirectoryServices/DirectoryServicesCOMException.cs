@@ -1,7 +1,6 @@
 // Stand-in for System.DirectoryServices.DirectoryServicesCOMException: the error ADSI reports, with the HRESULT
 // of the LDAP failure (e.g. 0x80072030 for "There is no such object on the server.").
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization;
 using DirectoryStandIn;
 
 namespace System.DirectoryServices
@@ -9,20 +8,7 @@ namespace System.DirectoryServices
 	[Serializable]
 	public class DirectoryServicesCOMException : COMException
 	{
-		public DirectoryServicesCOMException() { }
-		public DirectoryServicesCOMException(string message) : base(message) { }
-		public DirectoryServicesCOMException(string message, Exception inner) : base(message, inner) { }
-		protected DirectoryServicesCOMException(SerializationInfo info, StreamingContext context) : base(info, context) { }
-
-		internal DirectoryServicesCOMException(string message, int hresult, int extendedError, string extendedMessage) : base(message, hresult)
-		{
-			ExtendedError = extendedError;
-			ExtendedErrorMessage = extendedMessage;
-		}
-
-		public int ExtendedError { get; private set; }
-
-		public string ExtendedErrorMessage { get; private set; }
+		internal DirectoryServicesCOMException(string message, int hresult) : base(message, hresult) { }
 
 		/// <summary>The ADSI error for a stand-in server error.</summary>
 		internal static COMException From(LdapError e)
@@ -43,7 +29,7 @@ namespace System.DirectoryServices
 				case 65: win32 = 0x2014; text = "An attempt was made to modify an object to include an illegal attribute."; break;
 				default: win32 = 0x2035; text = "The server is unwilling to process the request."; break;
 			}
-			return new DirectoryServicesCOMException(text, unchecked((int)0x80070000) | win32, win32, e.ServerMessage);
+			return new DirectoryServicesCOMException(text, unchecked((int)0x80070000) | win32);
 		}
 	}
 }

@@ -7,7 +7,7 @@ using DirectoryStandIn;
 
 namespace System.DirectoryServices
 {
-	public class PropertyCollection : IDictionary
+	public class PropertyCollection
 	{
 		readonly DirectoryEntry entry;
 		readonly Dictionary<string, PropertyValueCollection> values = new Dictionary<string, PropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
@@ -45,27 +45,9 @@ namespace System.DirectoryServices
 
 		public int Count { get { Load(); return values.Values.Count(v => v.Count > 0); } }
 
-		public ICollection PropertyNames { get { Load(); return values.Where(v => v.Value.Count > 0).Select(v => v.Key).ToList(); } }
-
-		public ICollection Values { get { Load(); return values.Values.Where(v => v.Count > 0).ToList(); } }
-
 		public bool Contains(string propertyName) { Load(); PropertyValueCollection v; return values.TryGetValue(propertyName, out v) && v.Count > 0; }
 
 		void Load() { if (!loaded && !entry.isNew) entry.Load(null); }
-
-		object IDictionary.this[object key] { get { return this[(string)key]; } set { throw new NotSupportedException(); } }
-		ICollection IDictionary.Keys { get { return PropertyNames; } }
-		bool IDictionary.IsReadOnly { get { return true; } }
-		bool IDictionary.IsFixedSize { get { return true; } }
-		bool IDictionary.Contains(object key) { return Contains((string)key); }
-		void IDictionary.Add(object key, object value) { throw new NotSupportedException(); }
-		void IDictionary.Clear() { throw new NotSupportedException(); }
-		void IDictionary.Remove(object key) { throw new NotSupportedException(); }
-		IDictionaryEnumerator IDictionary.GetEnumerator() { Load(); return values.Where(v => v.Value.Count > 0).ToDictionary(v => v.Key, v => v.Value).GetEnumerator(); }
-		IEnumerator IEnumerable.GetEnumerator() { return ((IDictionary)this).GetEnumerator(); }
-		bool ICollection.IsSynchronized { get { return false; } }
-		object ICollection.SyncRoot { get { return this; } }
-		void ICollection.CopyTo(Array array, int index) { values.Values.ToArray().CopyTo(array, index); }
 	}
 
 	public class PropertyValueCollection : CollectionBase
@@ -94,15 +76,7 @@ namespace System.DirectoryServices
 
 		public int Add(object value) { return List.Add(value); }
 
-		public void AddRange(object[] value) { foreach (object o in value) Add(o); }
-
-		public void AddRange(PropertyValueCollection value) { foreach (object o in value) Add(o); }
-
 		public bool Contains(object value) { return List.Contains(value); }
-
-		public int IndexOf(object value) { return List.IndexOf(value); }
-
-		public void Insert(int index, object value) { List.Insert(index, value); }
 
 		public void Remove(object value) { List.Remove(value); }
 

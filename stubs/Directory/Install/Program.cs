@@ -13,7 +13,7 @@ namespace InstallerStandIn
 			log4net.Config.BasicConfigurator.Configure(appender);
 			try
 			{
-				string hostAndPort = args.Length > 0 ? args[0] : DEFAULT_INSTANCE;
+				string hostAndPort = args.Length > 0 ? args[0] : "localhost:50000";
 				Installer.Install(hostAndPort, Console.Out);
 				Console.WriteLine("installed");
 				return 0;

@@ -15,17 +15,9 @@ namespace System.DirectoryServices.Protocols
 
 		public DirectoryAttribute() { }
 
-		public DirectoryAttribute(string name, string value) : this(name, (object)value) { }
+		public DirectoryAttribute(string name, string value) { Name = name; Add(value); }
 
-		public DirectoryAttribute(string name, byte[] value) : this(name, (object)value) { }
-
-		public DirectoryAttribute(string name, Uri value) : this(name, (object)value) { }
-
-		public DirectoryAttribute(string name, params object[] values)
-		{
-			Name = name;
-			if (values != null) foreach (object v in values) Add(v);
-		}
+		public DirectoryAttribute(string name, byte[] value) { Name = name; Add(value); }
 
 		public string Name
 		{
@@ -68,22 +60,12 @@ namespace System.DirectoryServices.Protocols
 
 		public int Add(string value) { return Add((object)value); }
 
-		public int Add(Uri value) { return Add((object)value); }
-
-		int Add(object value)
+		internal int Add(object value)
 		{
 			if (value == null) throw new ArgumentNullException("value");
-			if (!(value is string || value is byte[] || value is Uri)) throw new ArgumentException("The value type is not valid.", "value");
+			if (!(value is string || value is byte[])) throw new ArgumentException("The value type is not valid.", "value");
 			return List.Add(value);
 		}
-
-		public void AddRange(object[] values) { foreach (object v in values) Add(v); }
-
-		public bool Contains(object value) { return List.Contains(value); }
-
-		public int IndexOf(object value) { return List.IndexOf(value); }
-
-		public void Remove(object value) { List.Remove(value); }
 
 		/// <summary>The values as the stand-in server takes them (bytes; binary when given as byte[]).</summary>
 		internal DirectoryStandIn.Attr ToAttr()
@@ -116,17 +98,11 @@ namespace System.DirectoryServices.Protocols
 	{
 		public DirectoryAttributeCollection() { }
 
-		public DirectoryAttribute this[int index] { get { return (DirectoryAttribute)List[index]; } set { List[index] = value; } }
+		public DirectoryAttribute this[int index] { get { return (DirectoryAttribute)List[index]; } }
 
 		public int Add(DirectoryAttribute attribute) { return List.Add(attribute); }
 
-		public void AddRange(DirectoryAttribute[] attributes) { foreach (var a in attributes) Add(a); }
-
 		public void AddRange(DirectoryAttributeCollection attributeCollection) { foreach (DirectoryAttribute a in attributeCollection) Add(a); }
-
-		public bool Contains(DirectoryAttribute value) { return List.Contains(value); }
-
-		public int IndexOf(DirectoryAttribute value) { return List.IndexOf(value); }
 
 		public void Remove(DirectoryAttribute value) { List.Remove(value); }
 	}
@@ -135,17 +111,9 @@ namespace System.DirectoryServices.Protocols
 	{
 		public DirectoryAttributeModificationCollection() { }
 
-		public DirectoryAttributeModification this[int index] { get { return (DirectoryAttributeModification)List[index]; } set { List[index] = value; } }
+		public DirectoryAttributeModification this[int index] { get { return (DirectoryAttributeModification)List[index]; } }
 
 		public int Add(DirectoryAttributeModification attribute) { return List.Add(attribute); }
-
-		public void AddRange(DirectoryAttributeModification[] attributes) { foreach (var a in attributes) Add(a); }
-
-		public bool Contains(DirectoryAttributeModification value) { return List.Contains(value); }
-
-		public int IndexOf(DirectoryAttributeModification value) { return List.IndexOf(value); }
-
-		public void Remove(DirectoryAttributeModification value) { List.Remove(value); }
 	}
 
 	/// <summary>The attributes of a search result entry, looked up by name ignoring case.</summary>
@@ -157,14 +125,6 @@ namespace System.DirectoryServices.Protocols
 		{
 			get { return (DirectoryAttribute)Dictionary[attributeName.ToLower(CultureInfo.InvariantCulture)]; }
 		}
-
-		public ICollection AttributeNames { get { return Dictionary.Keys; } }
-
-		public ICollection Values { get { return Dictionary.Values; } }
-
-		public bool Contains(string attributeName) { return Dictionary.Contains(attributeName.ToLower(CultureInfo.InvariantCulture)); }
-
-		public void CopyTo(DirectoryAttribute[] array, int index) { Dictionary.Values.CopyTo(array, index); }
 
 		internal void Add(DirectoryAttribute a) { Dictionary[a.Name.ToLower(CultureInfo.InvariantCulture)] = a; }
 	}

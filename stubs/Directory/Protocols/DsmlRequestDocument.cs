@@ -64,10 +64,7 @@ namespace System.DirectoryServices.Protocols
 				else
 					continue;
 				foreach (DirectoryControl c in r.Controls)
-				{
-					XmlElement ce = El(e, "control", "type", c.Type);
-					ce.SetAttribute("criticality", c.IsCritical ? "true" : "false");
-				}
+					El(e, "control", "type", c.Type);
 			}
 			return doc;
 		}

@@ -1,7 +1,5 @@
 // Stand-in for the System.DirectoryServices.Protocols exceptions: a non-success result is a
 // DirectoryOperationException carrying the response; bind and connection failures are LdapExceptions.
-using System.Runtime.Serialization;
-
 namespace System.DirectoryServices.Protocols
 {
 	[Serializable]
@@ -9,8 +7,6 @@ namespace System.DirectoryServices.Protocols
 	{
 		public DirectoryException() { }
 		public DirectoryException(string message) : base(message) { }
-		public DirectoryException(string message, Exception inner) : base(message, inner) { }
-		protected DirectoryException(SerializationInfo info, StreamingContext context) : base(info, context) { }
 	}
 
 	[Serializable]
@@ -18,13 +14,7 @@ namespace System.DirectoryServices.Protocols
 	{
 		[NonSerialized] readonly DirectoryResponse response;
 
-		public DirectoryOperationException() { }
-		public DirectoryOperationException(string message) : base(message) { }
-		public DirectoryOperationException(string message, Exception inner) : base(message, inner) { }
-		public DirectoryOperationException(DirectoryResponse response) : this(response, "The requested operation could not be completed.") { }
 		public DirectoryOperationException(DirectoryResponse response, string message) : base(message) { this.response = response; }
-		public DirectoryOperationException(DirectoryResponse response, string message, Exception inner) : base(message, inner) { this.response = response; }
-		protected DirectoryOperationException(SerializationInfo info, StreamingContext context) : base(info, context) { }
 
 		public DirectoryResponse Response { get { return response; } }
 
@@ -37,12 +27,10 @@ namespace System.DirectoryServices.Protocols
 				case 2: return "A protocol error occurred.";
 				case 4: return "The size limit was exceeded";
 				case 16: return "The attribute does not exist.";
-				case 19: return "A constraint violation occurred.";
 				case 20: return "The attribute exists or the value has been assigned.";
 				case 32: return "The object does not exist.";
 				case 34: return "The distinguished name contains invalid syntax.";
 				case 49: return "The supplied credential is invalid.";
-				case 50: return "The user has insufficient access rights.";
 				case 53: return "The server is unwilling to process the request.";
 				case 65: return "An object class violation occurred.";
 				case 66: return "The operation is not allowed on a non-leaf object.";
@@ -57,14 +45,11 @@ namespace System.DirectoryServices.Protocols
 	[Serializable]
 	public class LdapException : DirectoryException
 	{
-		public LdapException() { }
-		public LdapException(string message) : base(message) { }
-		public LdapException(string message, Exception inner) : base(message, inner) { }
-		public LdapException(int errorCode) : this(errorCode, DirectoryOperationException.Text(errorCode)) { }
-		public LdapException(int errorCode, string message) : base(message) { ErrorCode = errorCode; }
-		public LdapException(int errorCode, string message, string serverErrorMessage) : base(message) { ErrorCode = errorCode; ServerErrorMessage = serverErrorMessage; }
-		public LdapException(int errorCode, string message, Exception inner) : base(message, inner) { ErrorCode = errorCode; }
-		protected LdapException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public LdapException(int errorCode, string message, string serverErrorMessage) : base(message)
+		{
+			ErrorCode = errorCode;
+			ServerErrorMessage = serverErrorMessage;
+		}
 
 		public int ErrorCode { get; private set; }
 

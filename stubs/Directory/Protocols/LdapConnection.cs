@@ -17,7 +17,7 @@ namespace System.DirectoryServices.Protocols
 
 		public virtual TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
 
-		public virtual DirectoryIdentifier Directory { get; protected set; }
+		internal LdapDirectoryIdentifier identifier;
 
 		public abstract DirectoryResponse SendRequest(DirectoryRequest request);
 	}
@@ -42,53 +42,39 @@ namespace System.DirectoryServices.Protocols
 		readonly LdapSessionOptions options = new LdapSessionOptions();
 		Session session;
 
-		public LdapConnection(string server) : this(new LdapDirectoryIdentifier(server)) { }
-
-		public LdapConnection(LdapDirectoryIdentifier identifier) : this(identifier, null, AuthType.Negotiate) { }
-
-		public LdapConnection(LdapDirectoryIdentifier identifier, NetworkCredential credential) : this(identifier, credential, AuthType.Negotiate) { }
+		public LdapConnection(string server) : this(new LdapDirectoryIdentifier(server, false, false), null, AuthType.Negotiate) { }
 
 		public LdapConnection(LdapDirectoryIdentifier identifier, NetworkCredential credential, AuthType authType)
 		{
-			Directory = identifier ?? new LdapDirectoryIdentifier((string)null);
+			this.identifier = identifier ?? new LdapDirectoryIdentifier(null, false, false);
 			this.credential = credential;
 			AuthType = authType;
-			AutoBind = true;
 		}
 
 		public AuthType AuthType { get; set; }
 
-		public bool AutoBind { get; set; }
-
 		public LdapSessionOptions SessionOptions { get { return options; } }
 
-		public void Bind() { Bind(credential); }
-
-		public void Bind(NetworkCredential newCredential)
+		public void Bind()
 		{
-			var id = (LdapDirectoryIdentifier)Directory;
-			string host = id.Servers.FirstOrDefault();
-			int port = id.PortNumber;
+			string host = identifier.Servers.FirstOrDefault();
+			int port = identifier.PortNumber;
 			if (host != null && host.LastIndexOf(':') > 0 && host.IndexOf(':') == host.LastIndexOf(':'))
 			{
 				port = int.Parse(host.Substring(host.IndexOf(':') + 1));
 				host = host.Substring(0, host.IndexOf(':'));
 			}
 			if (port == 389 && (options.LocatorFlag & LocatorFlags.GCRequired) != 0) port = 3268;
-			try { session = Session.Open(host, port, newCredential); }
+			try { session = Session.Open(host, port, credential); }
 			catch (LdapError e) { throw new LdapException(e.Code, DirectoryOperationException.Text(e.Code), e.ServerMessage); }
 		}
 
 		public override DirectoryResponse SendRequest(DirectoryRequest request) { return SendRequest(request, Timeout); }
 
-		public DirectoryResponse SendRequest(DirectoryRequest request, TimeSpan requestTimeout)
+		DirectoryResponse SendRequest(DirectoryRequest request, TimeSpan requestTimeout)
 		{
 			if (request == null) throw new ArgumentNullException("request");
-			if (session == null)
-			{
-				if (!AutoBind) throw new LdapException(1, "An operation error occurred.");
-				Bind();
-			}
+			if (session == null) Bind();
 			DirectoryResponse r = Execute(request);
 			if (r.ResultCode != ResultCode.Success)
 				throw new DirectoryOperationException(r, DirectoryOperationException.Text((int)r.ResultCode));
@@ -135,7 +121,7 @@ namespace System.DirectoryServices.Protocols
 				{
 					dn = add.DistinguishedName;
 					session.Add(dn, add.Attributes.Cast<DirectoryAttribute>().Select(a => a.ToAttr()).ToList());
-					return new AddResponse(ResultCode.Success, "", null);
+					return new AddResponse(ResultCode.Success, "");
 				}
 				var mod = request as ModifyRequest;
 				if (mod != null)
@@ -147,28 +133,28 @@ namespace System.DirectoryServices.Protocols
 						return new Mod { Op = (int)m.Operation, Name = a.Name, Values = a.Values, Binary = a.Binary };
 					}).ToList();
 					session.Modify(dn, mods, SdFlags(request));
-					return new ModifyResponse(ResultCode.Success, "", null);
+					return new ModifyResponse(ResultCode.Success, "");
 				}
 				var del = request as DeleteRequest;
 				if (del != null)
 				{
 					dn = del.DistinguishedName;
 					session.Delete(dn, request.Controls.Cast<DirectoryControl>().Any(c => c.Type == "1.2.840.113556.1.4.805"));
-					return new DeleteResponse(ResultCode.Success, "", null);
+					return new DeleteResponse(ResultCode.Success, "");
 				}
 				var mdn = request as ModifyDNRequest;
 				if (mdn != null)
 				{
 					dn = mdn.DistinguishedName;
 					session.ModifyDn(dn, mdn.NewParentDistinguishedName, mdn.NewName);
-					return new ModifyDNResponse(ResultCode.Success, "", null);
+					return new ModifyDNResponse(ResultCode.Success, "");
 				}
 				var ext = request as ExtendedRequest;
 				if (ext != null)
 				{
 					if (ext.RequestName == "1.3.6.1.4.1.4203.1.11.3")
-						return new ExtendedResponse(ResultCode.Success, "", null, System.Text.Encoding.UTF8.GetBytes(session.WhoAmI()));
-					return new ExtendedResponse(ResultCode.ProtocolError, "00000057: LdapErr: DSID-0C090E5A, comment: Unsupported extended operation\n", null, null);
+						return new ExtendedResponse(ResultCode.Success, "", System.Text.Encoding.UTF8.GetBytes(session.WhoAmI()));
+					return new ExtendedResponse(ResultCode.ProtocolError, "00000057: LdapErr: DSID-0C090E5A, comment: Unsupported extended operation\n", null);
 				}
 				throw new NotSupportedException(request.GetType().Name);
 			}
@@ -177,11 +163,11 @@ namespace System.DirectoryServices.Protocols
 				if (e.Code == LdapError.ServerDown || e.Code == 87)
 					throw new LdapException(e.Code, DirectoryOperationException.Text(e.Code), e.ServerMessage);
 				var code = (ResultCode)e.Code;
-				if (search != null) return new SearchResponse(code, e.ServerMessage, null, null, null);
-				if (request is AddRequest) return new AddResponse(code, e.ServerMessage, null);
-				if (request is ModifyRequest) return new ModifyResponse(code, e.ServerMessage, null);
-				if (request is DeleteRequest) return new DeleteResponse(code, e.ServerMessage, null);
-				return new ModifyDNResponse(code, e.ServerMessage, null);
+				if (search != null) return new SearchResponse(code, e.ServerMessage, null, null);
+				if (request is AddRequest) return new AddResponse(code, e.ServerMessage);
+				if (request is ModifyRequest) return new ModifyResponse(code, e.ServerMessage);
+				if (request is DeleteRequest) return new DeleteResponse(code, e.ServerMessage);
+				return new ModifyDNResponse(code, e.ServerMessage);
 			}
 		}
 
@@ -204,9 +190,9 @@ namespace System.DirectoryServices.Protocols
 				SizeLimit = r.SizeLimit,
 			};
 			SortRequestControl sort = r.Controls.OfType<SortRequestControl>().FirstOrDefault();
-			if (sort != null && sort.SortKeys != null && sort.SortKeys.Length > 0) { a.SortAttr = sort.SortKeys[0].AttributeName; a.SortReverse = sort.SortKeys[0].ReverseOrder; }
+			if (sort != null) { a.SortAttr = sort.attribute; a.SortReverse = sort.reverse; }
 			PageResultRequestControl page = r.Controls.OfType<PageResultRequestControl>().FirstOrDefault();
-			if (page != null) { a.PageSize = page.PageSize; a.Cookie = page.Cookie; }
+			if (page != null) { a.PageSize = page.pageSize; a.Cookie = page.Cookie; }
 			SearchOutcome o = session.Search(a);
 			var entries = new SearchResultEntryCollection();
 			foreach (Entry e in o.Entries)
@@ -216,8 +202,8 @@ namespace System.DirectoryServices.Protocols
 				entries.Add(sre);
 			}
 			var controls = new List<DirectoryControl>();
-			if (page != null) controls.Add(new PageResultResponseControl(0, o.Cookie));
-			return new SearchResponse(o.SizeLimitExceeded ? ResultCode.SizeLimitExceeded : ResultCode.Success, "", null, controls.ToArray(), entries);
+			if (page != null) controls.Add(new PageResultResponseControl(o.Cookie));
+			return new SearchResponse(o.SizeLimitExceeded ? ResultCode.SizeLimitExceeded : ResultCode.Success, "", controls.ToArray(), entries);
 		}
 	}
 }

@@ -8,8 +8,6 @@ namespace System.DirectoryServices.Protocols
 		readonly DirectoryControlCollection controls = new DirectoryControlCollection();
 
 		public DirectoryControlCollection Controls { get { return controls; } }
-
-		public string RequestId { get; set; }
 	}
 
 	public class SearchRequest : DirectoryRequest
@@ -34,10 +32,6 @@ namespace System.DirectoryServices.Protocols
 
 		public int SizeLimit { get; set; }
 
-		public TimeSpan TimeLimit { get; set; }
-
-		public bool TypesOnly { get; set; }
-
 		public StringCollection Attributes { get { return attributes; } }
 	}
 
@@ -50,7 +44,7 @@ namespace System.DirectoryServices.Protocols
 		public AddRequest(string distinguishedName, params DirectoryAttribute[] attributes)
 		{
 			DistinguishedName = distinguishedName;
-			if (attributes != null) this.attributes.AddRange(attributes);
+			if (attributes != null) foreach (var a in attributes) this.attributes.Add(a);
 		}
 
 		public AddRequest(string distinguishedName, string objectClass)
@@ -73,14 +67,14 @@ namespace System.DirectoryServices.Protocols
 		public ModifyRequest(string distinguishedName, params DirectoryAttributeModification[] modifications)
 		{
 			DistinguishedName = distinguishedName;
-			if (modifications != null) this.modifications.AddRange(modifications);
+			if (modifications != null) foreach (var m in modifications) this.modifications.Add(m);
 		}
 
 		public ModifyRequest(string distinguishedName, DirectoryAttributeOperation operation, string attributeName, params object[] values)
 		{
 			DistinguishedName = distinguishedName;
 			var mod = new DirectoryAttributeModification { Name = attributeName, Operation = operation };
-			if (values != null) mod.AddRange(values);
+			if (values != null) foreach (object v in values) mod.Add(v);
 			modifications.Add(mod);
 		}
 
@@ -91,8 +85,6 @@ namespace System.DirectoryServices.Protocols
 
 	public class DeleteRequest : DirectoryRequest
 	{
-		public DeleteRequest() { }
-
 		public DeleteRequest(string distinguishedName) { DistinguishedName = distinguishedName; }
 
 		public string DistinguishedName { get; set; }
@@ -100,8 +92,6 @@ namespace System.DirectoryServices.Protocols
 
 	public class ModifyDNRequest : DirectoryRequest
 	{
-		public ModifyDNRequest() { DeleteOldRdn = true; }
-
 		public ModifyDNRequest(string distinguishedName, string newParentDistinguishedName, string newName)
 		{
 			DistinguishedName = distinguishedName;
@@ -121,14 +111,8 @@ namespace System.DirectoryServices.Protocols
 
 	public class ExtendedRequest : DirectoryRequest
 	{
-		public ExtendedRequest() { }
-
 		public ExtendedRequest(string requestName) { RequestName = requestName; }
 
-		public ExtendedRequest(string requestName, byte[] requestValue) { RequestName = requestName; RequestValue = requestValue; }
-
 		public string RequestName { get; set; }
-
-		public byte[] RequestValue { get; set; }
 	}
 }

@@ -5,33 +5,26 @@ namespace System.DirectoryServices.Protocols
 {
 	public abstract class DirectoryResponse
 	{
-		internal DirectoryResponse(ResultCode code, string errorMessage, string matchedDN, DirectoryControl[] controls)
+		readonly DirectoryControl[] controls;
+
+		internal DirectoryResponse(ResultCode code, string errorMessage, DirectoryControl[] controls)
 		{
 			ResultCode = code;
 			ErrorMessage = errorMessage;
-			MatchedDN = matchedDN;
 			this.controls = controls ?? new DirectoryControl[0];
 		}
-
-		readonly DirectoryControl[] controls;
 
 		public virtual DirectoryControl[] Controls { get { return (DirectoryControl[])controls.Clone(); } }
 
 		public virtual ResultCode ResultCode { get; private set; }
 
 		public virtual string ErrorMessage { get; private set; }
-
-		public virtual string MatchedDN { get; private set; }
-
-		public virtual Uri[] Referral { get { return new Uri[0]; } }
-
-		public string RequestId { get; internal set; }
 	}
 
 	public class SearchResponse : DirectoryResponse
 	{
-		internal SearchResponse(ResultCode code, string errorMessage, string matchedDN, DirectoryControl[] controls, SearchResultEntryCollection entries)
-			: base(code, errorMessage, matchedDN, controls)
+		internal SearchResponse(ResultCode code, string errorMessage, DirectoryControl[] controls, SearchResultEntryCollection entries)
+			: base(code, errorMessage, controls)
 		{
 			Entries = entries ?? new SearchResultEntryCollection();
 		}
@@ -41,35 +34,29 @@ namespace System.DirectoryServices.Protocols
 
 	public class AddResponse : DirectoryResponse
 	{
-		internal AddResponse(ResultCode code, string errorMessage, string matchedDN) : base(code, errorMessage, matchedDN, null) { }
+		internal AddResponse(ResultCode code, string errorMessage) : base(code, errorMessage, null) { }
 	}
 
 	public class ModifyResponse : DirectoryResponse
 	{
-		internal ModifyResponse(ResultCode code, string errorMessage, string matchedDN) : base(code, errorMessage, matchedDN, null) { }
+		internal ModifyResponse(ResultCode code, string errorMessage) : base(code, errorMessage, null) { }
 	}
 
 	public class DeleteResponse : DirectoryResponse
 	{
-		internal DeleteResponse(ResultCode code, string errorMessage, string matchedDN) : base(code, errorMessage, matchedDN, null) { }
+		internal DeleteResponse(ResultCode code, string errorMessage) : base(code, errorMessage, null) { }
 	}
 
 	public class ModifyDNResponse : DirectoryResponse
 	{
-		internal ModifyDNResponse(ResultCode code, string errorMessage, string matchedDN) : base(code, errorMessage, matchedDN, null) { }
+		internal ModifyDNResponse(ResultCode code, string errorMessage) : base(code, errorMessage, null) { }
 	}
 
 	public class ExtendedResponse : DirectoryResponse
 	{
-		internal ExtendedResponse(ResultCode code, string errorMessage, string name, byte[] value) : base(code, errorMessage, null, null)
-		{
-			ResponseName = name;
-			this.value = value;
-		}
-
 		readonly byte[] value;
 
-		public string ResponseName { get; private set; }
+		internal ExtendedResponse(ResultCode code, string errorMessage, byte[] value) : base(code, errorMessage, null) { this.value = value; }
 
 		public byte[] ResponseValue { get { return value == null ? null : (byte[])value.Clone(); } }
 	}
@@ -85,8 +72,6 @@ namespace System.DirectoryServices.Protocols
 		public string DistinguishedName { get; private set; }
 
 		public SearchResultAttributeCollection Attributes { get; private set; }
-
-		public DirectoryControl[] Controls { get { return new DirectoryControl[0]; } }
 	}
 
 	public class SearchResultEntryCollection : ReadOnlyCollectionBase
@@ -94,12 +79,6 @@ namespace System.DirectoryServices.Protocols
 		internal SearchResultEntryCollection() { }
 
 		public SearchResultEntry this[int index] { get { return (SearchResultEntry)InnerList[index]; } }
-
-		public bool Contains(SearchResultEntry value) { return InnerList.Contains(value); }
-
-		public int IndexOf(SearchResultEntry value) { return InnerList.IndexOf(value); }
-
-		public void CopyTo(SearchResultEntry[] values, int index) { InnerList.CopyTo(values, index); }
 
 		internal void Add(SearchResultEntry e) { InnerList.Add(e); }
 	}

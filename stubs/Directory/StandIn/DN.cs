@@ -101,6 +101,15 @@ namespace DirectoryStandIn
 			try { return Normalize(dn); } catch (FormatException) { return null; }
 		}
 
+		/// <summary>The DN written the way the server stores it: "type=value" RDNs, escaped, without stray spaces.</summary>
+		public static string Format(string dn)
+		{
+			var sb = new StringBuilder();
+			foreach (var rdn in Parse(dn))
+				sb.Append(sb.Length > 0 ? "," : "").Append(rdn.Key).Append('=').Append(Escape(rdn.Value));
+			return sb.ToString();
+		}
+
 		public static string Parent(string dn)
 		{
 			var rdns = SplitRdns(dn);

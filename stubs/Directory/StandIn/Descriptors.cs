@@ -11,6 +11,9 @@ namespace DirectoryStandIn
 	{
 		public const int Owner = 1, Group = 2, Dacl = 4, Sacl = 8, All = 15;
 
+		/// <summary>Owner of objects that have no descriptor stored (the seed's): BUILTIN\Administrators.</summary>
+		public const string AdminsSid = "S-1-5-32-544";
+
 		public static byte[] Default(string ownerSid)
 		{
 			var owner = new SecurityIdentifier(ownerSid);

@@ -56,6 +56,19 @@ namespace DirectoryStandIn
 			};
 		}
 
+		/// <summary>DOMAIN\name of a principal of a domain in the forest, or null.</summary>
+		public static string AccountName(Data d, string sid)
+		{
+			byte[] b = Codec.Sid(sid);
+			foreach (Entry e in d.Entries)
+			{
+				if (e.IsDeleted || !e.Has("sAMAccountName") || !e.Has("objectSid") || !Codec.Same(e.FirstBytes("objectSid"), b)) continue;
+				DomainInfo dom = d.Topology.DomainOf(e.NormDn);
+				if (dom != null) return dom.NetBios + "\\" + e.First("sAMAccountName");
+			}
+			return null;
+		}
+
 		/// <summary>The user's SID and every group SID of its token; on an AD LDS server also the instance's
 		/// groups (roles) the user is in through foreignSecurityPrincipals.</summary>
 		public HashSet<string> Token(Data d, ServerInfo s)

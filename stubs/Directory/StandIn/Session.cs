@@ -202,10 +202,12 @@ namespace DirectoryStandIn
 				else if (!hidden.Contains(at.Name, StringComparer.OrdinalIgnoreCase) && (all || Wanted(attrs, at.Name)))
 					r.Attrs.Add(at.Clone());
 			}
+			if (Wanted(attrs, "nTSecurityDescriptor") && !r.Has("nTSecurityDescriptor"))
+				r.Set("nTSecurityDescriptor", new[] { Descriptors.Select(Descriptors.Default(Descriptors.AdminsSid), sdFlags) }, true);
 			foreach (string c in new[] { "distinguishedName", "name", "memberOf" })
 				if (!r.Has(c) && (all || Wanted(attrs, c)))
 					r.Set(c, Values(d, s, e, c), false);
-			foreach (string c in new[] { "allowedAttributesEffective", "tokenGroups", "canonicalName", "createTimeStamp", "modifyTimeStamp" })
+			foreach (string c in new[] { "allowedAttributesEffective", "tokenGroups" })
 				if (Wanted(attrs, c))
 				{
 					var v = Values(d, s, e, c);
@@ -222,9 +224,6 @@ namespace DirectoryStandIn
 				case "unicodepwd": return new byte[0][];
 				case "distinguishedname": return new[] { Codec.Bytes(e.Dn) };
 				case "name": return e.Dn.Length == 0 ? new byte[0][] : new[] { Codec.Bytes(DN.Parse(e.Dn)[0].Value) };
-				case "createtimestamp": return e.Get("whenCreated")?.Values ?? new List<byte[]>();
-				case "modifytimestamp": return e.Get("whenChanged")?.Values ?? new List<byte[]>();
-				case "canonicalname": return new[] { Codec.Bytes(Canonical(e.Dn)) };
 				case "memberof":
 					if (!e.Has("objectSid")) return new byte[0][];
 					return d.Entries.Where(g => !g.IsDeleted && g.Strings("member").Any(m => DN.TryNormalize(m) == e.NormDn)).Select(g => Codec.Bytes(g.Dn)).ToList();
@@ -253,39 +252,23 @@ namespace DirectoryStandIn
 				.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 		}
 
-		static string Canonical(string dn)
-		{
-			var rdns = DN.Parse(dn);
-			string dom = string.Join(".", rdns.Where(r => r.Key.Equals("DC", StringComparison.OrdinalIgnoreCase)).Select(r => r.Value));
-			var rest = rdns.Where(r => !r.Key.Equals("DC", StringComparison.OrdinalIgnoreCase)).Select(r => r.Value).Reverse();
-			return dom + "/" + string.Join("/", rest);
-		}
-
 		/// <summary>The rootDSE of the server (tokenGroups only when asked for, as AD does).</summary>
 		Entry RootDse(Data d, ServerInfo s, string[] attrs)
 		{
 			var r = new Entry { Dn = "" };
 			List<string> ncs = s.Ncs.ToList();
-			r.Set("currentTime", Codec.Time(DateTime.UtcNow));
-			r.Set("subschemaSubentry", "CN=Aggregate," + s.SchemaNc);
 			r.Set("dsServiceName", s.DsaDn);
 			r.Set("namingContexts", ncs.Select(Codec.Bytes), false);
-			if (s.DefaultNc != null) { r.Set("defaultNamingContext", s.DefaultNc); r.Set("rootDomainNamingContext", d.Topology.Domains[0].Nc); }
+			if (s.DefaultNc != null) r.Set("defaultNamingContext", s.DefaultNc);
 			r.Set("configurationNamingContext", s.ConfigNc);
 			r.Set("schemaNamingContext", s.SchemaNc);
-			r.Set("supportedControl", new[] { "1.2.840.113556.1.4.319", "1.2.840.113556.1.4.801", "1.2.840.113556.1.4.473", "1.2.840.113556.1.4.417", "1.2.840.113556.1.4.805" }.Select(Codec.Bytes), false);
-			r.Set("supportedLDAPVersion", new[] { "3", "2" }.Select(Codec.Bytes), false);
-			r.Set("supportedExtension", new[] { "1.3.6.1.4.1.4203.1.11.3" }.Select(Codec.Bytes), false);
 			r.Set("highestCommittedUSN", d.Usn.ToString());
-			r.Set("supportedSASLMechanisms", new[] { "GSSAPI", "GSS-SPNEGO", "EXTERNAL", "DIGEST-MD5" }.Select(Codec.Bytes), false);
 			r.Set("dnsHostName", s.HostName);
 			r.Set("serverName", s.ServerDn);
 			string[] caps = s.IsLds
 				? new[] { "1.2.840.113556.1.4.1851", "1.2.840.113556.1.4.1670", "1.2.840.113556.1.4.1791", "1.2.840.113556.1.4.1935", "1.2.840.113556.1.4.2080", "1.2.840.113556.1.4.2237" }
 				: new[] { "1.2.840.113556.1.4.800", "1.2.840.113556.1.4.1670", "1.2.840.113556.1.4.1791", "1.2.840.113556.1.4.1935", "1.2.840.113556.1.4.2080", "1.2.840.113556.1.4.2237" };
 			r.Set("supportedCapabilities", caps.Select(Codec.Bytes), false);
-			r.Set("isSynchronized", "TRUE");
-			if (!s.IsLds) r.Set("isGlobalCatalogReady", s.IsGc ? "TRUE" : "FALSE");
 			if (attrs != null && Wanted(attrs, "tokenGroups"))
 				r.Set("tokenGroups", Values(d, s, r, "tokenGroups"), true);
 			if (attrs == null || attrs.Length == 0 || attrs.Contains("*")) return r;

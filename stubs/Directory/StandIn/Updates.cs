@@ -31,7 +31,7 @@ namespace DirectoryStandIn
 				string norm = dn.StartsWith("<") ? null : DN.TryNormalize(dn);
 				if (string.IsNullOrEmpty(norm)) throw LdapError.BadDn(dn);
 				if (d.Find(norm) != null) throw LdapError.Exists(dn);
-				var e = new Entry { Dn = dn };
+				var e = new Entry { Dn = DN.Format(dn) };
 				foreach (Attr a in attrs)
 				{
 					Attr have = e.Get(a.Name);
@@ -44,6 +44,7 @@ namespace DirectoryStandIn
 					string parent = DN.Parent(dn);
 					Entry p = d.Find(DN.Normalize(parent));
 					if (p == null || !Visible(d, ncs, p, false)) throw LdapError.NoSuchObject(parent);
+					e.Dn = DN.Child(DN.Format(DN.FirstRdn(dn)), p.Dn);
 				}
 				Create(d, s, ncs, e);
 				return 0;
@@ -133,6 +134,24 @@ namespace DirectoryStandIn
 				"B:32:AB8153B7768811D1ADED00C04FD8D5CD:CN=LostAndFound," + h,
 				"B:32:6227F0AF1FC2410D8E3BB10615BB5B0F:CN=NTDS Quotas," + h,
 			}.Select(Codec.Bytes), false);
+			PublishPartitions(d, s.DsaDn);
+		}
+
+		/// <summary>An AD LDS instance lists its application partitions as "partition:DN" keywords of its
+		/// service connection point (the one whose keywords hold its NTDS Settings GUID).</summary>
+		static void PublishPartitions(Data d, string dsaDn)
+		{
+			ServerInfo s = d.Topology.Servers.FirstOrDefault(x => x.DsaDn == dsaDn);
+			Entry dsa = d.Find(DN.Normalize(dsaDn));
+			if (s == null || dsa == null || !s.IsLds) return;
+			string guid = new Guid(dsa.FirstBytes("objectGUID")).ToString("D");
+			foreach (Entry scp in d.Entries.Where(e => e.HasClass("serviceConnectionPoint") && e.Strings("keywords").Contains(guid, StringComparer.OrdinalIgnoreCase)))
+			{
+				var kw = scp.Strings("keywords").Where(k => !k.StartsWith("partition:", StringComparison.OrdinalIgnoreCase))
+					.Concat(s.Ncs.Where(n => n != s.ConfigNc && n != s.SchemaNc).Select(n => "partition:" + n));
+				scp.Set("keywords", kw.Select(Codec.Bytes).ToList(), false);
+				Touch(d, scp);
+			}
 		}
 
 		/// <summary>A member value as stored: the DN of the object named by a DN, &lt;GUID=&gt; or &lt;SID=&gt;;
@@ -180,7 +199,7 @@ namespace DirectoryStandIn
 				{
 					List<byte[]> values = m.Values;
 					if (m.Name.Equals("nTSecurityDescriptor", StringComparison.OrdinalIgnoreCase) && m.Op != 1)
-						values = new List<byte[]> { Descriptors.Merge(w.FirstBytes(m.Name), values[0], sdFlags) };
+						values = new List<byte[]> { Descriptors.Merge(w.FirstBytes(m.Name) ?? Descriptors.Default(Descriptors.AdminsSid), values[0], sdFlags) };
 					else if (m.Name.Equals("unicodePwd", StringComparison.OrdinalIgnoreCase) && m.Op != 1)
 						values = values.Select(v => Codec.Bytes(Encoding.Unicode.GetString(v).Trim('"'))).ToList();
 					else if (m.Name.Equals("member", StringComparison.OrdinalIgnoreCase) && m.Op != 1)
@@ -244,6 +263,7 @@ namespace DirectoryStandIn
 					foreach (Entry x in d.Entries.Where(x => d.Topology.NcOf(x.NormDn) == head.NormDn).ToList())
 						d.Remove(x);
 				Tombstone(d, e);
+				if (head != null) PublishPartitions(d, s.DsaDn);
 				return 0;
 			});
 		}
@@ -285,7 +305,8 @@ namespace DirectoryStandIn
 					if (p == null) throw LdapError.NoSuchObject(newParent);
 					parentDn = p.Dn;
 				}
-				string newDn = DN.Child(newRdn, parentDn), newNorm = DN.TryNormalize(newDn);
+				if (DN.TryNormalize(newRdn ?? "") == null) throw LdapError.BadDn(newRdn);
+				string newDn = DN.Child(DN.Format(newRdn), parentDn), newNorm = DN.TryNormalize(newDn);
 				if (newNorm == null) throw LdapError.BadDn(newDn);
 				Entry clash = d.Find(newNorm);
 				if (clash != null && clash != e) throw LdapError.Exists(newDn);

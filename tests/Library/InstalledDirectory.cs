@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using GalteMex.ActiveDirectory.Library;
+
+namespace Security.Tests.Library
+{
+    /// <summary>
+    /// The directory the library tests run on: a directory stand-in store in the test run's temp
+    /// folder, installed once by the installer start (stubs/Directory/Install). Each test class
+    /// calls Use() in its constructor, since other test classes may point the stand-in elsewhere.
+    /// </summary>
+    public static class InstalledDirectory
+    {
+        public const string Instance = "localhost:50000";
+        public const string Administrator = @"GALTEMEX\Administrator";
+
+        private static readonly object sync = new object();
+        private static string store;
+
+        public static void Use()
+        {
+            lock (sync)
+            {
+                TestEnvironment.Init();
+                bool install = store == null;
+                if (install)
+                {
+                    string folder = Path.Combine(TestEnvironment.Root, "library-directory");
+                    System.IO.Directory.CreateDirectory(folder);
+                    store = Path.Combine(folder, "store.ldif");
+                }
+                Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", store);
+                LogOnAs(Administrator);
+                if (install)
+                    InstallerStandIn.Installer.Install(Instance, TextWriter.Null);
+            }
+        }
+
+        /// <summary>The stand-in's "logged-on user" (identity of binds without credentials).</summary>
+        public static void LogOnAs(string account)
+        {
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_USER", account);
+        }
+
+        public static GalteMexPartition Partition(GalteMexConfigurationSet configSet)
+        {
+            using (var domain = new DomainContext())
+                return configSet.GetFirstPartitionForDomain(domain);
+        }
+
+        /// <summary>A new, empty sub-container of the partition's root tokens container.</summary>
+        public static TokensContainer NewContainer(GalteMexConfigurationSet configSet)
+        {
+            return Partition(configSet).GetRootTokensContainer().NewSubcontainer("Test " + Guid.NewGuid().ToString("N"));
+        }
+    }
+}
