@@ -47,7 +47,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to The domain controller detected that the GalteMex&apos;s client certificate didn&apos;t match the hash stored on this key&apos;s objectSID. This is generally a sign that the key has been tampered with.  Please notify your GalteMex administrator..
+        ///   Looks up a globalized string similar to The domain controller detected that the GalteMex&apos;s client certificate didn&apos;t match the hash stored on this key&apos;s objectSID ({0}). This is generally a sign that the key has been tampered with.  Please notify your GalteMex administrator..
         /// </summary>
         internal static string ApiClientCertificateDoesntMatchHash {
             get {
@@ -65,7 +65,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to The container &quot;{0}&quot; is not empty, and -DeleteSubTree was not specified..
+        ///   Looks up a globalized string similar to The container is not empty, and -DeleteSubTree was not specified..
         /// </summary>
         internal static string CannotDeleteNonEmptyContainer {
             get {
@@ -74,7 +74,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to Domain &quot;{0}&quot; is not mapped to a GalteMex partition..
+        ///   Looks up a globalized string similar to The domain is not mapped to a GalteMex partition..
         /// </summary>
         internal static string DomainNotMappedToPartition {
             get {
@@ -83,7 +83,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to Domain &quot;{0}&quot; is not mapped to a GalteMex partition..
+        ///   Looks up a globalized string similar to The domain is not mapped to a GalteMex partition..
         /// </summary>
         internal static string DomainNotMappedToPartition_short {
             get {
@@ -92,7 +92,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to The card key expired too long ago, and may not unlock a domain controller..
+        ///   Looks up a globalized string similar to Your license (valid from {0} to {1}) expired too long ago and its grace period is over. Currently {2} users have tokens assigned. Please renew your license..
         /// </summary>
         internal static string ExpiredOverGrace {
             get {
@@ -101,7 +101,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to The smart card is approaching expiration.  You should provision a new card..
+        ///   Looks up a globalized string similar to Your license (valid from {0} to {1}) has expired and is within its grace period. Currently {2} users have tokens assigned. Please renew your license..
         /// </summary>
         internal static string ExpiringWithinGrace {
             get {
@@ -182,7 +182,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to One or more of the objects in the request could not be found in Active Directory..
+        ///   Looks up a globalized string similar to One or more of the objects in the request could not be found in Active Directory ({0})..
         /// </summary>
         internal static string ObjectNotFound {
             get {
@@ -227,7 +227,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to In the service partition the server object for &quot;{0}&quot; doesn&apos;t have a GalteMex-Service-Connection-Point (SCP)..
+        ///   Looks up a globalized string similar to In the service partition the server object doesn&apos;t have a GalteMex-Service-Connection-Point (SCP)..
         /// </summary>
         internal static string ServersSCPNotFound_short {
             get {
@@ -236,7 +236,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to Server &quot;{0}&quot; appears to have multiple SCPs (only one is allowed)..
+        ///   Looks up a globalized string similar to Server &quot;{0}&quot; appears to have multiple SCPs (only one is allowed): {1}.
         /// </summary>
         internal static string ServerWithMultipleSCPs {
             get {
@@ -245,7 +245,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to Server &quot;{0}&quot; appears to have multiple SCPs..
+        ///   Looks up a globalized string similar to The server appears to have multiple SCPs..
         /// </summary>
         internal static string ServerWithMultipleSCPs_short {
             get {
@@ -254,7 +254,7 @@ namespace GalteMex.ActiveDirectory.Library {
         }
         
         /// <summary>
-        ///   Looks up a globalized string similar to This installation of AD is unlicensed. Please contact your GalteMex sales representative..
+        ///   Looks up a globalized string similar to This installation of AD is unlicensed. Currently {0} users have tokens assigned. Please contact your GalteMex sales representative..
         /// </summary>
         internal static string Unlicensed {
             get {

@@ -69,8 +69,9 @@ namespace GalteMex.ActiveDirectory.Library
             }
 			{
 				// Resetting drift also removes the stored last-used counter. The drift reset and
-				// the counter removal are two separate requests.
-				ModifyRequest request = new ModifyRequest(DistinguishedName, DirectoryAttributeOperation.Delete, "galtemexLastUsedCounter");
+				// the counter removal are two separate requests; a replace with no values also
+				// succeeds when the token never stored a counter.
+				ModifyRequest request = new ModifyRequest(DistinguishedName, DirectoryAttributeOperation.Replace, "galtemexLastUsedCounter");
 				var response = (ModifyResponse)conn.SendRequest(request);
 			}
 			driftSteps = 0;

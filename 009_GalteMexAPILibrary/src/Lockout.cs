@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using log4net;
+
+// The OWA module (012) keeps its own per-user lockout with these types.
+[assembly: InternalsVisibleTo("GalteMexOWA")]
 
 namespace GalteMex.API.Library
 {

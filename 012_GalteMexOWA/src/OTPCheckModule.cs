@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Web;
+using GalteMex.API.Library;
 
 namespace GalteMex.OWA
 {
@@ -35,9 +36,9 @@ namespace GalteMex.OWA
 
             try
             {
-                // Only POSTs whose path ends in "/owa/auth.owa" are checked. The path match is
-                // case-sensitive, and every other request passes through untouched.
-                bool isProcessRequired = request.Path.EndsWith("/owa/auth.owa") &&
+                // Only POSTs whose path ends in "/owa/auth.owa" are checked. The path match
+                // ignores case, as IIS does, and every other request passes through untouched.
+                bool isProcessRequired = request.Path.EndsWith("/owa/auth.owa", StringComparison.OrdinalIgnoreCase) &&
                                             String.Equals(request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase);
                 if (!isProcessRequired)
                 {

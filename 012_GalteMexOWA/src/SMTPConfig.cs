@@ -78,9 +78,8 @@ namespace GalteMex.OWA
 
                 #region ToAddress setting
 
-                // The settings come from Utility.GetConfigSetting and not from the values
-                // collection. That collection is only tested for being empty.
-                var s = Utility.GetConfigSetting("ToAddress");
+                // The settings come from the values collection (Smtp.config).
+                var s = values["ToAddress"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     var toAddresses = s.Split(new[] { ',' });
@@ -107,7 +106,7 @@ namespace GalteMex.OWA
 
                 #region From Address setting
 
-                s = Utility.GetConfigSetting("FromAddress");
+                s = values["FromAddress"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     FromAddress = s.Trim();
@@ -129,7 +128,7 @@ namespace GalteMex.OWA
 
                 #region SmtpServer
 
-                s = Utility.GetConfigSetting("SmtpServer");
+                s = values["SmtpServer"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     Server = s.Trim();
@@ -145,7 +144,7 @@ namespace GalteMex.OWA
 
                 #region SmtpPort
 
-                s = Utility.GetConfigSetting("SmtpPort");
+                s = values["SmtpPort"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     var p = s.Trim();
@@ -170,7 +169,7 @@ namespace GalteMex.OWA
 
                 #region Credential Name
 
-                s = Utility.GetConfigSetting("CredentialName");
+                s = values["CredentialName"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     Account = s.Trim();
@@ -186,7 +185,7 @@ namespace GalteMex.OWA
 
                 #region Credential Password
 
-                s = Utility.GetConfigSetting("CredentialPassword");
+                s = values["CredentialPassword"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     Password = s.Trim();
@@ -202,7 +201,7 @@ namespace GalteMex.OWA
 
                 #region UseSSL
 
-                s = Utility.GetConfigSetting("UseSSL");
+                s = values["UseSSL"]?.Value;
                 if (!string.IsNullOrWhiteSpace(s))
                 {
                     var v = s.Trim();

@@ -69,7 +69,9 @@ namespace GalteMex.OWA
             // StartSettingWatcher sets EnableRaisingEvents.
             watcher.Filter = "*.config";
             watcher.Changed += OnChanged;
-            watcher.NotifyFilter = NotifyFilters.LastWrite;
+            // A file saved by rename (editors, installers) raises Renamed rather than Changed.
+            watcher.Renamed += OnRenamed;
+            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
         }
 
         internal static bool IsLocalIPAddress(string ipAddress)

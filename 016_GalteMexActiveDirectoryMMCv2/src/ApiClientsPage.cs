@@ -122,7 +122,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
 			try
 			{
 				var cert = new X509Certificate2(File.ReadAllBytes(txtCertificate.Text.Trim()));
-				var c = new ApiClient { ClientCertificate = cert.RawData, AllowAuthenticationCalls = true };
+				var c = new ApiClient { SymmetricCert = false, ClientCertificate = cert.RawData };
 				added.Add(c);
 				AddItem(c);
 				lstClients.Items[lstClients.Items.Count - 1].Selected = true;

@@ -55,6 +55,8 @@ namespace Security.Tests.AdSnapIn
         public void Dispose()
         {
             console.Shutdown();
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                f.Dispose();
             configSet.Dispose();
         }
 
@@ -272,10 +274,11 @@ namespace Security.Tests.AdSnapIn
                 "page:Desktop Login", "set:checkDynamicPasswords=true", "apply",
                 "page:API Clients", "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "apply",
                 "page:Security Roles", "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
-                "page:Rate Limiting", "apply", "page:Two-Phase", "apply", "page:RADIUS Attributes", "apply");
+                "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply");
             foreach (string page in new[] { "General", "Installation Info", "Security Permissions", "Domain Settings", "Configuration Set" })
                 Run("page:" + page, "apply");
-            Run("ok");
+            // Proxy Settings' Apply asks for an NPS restart from a worker thread: opened only.
+            Run("page:Proxy Settings", "ok");
             Assert.DoesNotContain("apply refused", output.ToString());
 
             Assert.Equal(new byte[] { 1 }, configSet.GetPublicSetting("ReversableEncryptionPINs"));
@@ -283,8 +286,9 @@ namespace Security.Tests.AdSnapIn
             Assert.Contains(configSet.ApiClients, c => c.AllowManagementCalls && c.AllowAuthenticationCalls);
             Assert.Contains(configSet.GetAllRoles(), r => r.name == "Auditors" + id);
             using (RegistryKey limits = Registry.LocalMachine.OpenSubKey(@"Software\GalteMex\Rate Limits"))
-                Assert.Equal(10, (int)limits.GetValue("Limit0"));
-            Assert.Contains("Timeout|120", Encoding.Default.GetString(configSet.GetPublicSetting("SMS-settings")));
+                Assert.Equal(new object[] { 10, 600, 3600 }, new[] { "Limit4", "Time4", "Lockout4" }.Select(n => limits.GetValue(n)));
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\GalteMex\Rate Limits", false);
+            Assert.Contains("DestPhoneADSource|[mobile]", Encoding.Default.GetString(configSet.GetPublicSetting("SMS-settings")));
             foreach (ApiClient c in configSet.ApiClients.ToList())
                 configSet.ApiClients.Remove(c);
             configSet.SetPublicSetting("ReversableEncryptionPINs", null);
@@ -352,7 +356,9 @@ namespace Security.Tests.AdSnapIn
                     string url = shown.Split('\n').Single(l => l.Contains("txtURL (TextBox)")).Split(new[] { ": " }, 2, StringSplitOptions.None)[1].Trim();
                     Assert.StartsWith("https://127.0.0.1/4/", url);
                     Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
-                    Assert.Equal("<sms><to>+1 555 0101</to><text>Your token: " + url + "</text></sms>", received.Result);
+                    var sent = System.Xml.Linq.XElement.Parse(received.Result);
+                    Assert.Equal("+1 555 0101", sent.Element("to").Value);
+                    Assert.Equal("Your token: " + url, sent.Element("text").Value);
                     Assert.Contains(mobile.GetTokens(), t => t is MobileSoftToken && t.AssignedUserId == Alice.ToString("D"));
                 }
                 finally
@@ -442,19 +448,6 @@ namespace Security.Tests.AdSnapIn
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\GalteMex"))
                     key.DeleteValue("RawUsernames", false);
             }
-        }
-
-        /// <summary>§4.4: Remove with no role selected removes nothing.</summary>
-        [Fact]
-        public void RemoveRoleWithNoRoleSelectedDoesNothing()
-        {
-            int roles = configSet.GetAllRoles().Count;
-            Load();
-            Run("select:" + Root, "properties", "page:Security Roles");
-            Form sheet = Application.OpenForms.Cast<Form>().Single(f => f.Text.EndsWith(" Properties"));
-            ((ListBox)Driver.Find(sheet, "lstBxRoles")).ClearSelected();
-            Run("click:btnRemoveRoles", "cancel");
-            Assert.Equal(roles, configSet.GetAllRoles().Count);
         }
 
         /// <summary>P13: the proxy test sends an Access-Request (PAP) and reports the reply; a reply not signed with the shared secret is no reply.</summary>

@@ -19,6 +19,7 @@ namespace Security.Tests.Gui
         public const string HelpdeskSid = "S-1-5-21-1004336348-1177238915-682003330-1110";
         public static readonly Guid HelpdeskGuid = new Guid("39024199-5fec-5e4b-b3d3-3e74cb53fd5b");
         public static readonly Guid SalesGuid = new Guid("c1e74fa3-fb75-5cfa-826b-2f9b084bfa5b");
+        public static readonly Guid DomainUsersGuid = new Guid("e3dd406a-638e-5fa3-a75c-daa7d3c24197");
 
         public readonly string Id = Guid.NewGuid().ToString("N").Substring(0, 8);
         public string PartitionDN { get; private set; }

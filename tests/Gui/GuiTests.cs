@@ -121,14 +121,12 @@ namespace Security.Tests.Gui
         [Fact]
         public void ApiGroupSettingsMovesSeveralRowsTogether()
         {
-            Guid domainUsers = new Guid("00000000000000000000000000000000");
             using (var configSet = fixture.OpenConfigSet())
             {
-                domainUsers = new Guid(Convert.FromBase64String("akDd445jo1+nXNqn08JBlw=="));
                 var setting = new byte[] { 5 }
                     .Concat(GuiFixture.HelpdeskGuid.ToByteArray()).Concat(new byte[] { 0 })
                     .Concat(GuiFixture.SalesGuid.ToByteArray()).Concat(new byte[] { 0 })
-                    .Concat(domainUsers.ToByteArray()).Concat(new byte[] { 0 })
+                    .Concat(GuiFixture.DomainUsersGuid.ToByteArray()).Concat(new byte[] { 0 })
                     .Concat(new Guid("00000000000000000000000000000001").ToByteArray()).Concat(new byte[] { 0 })
                     .Concat(new byte[16]).Concat(new byte[] { 0 }).ToArray();
                 configSet.SetPublicSetting("API-Groups-Moves", setting);
@@ -197,21 +195,45 @@ namespace Security.Tests.Gui
             }
         }
 
+        /// <summary>
+        /// A PKCS#7 signed licence text, signed by a self-made certificate instead of the vendor's
+        /// (made once with openssl cms -sign).
+        /// </summary>
+        private const string ForeignSignedLicense = "-----BEGIN PKCS7-----\r\n"
+            + "MIIDNgYJKoZIhvcNAQcCoIIDJzCCAyMCAQExDTALBglghkgBZQMEAgEwJAYJKoZI\r\n"
+            + "hvcNAQcBoBcEFWxpY2VuY2UgZm9yIDEwMCB1c2Vyc6CCAg4wggIKMIIBc6ADAgEC\r\n"
+            + "AhQaye2khJL9wEMvILbqB+ck5hf5mjANBgkqhkiG9w0BAQsFADAXMRUwEwYDVQQD\r\n"
+            + "DAxTb21lb25lIEVsc2UwHhcNMjYxMjEzMTQ1ODA1WhcNMzYxMjEwMTQ1ODA1WjAX\r\n"
+            + "MRUwEwYDVQQDDAxTb21lb25lIEVsc2UwgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJ\r\n"
+            + "AoGBAN35t7+0XryIALZAwan+76qV8XhRt0IfjKhoyas/dM4WRC5qMqAjYIF/3zoX\r\n"
+            + "BcK8JZFmrWjxY/W5whBk6cmCYCs7XgUurci4eC04fVRqRaLswtlcQUJ97k1oCKVe\r\n"
+            + "+dwvLB6vcA549xfQ4+lKMmeJ5avE0pAJ3bTN/fglwSaajXcnAgMBAAGjUzBRMB0G\r\n"
+            + "A1UdDgQWBBRv8VZLujRPh+2oImBTbNtbYwhW7zAfBgNVHSMEGDAWgBRv8VZLujRP\r\n"
+            + "h+2oImBTbNtbYwhW7zAPBgNVHRMBAf8EBTADAQH/MA0GCSqGSIb3DQEBCwUAA4GB\r\n"
+            + "AMvbR5EX8d/UtrlgRcVcrDFPAs21FWhwbu6RgJLSi2wZXhBeMcRpguFOdjQeK8bC\r\n"
+            + "u7tEVFVzizhe5+zbA/cNtBhCJSPBgxRYp90COKI5v6/54Jy1v/rAIv09wPTwVX4+\r\n"
+            + "5BItYjq7uUU8Kq8sSxbW6Sol+5m+asCb1l69SHr9lPgNMYHWMIHTAgEBMC8wFzEV\r\n"
+            + "MBMGA1UEAwwMU29tZW9uZSBFbHNlAhQaye2khJL9wEMvILbqB+ck5hf5mjALBglg\r\n"
+            + "hkgBZQMEAgEwDQYJKoZIhvcNAQEBBQAEgYDbJNO+tXcIgVvTErg8ZUApL2sn1t1J\r\n"
+            + "8w34UUoo8sSiDSiGKww52bA8aiVDE1AYPw71VyMrAszvQq+9Zv4XAVb6ry5g7U69\r\n"
+            + "Gwrjojuc0tC7yFPfmT2aIkzJP1+WlBlLe1LvB9QEcQUGcYtIt0hG7QWJLdt9vgEt\r\n"
+            + "muotsRPJThHYsw==\r\n"
+            + "-----END PKCS7-----\r\n";
+
         /// <summary>G2: a licence that the vendor did not sign is refused and nothing is stored.</summary>
         [Fact]
         public void ImportWizardRefusesALicenseThatIsNotVendorSigned()
         {
             using (var configSet = fixture.OpenConfigSet())
-            using (var rsa = new RSACryptoServiceProvider(1024))
             {
-                string pem = "-----BEGIN PKCS7-----\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("not a signed license"), Base64FormattingOptions.InsertLineBreaks) + "\r\n-----END PKCS7-----\r\n";
-                string file = fixture.WriteFile("license.pem", pem);
+                string file = fixture.WriteFile("license.pem", ForeignSignedLicense);
                 byte[][] before = configSet.LicenseData;
 
                 Ui.Run(() =>
                 {
                     var wizard = ImportThroughWizard(configSet, file);
-                    Assert.NotNull(wizard.Importer.ImportException);
+                    Assert.IsType<LicenseValidationException>(wizard.Importer.ImportException);
+                    Assert.Contains("not signed by the vendor", wizard.Importer.ImportException.Message);
                     Assert.StartsWith("Imported: 0 ", Ui.Find<Label>(wizard, "lblSummary").Text);
                     Assert.True(wizard.Importer.NumErrors >= 1);
 

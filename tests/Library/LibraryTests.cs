@@ -3,7 +3,6 @@ using System.DirectoryServices.Protocols;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text;
@@ -206,7 +205,7 @@ namespace Security.Tests.Library
                 string hotpSerial = NewSerial(), totpSerial = NewSerial();
                 container.Import(new NewTokenImportRecord("HOTP " + hotpSerial, ObjectClass.galtemexHOTPToken).AddAttribute("galtemexSerialNumber", hotpSerial));
                 container.Import(new NewTokenImportRecord("TOTP " + totpSerial, ObjectClass.galtemexTOTPToken).AddAttribute("galtemexSerialNumber", totpSerial)
-                    .AddAttribute("galtemexDriftSteps", 3).AddAttribute("galtemexLastUsedCounter", 7));
+                    .AddAttribute("galtemexDriftSteps", 3));
 
                 IToken hotp = Load(container, hotpSerial);
                 ((ITokenWithCounter)hotp).SetCounter(42);
@@ -329,11 +328,11 @@ namespace Security.Tests.Library
         {
             using (var configSet = new GalteMexConfigurationSet(Instance))
             {
-                var unsigned = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes("users=1000")));
-                unsigned.ComputeSignature(new CmsSigner(SubjectIdentifierType.NoSignature));
+                // A well-formed PKCS#7 signed-data message carrying "users=1000" but no signer.
+                byte[] unsigned = Convert.FromBase64String("MDEGCSqGSIb3DQEHAqAkMCICAQExADAZBgkqhkiG9w0BBwGgDAQKdXNlcnM9MTAwMDEA");
                 TokensContainer root = InstalledDirectory.Partition(configSet).GetRootTokensContainer();
 
-                Assert.Throws<LicenseValidationException>(() => root.Import(new LicenseImportRecord(unsigned.Encode())));
+                Assert.Throws<LicenseValidationException>(() => root.Import(new LicenseImportRecord(unsigned)));
                 Assert.Throws<LicenseValidationException>(() => configSet.ImportLicense("-----BEGIN PKCS7-----\nbm90IGEgbGljZW5jZQ==\n-----END PKCS7-----"));
                 Assert.Throws<LicenseValidationException>(() => configSet.ImportLicense("not base64 at all!"));
                 Assert.Empty(configSet.LicenseData);
@@ -402,6 +401,12 @@ namespace Security.Tests.Library
                     IToken activated = Load(mobile, requestId.ToString("D"));
                     Assert.Equal("alice", activated.AssignedUser.AccountName);
                     Assert.True(activated.IsPinSet);
+
+                    string code = SoftTokenGenerator.CreateTempToken(alice, configSet.Connection, InstalledDirectory.Partition(configSet).DN, 30);
+                    Assert.Matches("^[0-9]{8}$", code);
+                    IToken temporary = InstalledDirectory.Partition(configSet).GetRootTokensContainer().GetSubcontainers()
+                        .Single(c => c.DisplayName == "Temporary Tokens").GetTokens().Single(t => t.AssignedUserId == alice);
+                    Assert.Equal(30 * 60, temporary.TimeStep);
 
                     using (var tripleDes = new TripleDESCryptoServiceProvider { Key = kek, IV = new byte[8] })
                     using (var request = new HostedSoftTokenRequest(generator.KekCustomerId, "https://127.0.0.1/4/", UserSelectedDeviceType.Mobile, tripleDes, seed, serial, DateTime.Now))

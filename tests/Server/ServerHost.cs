@@ -19,6 +19,7 @@ namespace Security.Tests.Server
         public int Status;
         public string Description;
         public string Body;
+        public string ContentType;
     }
 
     /// <summary>
@@ -82,7 +83,7 @@ namespace Security.Tests.Server
             }
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                return new Reply { Status = (int)response.StatusCode, Description = response.StatusDescription, Body = reader.ReadToEnd() };
+                return new Reply { Status = (int)response.StatusCode, Description = response.StatusDescription, ContentType = response.ContentType, Body = reader.ReadToEnd() };
         }
     }
 

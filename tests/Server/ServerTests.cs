@@ -306,5 +306,172 @@ namespace Security.Tests.Server
                 Assert.Equal(500, server.Get("createsofttoken?" + s + "&version=5&init=short").Status);
             }
         }
+        /// <summary>
+        /// sendSMS sends a code through the gateway of the SMS-settings to the user's AD mobile;
+        /// phoneVerify accepts it once. generateOTP hands the code back in its SOAP reply instead.
+        /// </summary>
+        [Fact]
+        public void SmsCodesAndGeneratedOtp()
+        {
+            string s = "session=" + ManagementSession();
+            using (var gateway = new Site((request, body) => "OK"))
+            {
+                server.Remote.SetPublicSetting("SMS-settings", Encoding.UTF8.GetBytes(
+                    "Enabled|True\r\nSMSFormat|Good day [givenName], your OTP is {OTP}.|[mobile]|[email]\r\nTimeout|120\r\nHTTPAPI|" + gateway.Url + "sms\r\nHTTPUser|gw\r\nHTTPPass|NULL\r\n"));
+                Assert.Equal(200, server.Get("sendSMS?" + s + "&username=alice").Status);
+                var sent = HttpUtility.ParseQueryString(gateway.Requests.Single().Split(new[] { ' ' }, 3)[2]);
+                Assert.Equal("+1 555 0101", sent["to"]);
+                Assert.Equal("gw", sent["username"]);
+                string code = sent["text"].Substring("Good day Alice, your OTP is ".Length, 6);
+                Assert.Equal("Good day Alice, your OTP is " + code + ".", sent["text"]);
+                Assert.Equal(401, server.Get("phoneVerify?" + s + "&username=alice&otp=" + (code == "000000" ? "111111" : "000000")).Status);
+                Assert.Equal(200, server.Get("phoneVerify?" + s + "&username=alice&otp=" + code).Status);
+                Assert.Equal(401, server.Get("phoneVerify?" + s + "&username=alice&otp=" + code).Status);
+            }
+            Reply generated = server.Get("generateOTP?" + s + "&phone=555");
+            Assert.Equal("text/xml", generated.ContentType);
+            XElement envelope = XElement.Parse(generated.Body);
+            Assert.Equal("success", envelope.Descendants("resCode").Single().Value);
+            string otp = envelope.Descendants("OTP").Single().Value;
+            Assert.Equal(6, otp.Length);
+            Assert.Equal(200, server.Get("phoneVerify?" + s + "&phone=555&otp=" + otp).Status);
+            Assert.Equal("failure", XElement.Parse(server.Get("generateOTP?" + s).Body).Descendants("resCode").Single().Value);
+        }
+
+        [Fact]
+        public void GroupsSidsUserCheckAndWhoAmI()
+        {
+            string s = "session=" + ManagementSession();
+            string domainSid = "S-1-5-21-1004336348-1177238915-682003330-";
+            Reply groups = server.Get("groups?" + s + "&username=alice");
+            var helpdesk = ((object[])Details(groups)).Cast<Dictionary<string, object>>().Single();
+            Assert.Equal("Helpdesk", helpdesk["name"]);
+            Assert.Equal(domainSid + "1110", helpdesk["sid"]);
+            Assert.Equal(new object[] { domainSid + "1111" }, (object[])Details(server.Get("AnonGetGroupSID?username=" + Q("bob@galtemex.test"))));
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-check", ServerSide.RandomBytes(20), "galtemexUserID", "checked-user");
+            var check = (Dictionary<string, object>)Details(server.Get("checkUser?" + s + "&username=checked-user&usertype=raw"));
+            Assert.Equal(true, check["exists"]);
+            Assert.Equal(1, check["tokens"]);
+            Assert.Equal(404, server.Get("checkUser?" + s + "&username=nobody").Status);
+            var who = (Dictionary<string, object>)Details(server.Get("whoAmI?" + s));
+            Assert.StartsWith("manager-", (string)who["client"]);
+            Assert.Contains("Administrator", (string)who["service"]);
+        }
+
+        /// <summary>
+        /// getVersion, getLicenseStatus and tokenLastUsedGraph; once the licensing status is computed
+        /// (no vendor-signed licence: UNLICENSED) verification is refused.
+        /// </summary>
+        [Fact]
+        public void VersionLicenceAndUsageGraph()
+        {
+            string s = "session=" + ManagementSession();
+            Version.Parse((string)Details(server.Get("getVersion?" + s)));
+            var licence = (Dictionary<string, object>)Details(server.Get("getLicenseStatus?" + s));
+            Assert.Equal(true, licence["valid"]);
+            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-graph", seed, "galtemexUserID", "graph-user");
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-unused", ServerSide.RandomBytes(20));
+            var before = (Dictionary<string, object>)Details(server.Get("tokenLastUsedGraph?" + s));
+            Thread.Sleep(1100);
+            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 0)).Status);
+            var after = (Dictionary<string, object>)Details(server.Get("tokenLastUsedGraph?" + s));
+            Assert.Equal((int)before["day"] + 1, after["day"]);
+            Assert.Equal((int)before["never"] - 1, after["never"]);
+            try
+            {
+                server.Remote.ComputeLicensingStatus(true);
+                licence = (Dictionary<string, object>)Details(server.Get("getLicenseStatus?" + s));
+                Assert.Equal("UNLICENSED", licence["state"]);
+                Assert.Equal(false, licence["valid"]);
+                Assert.Equal(401, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 1)).Status);
+            }
+            finally
+            {
+                server.Remote.ComputeLicensingStatus(false);
+            }
+            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 1)).Status);
+        }
+
+        /// <summary>
+        /// The desktop-login packet: central bypass table, OTP cache for the client's RSA key (key
+        /// file written) and a dynamic AD password; the cache refresh alone; a bad key leaves the
+        /// key file as it was; no caching when the setting is off.
+        /// </summary>
+        [Fact]
+        public void DesktopLoginPacketAndOtpCache()
+        {
+            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-desktop", seed, "galtemexUserID", server.Remote.UserGuid("bob"));
+            byte[] table = new byte[12];
+            BitConverter.GetBytes(1398100034).CopyTo(table, 0);
+            BitConverter.GetBytes(12).CopyTo(table, 4);
+            server.Remote.SetPublicSetting("BypassHashTable", table);
+            foreach (string setting in new[] { "UseCentralBypass", "AllowTokenCaching", "AuthWithDynamicPassword" })
+                server.Remote.SetPublicSetting(setting, new byte[] { 1 });
+            RSAParameters key = new RSACryptoServiceProvider(1024).ExportParameters(false);
+            string rsa = "&exp=" + B64u(key.Exponent) + "&mod=" + B64u(key.Modulus);
+
+            Reply reply = server.Get("anonVerifyOTPEx?username=bob&otp=" + Hotp(seed, 0) + rsa + "&totpSteps=5&hotpSteps=3");
+            Assert.Equal(200, reply.Status);
+            var packet = (Dictionary<string, object>)Details(reply);
+            Assert.Equal(B64u(table), packet["bypass"]);
+            var cache = (Dictionary<string, object>)packet["cache"];
+            Assert.Equal(4, cache["version"]);
+            // bob's other tokens add their own entries; this token's next 3 codes are among them.
+            byte[] hashes = FromB64u((string)cache["cache"]);
+            Assert.Equal(4 + 20 * BitConverter.ToInt32(hashes, 0), hashes.Length);
+            var entries = Enumerable.Range(0, (hashes.Length - 4) / 20).Select(i => Convert.ToBase64String(hashes, 4 + 20 * i, 20)).ToList();
+            foreach (int counter in new[] { 1, 2, 3 })
+                Assert.Contains(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(Hotp(seed, counter)))), entries);
+            Assert.DoesNotContain(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(Hotp(seed, 4)))), entries);
+            Assert.True(server.Remote.ValidateCredentials("bob", (string)packet["password"]));
+            string keyFile = Path.Combine(server.Remote.WorkingDirectory, "GalteMex", "GalteMex Desktop Login", "Keys", "bob.key");
+            byte[] written = File.ReadAllBytes(keyFile);
+            Assert.Equal(24 + key.Exponent.Length + key.Modulus.Length, written.Length);
+
+            Reply refresh = server.Get("AnonVerifyOTPCached?username=bob&exp=!!!" + "&mod=" + B64u(key.Modulus) + "&totpSteps=5&hotpSteps=2");
+            Assert.Equal(200, refresh.Status);
+            Assert.Equal(4, ((Dictionary<string, object>)Details(refresh))["version"]);
+            Assert.Equal(written, File.ReadAllBytes(keyFile));
+            server.Remote.SetPublicSetting("AllowTokenCaching", new byte[] { 0 });
+            Assert.Equal(403, server.Get("AnonVerifyOTPCached?username=bob" + rsa).Status);
+        }
+
+        [Fact]
+        public void BlePairingChallengeAndResponse()
+        {
+            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexBLEToken", "ble-1", seed);
+            var first = (Dictionary<string, object>)Details(server.Get("AnonGenerateBLEHash?token=ble-1"));
+            string challenge = (string)first["challenge"];
+            Assert.Equal(B64u(new HMACSHA1(seed).ComputeHash(Encoding.ASCII.GetBytes("S" + challenge))), first["hash"]);
+            string response = B64u(new HMACSHA1(seed).ComputeHash(Encoding.ASCII.GetBytes("R" + challenge)));
+            Assert.Equal(200, server.Get("AnonVerifyBLEHashResponse?token=ble-1&response=" + response).Status);
+            Assert.Equal(401, server.Get("AnonVerifyBLEHashResponse?token=ble-1&response=" + response).Status);
+            server.Get("AnonGenerateBLEHash?token=ble-1");
+            Assert.Equal(401, server.Get("AnonVerifyBLEHashResponse?token=ble-1&response=" + response).Status);
+            Assert.Equal(404, server.Get("AnonGenerateBLEHash?token=none").Status);
+        }
+
+        /// <summary>
+        /// Self-assignment: only an unassigned token open to it is taken, by the OTP it shows.
+        /// </summary>
+        [Fact]
+        public void AnonAutoAssignmentFlow()
+        {
+            byte[] open = ServerSide.RandomBytes(20), closed = ServerSide.RandomBytes(20);
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-self", open, "galtemexEnableSelfAssignment", "1");
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-closed", closed);
+            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(open, 0)).Status);
+            Assert.Equal(200, server.Get("AnonAutoInit?session=s1&baseUname=GALTEMEX").Status);
+            Assert.Equal("initialised", Details(server.Get("AnonStatus?session=s1")));
+            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(closed, 0)).Status);
+            Assert.Null(server.Remote.TokenAttribute("hotp-closed", "galtemexUserID"));
+            Assert.Equal(200, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(open, 0)).Status);
+            Assert.Equal("assigned hotp-self", Details(server.Get("AnonStatus?session=s1")));
+            Assert.Equal(server.Remote.UserGuid("bob"), server.Remote.TokenAttribute("hotp-self", "galtemexUserID"));
+            Assert.Equal(404, server.Get("AnonStatus?session=unknown").Status);
+        }
     }
 }

@@ -36,7 +36,9 @@ namespace Security.Tests.Service
             }
         }
 
-        /// <summary>Runs the management calls in the order a tool would: returns what each gave.</summary>
+        /// <summary>
+        /// Runs each management call once, leaving the token assigned as it was: returns what each gave.
+        /// </summary>
         public string Manage(string endpoint, string userName, string tokenSerial)
         {
             var log = new StringWriter();
@@ -46,10 +48,10 @@ namespace Security.Tests.Service
                 string userId = client.GetUserGUID(userName);
                 log.WriteLine("guid " + userId);
                 log.WriteLine("list " + string.Join(",", client.ListTokens().Select(t => t.TokenSerial + "=" + t.AssignedUserId)));
-                client.AssignToken(tokenSerial, userId);
-                log.WriteLine("user " + string.Join(",", client.ListTokensForUser(userId).Select(t => t.TokenSerial)));
                 client.UnassignToken(tokenSerial);
                 log.WriteLine("unassigned " + string.Join(",", client.ListTokensForUser(userId).Select(t => t.TokenSerial)));
+                client.AssignToken(tokenSerial, userId);
+                log.WriteLine("user " + string.Join(",", client.ListTokensForUser(userId).Select(t => t.TokenSerial)));
                 NewSoftTokenInfo soft = client.CreateSoftToken();
                 log.WriteLine("soft " + soft.Token.TokenSerial + " " + soft.DownloadUrl);
                 client.DeleteToken(soft.Token.TokenSerial);

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Security.Cryptography;
 using GalteMex.ActiveDirectory.Library;
 
 namespace Security.Tests.Service
@@ -25,6 +26,14 @@ namespace Security.Tests.Service
             partition.GetRootTokensContainer().Import(record);
             IToken token = partition.GetTokens("(galtemexSerialNumber=" + serial + ")").Single();
             token.AssignTo(userGrabber.GetGUID(userName));
+        }
+
+        /// <summary>The key-encryption key and customer id for hosted soft tokens, as a KEK file import sets them.</summary>
+        public static void AddSoftTokenKek(GalteMexConfigurationSet configSet, string partitionDN)
+        {
+            TokensContainer root = configSet.GetPartition(partitionDN).GetRootTokensContainer();
+            root.Import(new HostedSoftTokensKeyImportRecord(TripleDES.Create().Key));
+            root.Import(new HostedSoftTokensKeyImportRecord("service-tests"));
         }
     }
 }

@@ -25,7 +25,6 @@ namespace Security.Tests.Service
         public readonly byte[] Seed = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
         public string TokenSerial { get { return "svc-" + Id; } }
         public MachineCertificates Certificates { get; private set; }
-        public X509Certificate2 ServerCertificate { get; private set; }
         public ServiceProcess Service { get; private set; }
         public string ClientConfig { get; private set; }
         public string AdamServer { get; private set; }
@@ -37,6 +36,20 @@ namespace Security.Tests.Service
             TestEnvironment.Init();
             previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", Path.Combine(TestEnvironment.Root, "service-directory-" + Id + ".ldif"));
+            Certificates = new MachineCertificates();
+            try
+            {
+                Prepare();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        private void Prepare()
+        {
             AdamServer = ServiceDirectory.InstanceHostAndPort;
             string partitionDN = InstallerStandIn.Installer.Install(AdamServer, TextWriter.Null);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
@@ -46,8 +59,7 @@ namespace Security.Tests.Service
                 key.SetValue("ADAM Server", AdamServer);
             }
 
-            Certificates = new MachineCertificates();
-            ServerCertificate = Certificates.Add("GalteMex API Server on tests-" + Id);
+            Certificates.Add("GalteMex API Server on tests-" + Id);
             X509Certificate2 manager = Certificates.Add("GalteMex API Client manage-" + Id);
             X509Certificate2 authenticator = Certificates.Add("GalteMex API Client auth-" + Id);
             using (var configSet = new GalteMexConfigurationSet(AdamServer))
@@ -55,6 +67,7 @@ namespace Security.Tests.Service
                 configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = manager.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true, AllowManagementCalls = true, TokensPartitionToIsolateIn = partitionDN });
                 configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = authenticator.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true });
                 ServiceDirectory.AddHotpToken(configSet, partitionDN, TokenSerial, Seed, ServiceDirectory.UserName);
+                ServiceDirectory.AddSoftTokenKek(configSet, partitionDN);
             }
 
             Service = new ServiceProcess(TestEnvironment.Root);
@@ -115,7 +128,8 @@ namespace Security.Tests.Service
 
         public void Dispose()
         {
-            Service.Dispose();
+            if (Service != null)
+                Service.Dispose();
             Certificates.Dispose();
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
         }
@@ -143,7 +157,9 @@ namespace Security.Tests.Service
                 string contentType;
                 string page = service.Get("ConfigHelp/html", out contentType);
                 Assert.StartsWith("text/html", contentType);
-                Assert.Contains(Convert.ToBase64String(fixture.ServerCertificate.RawData), page);
+                // The certificate the service found in LocalMachine\My ("GalteMex API Server" in its subject).
+                string encoded = page.Split(new[] { "encodedValue=&quot;" }, StringSplitOptions.None)[1].Split('&')[0];
+                Assert.Contains("GalteMex API Server", new X509Certificate2(Convert.FromBase64String(encoded)).Subject);
                 Assert.Contains("http://127.0.0.1:" + service.Port + "/GalteMex/Management/soap", page);
                 Assert.Contains("GalteMex.API.Authentication.IGalteMexAuthentication", page);
                 Assert.DoesNotContain("ClientConfig.xml", page);
@@ -209,13 +225,12 @@ namespace Security.Tests.Service
             {
                 string log = client.Manage("Manager", ServiceDirectory.UserName, fixture.TokenSerial);
                 string guid = log.Split('\n')[0].Substring("guid ".Length).Trim();
+                log = log.Replace("\r", "");
                 Assert.True(Guid.TryParse(guid, out _), log);
-                Assert.Contains(fixture.TokenSerial + "=" + guid, log);
-                Assert.Contains("user " + fixture.TokenSerial, log);
-                Assert.Contains("unassigned \n", log.Replace("\r", ""));
-                Assert.Contains("after delete False", log);
-                // Back to the user the other tests verify with.
-                client.Manage("Manager", ServiceDirectory.UserName, fixture.TokenSerial);
+                Assert.True(log.Contains(fixture.TokenSerial + "=" + guid), log);
+                Assert.True(log.Contains("user " + fixture.TokenSerial + "\n"), log);
+                Assert.True(log.Contains("unassigned \n"), log);
+                Assert.True(log.Contains("soft ") && log.Contains("after delete False"), log);
             }
             finally
             {

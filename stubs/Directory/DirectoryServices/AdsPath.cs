@@ -72,7 +72,7 @@ namespace System.DirectoryServices
 			var a = new Attr { Name = name };
 			foreach (object v in values)
 			{
-				if (v is byte[]) { a.Values.Add((byte[])v); a.Binary = true; }
+				if (v is byte[]) { a.Values.Add((byte[])((byte[])v).Clone()); a.Binary = true; }
 				else if (v is bool) a.Values.Add(Codec.Bytes((bool)v ? "TRUE" : "FALSE"));
 				else if (v is DateTime) a.Values.Add(Codec.Bytes(Codec.Time((DateTime)v)));
 				else if (v is Guid) { a.Values.Add(((Guid)v).ToByteArray()); a.Binary = true; }

@@ -73,7 +73,7 @@ namespace System.DirectoryServices.Protocols
 			var a = new DirectoryStandIn.Attr { Name = Name };
 			foreach (object v in List)
 			{
-				a.Values.Add(v as byte[] ?? Encoding.UTF8.GetBytes(v.ToString()));
+				a.Values.Add(v is byte[] ? (byte[])((byte[])v).Clone() : Encoding.UTF8.GetBytes(v.ToString()));
 				a.Binary |= v is byte[];
 			}
 			return a;

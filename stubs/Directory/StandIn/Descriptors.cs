@@ -24,7 +24,7 @@ namespace DirectoryStandIn
 		/// <summary>The descriptor with only the parts named by flags (what a read with SD flags returns).</summary>
 		public static byte[] Select(byte[] sd, int flags)
 		{
-			return (flags & All) == All ? sd : Merge(null, sd, flags);
+			return (flags & All) == All ? (byte[])sd.Clone() : Merge(null, sd, flags);
 		}
 
 		/// <summary>Takes the parts named by flags from the written descriptor and the others from the old one.</summary>

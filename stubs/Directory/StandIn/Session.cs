@@ -73,7 +73,12 @@ namespace DirectoryStandIn
 		/// <summary>Finds the object a DN names, incl. &lt;GUID=&gt;, &lt;SID=&gt; and &lt;WKGUID=guid,dn&gt;.</summary>
 		Entry Resolve(Data d, List<string> ncs, string dn, bool showDeleted)
 		{
-			dn = dn.Trim();
+			try { return ResolveDn(d, ncs, dn.Trim(), showDeleted); }
+			catch (Exception e) when (e is FormatException || e is ArgumentException) { throw LdapError.BadDn(dn); }
+		}
+
+		Entry ResolveDn(Data d, List<string> ncs, string dn, bool showDeleted)
+		{
 			if (dn.StartsWith("<", StringComparison.Ordinal) && dn.EndsWith(">", StringComparison.Ordinal))
 			{
 				string inner = dn.Substring(1, dn.Length - 2);

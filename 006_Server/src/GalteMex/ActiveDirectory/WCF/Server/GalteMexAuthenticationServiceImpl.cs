@@ -27,8 +27,8 @@ namespace GalteMex.ActiveDirectory.WCF.Server
     public partial class GalteMexAuthenticationServiceImpl : IGalteMexAuthentication, IGalteMexAuthenticationOverRawHttp, IDisposable
     {
         protected virtual void Dispose(bool disposing) {
-            // _domainAccess is static, so disposing any instance releases the native object for
-            // all of them.
+            // The domain access (the global catalog connection) is static, so disposing any
+            // instance releases it for all of them.
             if (disposing) {
                 ReleaseDomainAccess();
             }
