@@ -27,10 +27,10 @@ namespace IisHost
             // The module's base directory: <Program Files>\GalteMex\Exchange 2013 OWA Integration, on
             // Mono (no Program Files) that one name relative to the working directory.
             string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"GalteMex\Exchange 2013 OWA Integration");
-            if (!System.IO.Directory.Exists(settings))
+            if (!Directory.Exists(settings))
             {
-                System.IO.Directory.CreateDirectory(Path.Combine(settings, "Log"));
-                foreach (string file in System.IO.Directory.GetFiles(Path.Combine(exeFolder, "settings"), "*.config"))
+                Directory.CreateDirectory(Path.Combine(settings, "Log"));
+                foreach (string file in Directory.GetFiles(Path.Combine(exeFolder, "settings"), "*.config"))
                     File.Copy(file, Path.Combine(settings, Path.GetFileName(file)));
             }
 
@@ -54,7 +54,7 @@ namespace IisHost
                 ConfigurationFile = Path.Combine(site, "web.config"),
                 DynamicBase = Path.Combine(Path.GetTempPath(), Environment.UserName + "-temp-aspnet-iishost"),
             };
-            System.IO.Directory.CreateDirectory(setup.DynamicBase);
+            Directory.CreateDirectory(setup.DynamicBase);
             AppDomain domain = AppDomain.CreateDomain(id, null, setup);
             domain.SetData(".appDomain", "*");
             domain.SetData(".appPath", site.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);

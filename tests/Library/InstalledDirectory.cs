@@ -30,6 +30,8 @@ namespace Security.Tests.Library
                     store = Path.Combine(folder, "store.ldif");
                 }
                 Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", store);
+                foreach (string setting in new[] { "DIRECTORY_STANDIN_SEED", "DIRECTORY_STANDIN_DC", "DIRECTORY_STANDIN_GC", "DIRECTORY_STANDIN_HOSTS" })
+                    Environment.SetEnvironmentVariable(setting, null);
                 LogOnAs(Administrator);
                 if (install)
                     InstallerStandIn.Installer.Install(Instance, TextWriter.Null);

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 using Security.Tests.Server;
 using Xunit;
 
@@ -38,6 +39,8 @@ namespace Security.Tests.Owa
             File.WriteAllText(Path.Combine(settings, "Smtp.config"), AppSettings("ToAddress", "administrator@galtemex.test, alice@galtemex.test",
                 "FromAddress", "owa@galtemex.test", "SmtpServer", "127.0.0.1", "SmtpPort", Smtp.Port.ToString(),
                 "CredentialName", "owa", "CredentialPassword", "secret", "UseSSL", "False"));
+            // The module's own lockout (009's classes) reads the service's threshold.
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GalteMex\API Service", "Lockout Threshold", 3, RegistryValueKind.DWord);
             foreach (string user in new[] { "alice", "carol" })
             {
                 Server.Remote.AddToken("galtemexHOTPToken", "owa-" + user, Seed, "galtemexUserID", Server.Remote.UserGuid(user));

@@ -31,7 +31,10 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
 			_timer.Tick += delegate { UpdateButton(); };
 			UpdateButton();
 			if (nagSeconds > 0)
+			{
+				ControlBox = false;
 				_timer.Start();
+			}
 		}
 
 		bool Waiting { get { return DateTime.UtcNow < _until; } }
@@ -40,7 +43,6 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core
 		{
 			btnOK.Enabled = !Waiting;
 			btnOK.Text = Waiting ? string.Format("OK ({0})", (int)Math.Ceiling((_until - DateTime.UtcNow).TotalSeconds)) : "OK";
-			ControlBox = !Waiting;
 			if (!Waiting)
 				_timer.Stop();
 		}
