@@ -17,7 +17,7 @@ namespace GalteMex.ActiveDirectory.Library
         }
 
         // escapes the characters that carry meaning inside an LDAP search filter value
-        internal static string EscapeLdapFilterValue(string value)
+        public static string EscapeLdapFilterValue(string value)
         {
             // Null passes through unchanged.
             if (value == null)

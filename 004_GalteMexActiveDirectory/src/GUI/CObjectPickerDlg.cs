@@ -114,26 +114,8 @@ namespace GalteMex.ActiveDirectory.GUI
             if (allowContacts)
                 kinds.Append("(objectClass=contact)");
 
-            string value = EscapeFilterValue(name.Trim());
+            string value = GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(name.Trim());
             return string.Format("(&(|{0})(|(cn={1}*)(sAMAccountName={1}*)(displayName={1}*)))", kinds, value);
-        }
-
-        private static string EscapeFilterValue(string value)
-        {
-            var escaped = new StringBuilder(value.Length);
-            foreach (char ch in value)
-            {
-                switch (ch)
-                {
-                    case '\\': escaped.Append(@"\5c"); break;
-                    case '*': escaped.Append(@"\2a"); break;
-                    case '(': escaped.Append(@"\28"); break;
-                    case ')': escaped.Append(@"\29"); break;
-                    case '\0': escaped.Append(@"\00"); break;
-                    default: escaped.Append(ch); break;
-                }
-            }
-            return escaped.ToString();
         }
 
         private static string KindOf(SearchResult result)

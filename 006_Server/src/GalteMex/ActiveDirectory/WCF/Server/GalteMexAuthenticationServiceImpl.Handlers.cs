@@ -270,24 +270,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             return ConfigSet.GetPartition(dn);
         }
 
-        private static string EscapeFilterValue(string value)
-        {
-            StringBuilder escaped = new StringBuilder(value.Length);
-            foreach (char ch in value)
-            {
-                switch (ch)
-                {
-                    case '\\': escaped.Append("\\5c"); break;
-                    case '*': escaped.Append("\\2a"); break;
-                    case '(': escaped.Append("\\28"); break;
-                    case ')': escaped.Append("\\29"); break;
-                    case '\0': escaped.Append("\\00"); break;
-                    default: escaped.Append(ch); break;
-                }
-            }
-            return escaped.ToString();
-        }
-
         /// <summary>Tokens assigned to a user id, as primary or additional user.</summary>
         private static string UserFilter(string userId)
         {
@@ -305,10 +287,10 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         {
             Guid guid;
             if (!Guid.TryParse(token, out guid))
-                return "(galtemexSerialNumber=" + EscapeFilterValue(token) + ")";
+                return "(galtemexSerialNumber=" + GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(token) + ")";
             StringBuilder filter = new StringBuilder("(|(objectGuid=");
             filter.AppendLdapClause(guid.ToByteArray());
-            filter.Append(")(galtemexSerialNumber=" + EscapeFilterValue(token) + "))");
+            filter.Append(")(galtemexSerialNumber=" + GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(token) + "))");
             return filter.ToString();
         }
 
@@ -337,7 +319,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
 
         private static List<IToken> TokensOf(GalteMexPartition partition, User user, string usertype)
         {
-            string filter = usertype == "token" ? "(galtemexSerialNumber=" + EscapeFilterValue(user.Id) + ")" : UserFilter(user.Id);
+            string filter = usertype == "token" ? "(galtemexSerialNumber=" + GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(user.Id) + ")" : UserFilter(user.Id);
             return partition.GetTokens(filter).ToList();
         }
 
@@ -482,7 +464,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                         filter = UserFilter(userId);
                         break;
                     case TokenLookupKeyType.TokenSerial:
-                        filter = "(galtemexSerialNumber=" + EscapeFilterValue(key) + ")";
+                        filter = "(galtemexSerialNumber=" + GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(key) + ")";
                         break;
                     default:
                         filter = TokenFilter(key);
@@ -866,7 +848,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 if (string.IsNullOrEmpty(items["serial"]))
                     return Fail("A serial is required", HttpStatusCode.BadRequest);
                 int count;
-                string listing = PartitionFor(session, null).GetTokenListing("(galtemexSerialNumber=" + EscapeFilterValue(items["serial"]) + ")", GalteMexPartition.ListingFormat.NameAndSerial, out count);
+                string listing = PartitionFor(session, null).GetTokenListing("(galtemexSerialNumber=" + GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(items["serial"]) + ")", GalteMexPartition.ListingFormat.NameAndSerial, out count);
                 return count == 0 ? Fail("Token not found", HttpStatusCode.NotFound) : Ok(new JavaScriptSerializer().DeserializeObject(listing));
             });
         }
