@@ -44,8 +44,9 @@ namespace Security.Tests.Server
 
         public void Dispose()
         {
+            // The domain is not unloaded: Mono's WCF listener loop outlives host.Close(), and it
+            // crashes the process when its domain is gone.
             Remote.Stop();
-            AppDomain.Unload(domain);
         }
 
         public Reply Get(string pathAndQuery)
