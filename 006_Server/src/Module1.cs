@@ -263,7 +263,8 @@ internal partial class Module1
         {
             throw new ArgumentException("User name does not form a key file name.", "username");
         }
-        FileStream file = null;
+        byte[] exponent;
+        byte[] modulus;
         try
         {
             // Turns base64url into standard base64 and pads to a multiple of 4. For example a
@@ -278,11 +279,18 @@ internal partial class Module1
             {
                 mod = mod + "=";
             }
-            byte[] exponent = Convert.FromBase64String(exp);
-            byte[] modulus = Convert.FromBase64String(mod);
-            // FileMode.Create truncates any existing key file, so it is opened only once both
-            // values have decoded; a bad exponent or modulus leaves the old key file as it was.
-            file = new FileStream(keyPath, FileMode.Create);
+            exponent = Convert.FromBase64String(exp);
+            modulus = Convert.FromBase64String(mod);
+        }
+        catch (Exception)
+        {
+            return;
+        }
+        // FileMode.Create truncates any existing key file, so it is opened only once both
+        // values have decoded; a bad exponent or modulus leaves the old key file as it was.
+        FileStream file = new FileStream(keyPath, FileMode.Create);
+        try
+        {
             byte[] buffer = new byte[4];
             WriteIntLittleEndian(1129534541, ref buffer);
             file.Write(buffer, 0, 4);
@@ -302,22 +310,10 @@ internal partial class Module1
         catch (Exception)
         {
         }
-        if (file != null)
-        {
-            file.Close();
-        }
+        file.Close();
     }
 
-    /// <summary>
-    /// Callback of the one-shot waits registered on s_dummyEvent, which is never signalled: the
-    /// wait ends by timeout and the state, the expiry of a challenge or session, is run.
-    /// </summary>
     internal static void HandleTimerTimeout(object state, bool timedOut)
     {
-        Action expire = state as Action;
-        if (timedOut && expire != null)
-        {
-            expire();
-        }
     }
 }

@@ -391,9 +391,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 }
 
                 // Set the permissions of new role on the new directory entry
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.View_Tokens, true);
                 PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.View_Tokens, true);
                 PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, roleName, PermissionsHelper.AvailablePermissions.Basic_Permissions, true);
 
                 // Refresh the list of roles
@@ -456,7 +456,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 // First we need to remove all the permissions associated with this role!!!
 
                 // Remove permissions from the generic GalteMex containers!!!
-                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
+                PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.View_Tokens, false);
                 PermissionsHelper.UpdatePermissions(log, serverPrefix, null, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
 
                 using (DirectoryEntry configurationRolesDirEntry = new DirectoryEntry(serverPrefix + @"CN=Roles," + ccname))
@@ -476,7 +476,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 {
                     lastPartitionDN = partitionDNsEnumerator.Current.DN;
                     // Remove permissions from every GalteMex container!!!
-                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
+                    PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.View_Tokens, false);
                     PermissionsHelper.UpdatePermissions(log, serverPrefix, lastPartitionDN, selectedRole, PermissionsHelper.AvailablePermissions.Basic_Permissions, false);
                     using (DirectoryEntry applicationRolesDirEntry = new DirectoryEntry(serverPrefix + string.Format("CN=Roles,{0}",lastPartitionDN)))
                     {

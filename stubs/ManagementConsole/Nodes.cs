@@ -8,10 +8,10 @@ using System.Collections.ObjectModel;
 namespace Microsoft.ManagementConsole
 {
 	[Flags]
-	public enum StandardVerbs { None = 0, Copy = 1, Paste = 2, Delete = 4, Properties = 8, Rename = 16, Refresh = 32, Print = 64, Cut = 128 }
+	public enum StandardVerbs { None = 0, Copy = 1, Paste = 2, Delete = 4, Properties = 8, Rename = 16, Refresh = 32, Cut = 128 }
 
 	/// <summary>Members as the snap-ins spell them.</summary>
-	public enum DragAndDropVerb { None, Copy, Move }
+	public enum DragAndDropVerb { Copy = 1, Move = 2 }
 
 	public abstract class Node
 	{
@@ -96,7 +96,6 @@ namespace Microsoft.ManagementConsole
 		internal ScopeNodeCollection(ScopeNode parent) { this.parent = parent; }
 
 		public int Count { get { return items.Count; } }
-		public ScopeNode this[int index] { get { return items[index]; } }
 		public void Add(ScopeNode node) { Insert(items.Count, node); }
 		public void AddRange(ScopeNode[] nodes) { foreach (ScopeNode n in nodes) Add(n); }
 		public void Insert(int index, ScopeNode node) { items.Insert(index, node); node.Parent = parent; }
@@ -106,10 +105,7 @@ namespace Microsoft.ManagementConsole
 		IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
 	}
 
-	public sealed class ResultNodeCollection : Collection<ResultNode>
-	{
-		public void AddRange(ResultNode[] nodes) { foreach (ResultNode n in nodes) Add(n); }
-	}
+	public sealed class ResultNodeCollection : Collection<ResultNode> { }
 
 	// ---- shared data (what a node or a selection publishes, e.g. for cut/paste) ----
 
@@ -147,14 +143,12 @@ namespace Microsoft.ManagementConsole
 			SharedDataItem item;
 			return items.TryGetValue(clipboardFormatId, out item) ? item : null;
 		}
-		public void Remove(string clipboardFormatId) { items.Remove(clipboardFormatId); }
 	}
 
 	public sealed class WritableSharedDataItem : SharedDataItemBase
 	{
 		internal byte[] Data;
-		public WritableSharedDataItem(string clipboardFormatId, bool requiresCallback) : base(clipboardFormatId) { RequiresCallback = requiresCallback; }
-		public bool RequiresCallback { get; private set; }
+		public WritableSharedDataItem(string clipboardFormatId, bool requiresCallback) : base(clipboardFormatId) { }
 		public void SetData(byte[] data) { Data = data; }
 	}
 
@@ -203,7 +197,6 @@ namespace Microsoft.ManagementConsole
 	public class Action : ActionsPaneExtendedItem
 	{
 		public Action() : base(null, null) { }
-		public Action(string displayName, string description) : base(displayName, description) { }
 	}
 
 	/// <summary>Synchronous action: the console raises Triggered, then calls the owner's OnSyncAction.</summary>

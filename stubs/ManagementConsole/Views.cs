@@ -7,12 +7,12 @@ using System.Windows.Forms;
 
 namespace Microsoft.ManagementConsole
 {
-	public enum MessageViewIcon { None, Error, Information, Custom }
+	public enum MessageViewIcon { Error = 1, Information = 2, Custom = 3 }
 	public enum MmcListViewMode { Report, LargeIcon }
 
 	/// <summary>Members as the snap-ins spell them.</summary>
 	[Flags]
-	public enum MmcListViewOptions { None = 0, SingleSelect = 1, ExcludeScopeNodes = 2, MultiSelect = 4 }
+	public enum MmcListViewOptions { SingleSelect = 1, ExcludeScopeNodes = 2, MultiSelect = 4 }
 
 	public abstract class ViewDescription
 	{
@@ -141,21 +141,16 @@ namespace Microsoft.ManagementConsole
 	public sealed class SelectionData
 	{
 		internal SelectionData() { Clear(); }
-		public object SelectionObject { get; private set; }
-		public bool MultiSelection { get; private set; }
 		public ActionsPaneItemCollection ActionsPaneItems { get; private set; }
 		public StandardVerbs EnabledStandardVerbs { get; set; }
 		public WritableSharedData SharedData { get; private set; }
 
 		public void Update(object selectionObject, bool multiSelection, Guid[] nodeTypes, WritableSharedData sharedData)
 		{
-			SelectionObject = selectionObject;
-			MultiSelection = multiSelection;
 			SharedData = sharedData ?? new WritableSharedData();
 		}
 		public void Clear()
 		{
-			SelectionObject = null;
 			ActionsPaneItems = new ActionsPaneItemCollection();
 			EnabledStandardVerbs = StandardVerbs.None;
 			SharedData = new WritableSharedData();

@@ -10,8 +10,8 @@ namespace System.Net.Radius
 {
 	public enum RadiusCode : byte
 	{
-		ACCESS_REQUEST = 1, ACCESS_ACCEPT = 2, ACCESS_REJECT = 3, ACCOUNTING_REQUEST = 4, ACCOUNTING_RESPONSE = 5,
-		ACCESS_CHALLENGE = 11, STATUS_SERVER = 12, STATUS_CLIENT = 13
+		// the request sent and the answers to it, whose names 016 shows
+		ACCESS_REQUEST = 1, ACCESS_ACCEPT = 2, ACCESS_REJECT = 3, ACCESS_CHALLENGE = 11
 	}
 
 	public class RadiusPacket

@@ -9,8 +9,6 @@ namespace CristiPotlog.Controls
 	public enum WizardPageStyle
 	{
 		Standard,
-		Welcome,
-		Finish,
 		Custom
 	}
 

@@ -32,10 +32,13 @@ namespace Security.Tests.AdSnapIn
         private readonly StringWriter output = new StringWriter();
         private readonly MmcConsole console = new MmcConsole();
         private readonly GalteMexConfigurationSet configSet;
+        private readonly string previousStore, previousUser;
 
         public AdSnapInTests()
         {
             TestEnvironment.Init();
+            previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
+            previousUser = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_USER");
             lock (sync)
             {
                 if (!log4net.LogManager.GetRepository().Configured)
@@ -58,6 +61,8 @@ namespace Security.Tests.AdSnapIn
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 f.Dispose();
             configSet.Dispose();
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_USER", previousUser);
         }
 
         /// <summary>Loads the snap-in as AD Users and Computers would, answering the licensing warning (unlicensed) a load shows.</summary>
@@ -237,7 +242,26 @@ namespace Security.Tests.AdSnapIn
             string file = Path.Combine(TestEnvironment.Root, id + "-assign.csv");
             File.WriteAllText(file, serial + ",alice\r\n");
             Load();
-            Run("select:" + Root, "action:Import...", "set:txtFileName=" + file, "click:btnNext", "wait:3", "click:btnNext", "click:btnCancel");
+            // The import runs in the background: once the wizard shows its results, a timer answers it (wait:60 bounds the wait).
+            var poll = new System.Windows.Forms.Timer { Interval = 50 };
+            poll.Tick += delegate
+            {
+                Control summary = Application.OpenForms.OfType<GalteMex.ActiveDirectory.GUI.Import.ImportTokensWizard>().SelectMany(f => f.Controls.Find("lblSummary", true)).FirstOrDefault();
+                if (summary == null || !summary.Visible)
+                    return;
+                poll.Stop();
+                console.Execute("click:btnNext");
+                console.Execute("click:btnCancel");
+            };
+            poll.Start();
+            try
+            {
+                Run("select:" + Root, "action:Import...", "set:txtFileName=" + file, "click:btnNext", "wait:60");
+            }
+            finally
+            {
+                poll.Dispose();
+            }
             Assert.Equal(Alice, new Guid(Token(serial).AssignedUserId));
             Assert.Contains("Alice Smith", console.Rows.Single(r => r.DisplayName == serial).SubItemDisplayNames[1]);
         }
@@ -329,7 +353,7 @@ namespace Security.Tests.AdSnapIn
             configSet.SetPublicSetting("SoftTokenLinkExpiry", BitConverter.GetBytes(1441u));
             string template = Path.Combine(TestEnvironment.Root, id + "-sms.xml");
             File.WriteAllText(template, "<sms><to/><text/></sms>");
-            int port = FreePort();
+            int port = TestNet.FreePort();
             using (var listener = new HttpListener())
             using (RegistryKey sms = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\Hosted SMS"))
             {
@@ -368,15 +392,6 @@ namespace Security.Tests.AdSnapIn
                     configSet.SetPublicSetting("SoftTokenLinkBase", null);
                 }
             }
-        }
-
-        private static int FreePort()
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>J12: searches by serial (started from the root, which then shows the Search node) and by user.</summary>

@@ -64,6 +64,11 @@ namespace Security.Tests.Core
             finally
             {
                 AppDomain.Unload(domain);
+                using (var key = Registry.LocalMachine.CreateSubKey(@"Software\GalteMex\API Service"))
+                {
+                    key.DeleteValue("Lockout Threshold", false);
+                    key.DeleteValue("Lockout Timeframe", false);
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using GalteMex.ActiveDirectory.Library;
 
 namespace Security.Tests.Library
@@ -16,12 +17,15 @@ namespace Security.Tests.Library
 
         private static readonly object sync = new object();
         private static string store;
+        private static readonly string[] settings = { "DIRECTORY_STANDIN_STORE", "DIRECTORY_STANDIN_USER", "DIRECTORY_STANDIN_SEED", "DIRECTORY_STANDIN_DC", "DIRECTORY_STANDIN_GC", "DIRECTORY_STANDIN_HOSTS" };
 
-        public static void Use()
+        /// <summary>Returns the stand-in settings it replaces, for Restore.</summary>
+        public static string[] Use()
         {
             lock (sync)
             {
                 TestEnvironment.Init();
+                string[] previous = settings.Select(Environment.GetEnvironmentVariable).ToArray();
                 bool install = store == null;
                 if (install)
                 {
@@ -35,7 +39,14 @@ namespace Security.Tests.Library
                 LogOnAs(Administrator);
                 if (install)
                     InstallerStandIn.Installer.Install(Instance, TextWriter.Null);
+                return previous;
             }
+        }
+
+        public static void Restore(string[] previous)
+        {
+            for (int i = 0; i < settings.Length; i++)
+                Environment.SetEnvironmentVariable(settings[i], previous[i]);
         }
 
         /// <summary>The stand-in's "logged-on user" (identity of binds without credentials).</summary>

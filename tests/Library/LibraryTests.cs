@@ -19,23 +19,22 @@ namespace Security.Tests.Library
     /// the installer start; then the error paths they rest on.
     /// </summary>
     [Collection("Serial")]
-    public class LibraryTests
+    public class LibraryTests : IDisposable
     {
         private const string Instance = InstalledDirectory.Instance;
         private static readonly SecurityIdentifier AliceSid = new SecurityIdentifier("S-1-5-21-1004336348-1177238915-682003330-1104");
         private static readonly ILog log = LogManager.GetLogger(typeof(LibraryTests));
 
+        private readonly string[] previousSettings;
+
         public LibraryTests()
         {
-            InstalledDirectory.Use();
+            previousSettings = InstalledDirectory.Use();
         }
 
-        private static byte[] RandomBytes(int count)
+        public void Dispose()
         {
-            byte[] bytes = new byte[count];
-            using (var rng = new RNGCryptoServiceProvider())
-                rng.GetBytes(bytes);
-            return bytes;
+            InstalledDirectory.Restore(previousSettings);
         }
 
         private static string NewSerial()
@@ -346,7 +345,7 @@ namespace Security.Tests.Library
             {
                 // A second certificate on the installation keypair makes its hash unreadable.
                 string keypairDN = "CN=Installation Keypair,CN=Keys,CN=GalteMex,CN=Services," + configSet.ConfigurationDN;
-                byte[] extra = RandomBytes(16);
+                byte[] extra = TestOtp.RandomBytes(16);
                 configSet.Connection.SendRequest(new ModifyRequest(keypairDN, DirectoryAttributeOperation.Add, "galtemexPublicKey", extra));
                 LicensingStatus status;
                 try
@@ -370,7 +369,7 @@ namespace Security.Tests.Library
             using (var configSet = new GalteMexConfigurationSet(Instance))
             {
                 TokensContainer mobile = InstalledDirectory.Partition(configSet).GetRootTokensContainer().GetSubcontainers().Single(c => c.IsMobileSoftTokensContainer);
-                byte[] kek = RandomBytes(24);
+                byte[] kek = TestOtp.RandomBytes(24);
                 mobile.Import(new SoftTokensKekImportRecord(kek));
                 mobile.Import(new SoftTokensKekImportRecord("customer-6"));
                 using (var v6 = new SoftTokenGeneratorV6(mobile))
@@ -387,7 +386,7 @@ namespace Security.Tests.Library
                     Assert.Equal("customer-5", generator.KekCustomerId);
                     Assert.False(generator.KekBytes.BytesEqual(SoftTokenGenerator.DemoKEK));
 
-                    byte[] seed = RandomBytes(20);
+                    byte[] seed = TestOtp.RandomBytes(20);
                     Guid serial = Guid.NewGuid();
                     generator.CreateUnassignedTokenForHostedDownload(seed, serial, false, true);
                     IToken token = Load(mobile, serial.ToString("D"));
@@ -397,7 +396,7 @@ namespace Security.Tests.Library
 
                     Guid requestId = Guid.NewGuid();
                     string alice = userGrabber.GetGUID("alice");
-                    generator.CreateActivatedTokenForHostedDownload(new Guid(alice), RandomBytes(20), requestId, false, "1234", false, false, null);
+                    generator.CreateActivatedTokenForHostedDownload(new Guid(alice), TestOtp.RandomBytes(20), requestId, false, "1234", false, false, null);
                     IToken activated = Load(mobile, requestId.ToString("D"));
                     Assert.Equal("alice", activated.AssignedUser.AccountName);
                     Assert.True(activated.IsPinSet);
@@ -423,11 +422,11 @@ namespace Security.Tests.Library
                 TokensContainer container = InstalledDirectory.NewContainer(configSet);
                 string softCryptoDN = "CN=SoftCrypto,CN=Keys,CN=GalteMex,CN=Services," + configSet.ConfigurationDN;
                 configSet.Connection.SendRequest(new AddRequest(softCryptoDN, "galtemexKey"));
-                byte[] key = RandomBytes(32);
+                byte[] key = TestOtp.RandomBytes(32);
                 container.Import(new SoftCryptoKeyImportRecord(key));
                 try
                 {
-                    byte[] seed = RandomBytes(20);
+                    byte[] seed = TestOtp.RandomBytes(20);
                     Guid serial;
                     using (var generator = new SoftTokenGenerator(container))
                         serial = generator.CreateActivatedTokenForApi(seed);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -25,7 +24,7 @@ namespace Security.Tests.Owa
         public readonly ServerFixture Server = new ServerFixture();
         public readonly SmtpSink Smtp = new SmtpSink();
         public readonly string Url;
-        public readonly string DeadServer = "http://127.0.0.1:" + FreePort() + "/GalteMex/Authentication/";
+        public readonly string DeadServer = "http://127.0.0.1:" + TestNet.FreePort() + "/GalteMex/Authentication/";
         private readonly string settings;
         private readonly Process host;
         private readonly Dictionary<string, long> counters = new Dictionary<string, long>();
@@ -41,16 +40,21 @@ namespace Security.Tests.Owa
                 "CredentialName", "owa", "CredentialPassword", "secret", "UseSSL", "False"));
             // The module's own lockout (009's classes) reads the service's threshold.
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GalteMex\API Service", "Lockout Threshold", 3, RegistryValueKind.DWord);
-            foreach (string user in new[] { "alice", "carol" })
+            foreach (string user in new[] { "alice", "bob", "carol" })
             {
                 Server.Remote.AddToken("galtemexHOTPToken", "owa-" + user, Seed, "galtemexUserID", Server.Remote.UserGuid(user));
                 counters[user] = 0;
             }
-            Url = "http://127.0.0.1:" + FreePort() + "/";
+            Url = "http://127.0.0.1:" + TestNet.FreePort() + "/";
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IisHost.exe");
             host = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Url) { WorkingDirectory = work, UseShellExecute = false });
             for (int i = 0; i < 300 && Get("owa/auth.owa") != 200; i++)
                 Thread.Sleep(100);
+            if (Get("owa/auth.owa") != 200)
+            {
+                Dispose();
+                throw new InvalidOperationException("the IIS stand-in (IisHost.exe) did not answer on " + Url + " within 30 s");
+            }
         }
 
         public void Dispose()
@@ -59,15 +63,8 @@ namespace Security.Tests.Owa
                 host.Kill();
             Smtp.Dispose();
             Server.Dispose();
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
+                key.DeleteValue("Lockout Threshold", false);
         }
 
         private static string AppSettings(params string[] pairs)
@@ -84,12 +81,7 @@ namespace Security.Tests.Owa
         /// <summary>The next HOTP (RFC 4226) of the user's token.</summary>
         public string RightOtp(string user)
         {
-            byte[] message = BitConverter.GetBytes(counters[user]++);
-            Array.Reverse(message);
-            byte[] hash = new HMACSHA1(Seed).ComputeHash(message);
-            int offset = hash[19] & 0x0f;
-            int binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
-            return (binary % 1000000).ToString("D6");
+            return TestOtp.Hotp(Seed, counters[user]++);
         }
 
         /// <summary>
@@ -267,22 +259,25 @@ namespace Security.Tests.Owa
             Assert.Equal(Tuple.Create(200, "logon accepted for HealthMailbox0a1b2c"), owa.Post("owa/auth.owa", form, "AMProbe/Local/ClientAccess (MSEXCHMON; ACTIVEMONITORING)"));
         }
 
-        /// <summary>O3: settings saved by rename are reloaded: with no reachable server the right OTP fails, then passes again.</summary>
+        /// <summary>
+        /// O3: settings saved by rename are reloaded: with no reachable server the right OTP fails, then passes again.
+        /// It logs on as bob, whom no other test fails, so the final logon does not depend on other tests' lockout counts.
+        /// </summary>
         [Fact]
         public void SettingsChangeReloads()
         {
             try
             {
                 owa.SaveSettings(true, "LogLevel", "Info", "ApiServers", owa.DeadServer);
-                string otp = owa.RightOtp("alice");
-                Assert.Equal(302, owa.Logon("alice", otp).Item1);
-                Assert.Contains("OTP verification failed for user alice. Network connectivity problem", owa.Log);
+                string otp = owa.RightOtp("bob");
+                Assert.Equal(302, owa.Logon("bob", otp).Item1);
+                Assert.Contains("OTP verification failed for user bob. Network connectivity problem", owa.Log);
             }
             finally
             {
                 owa.SaveSettings(true, "LogLevel", "Info", "ApiServers", owa.DeadServer + "," + owa.Server.BaseUrl);
             }
-            Assert.Equal(200, owa.Logon("alice", owa.RightOtp("alice")).Item1);
+            Assert.Equal(200, owa.Logon("bob", owa.RightOtp("bob")).Item1);
         }
 
         /// <summary>

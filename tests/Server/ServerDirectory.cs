@@ -3,7 +3,6 @@ using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices.Protocols;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using GalteMex.ActiveDirectory.Library;
 using InstallerStandIn;
 using Microsoft.Win32;
@@ -19,6 +18,7 @@ namespace Security.Tests.Server
         public const string Instance = "localhost:50000";
         private GalteMexConfigurationSet configSet;
         private string previousDirectory;
+        private string previousStore;
 
         private void PrepareDirectory(string root)
         {
@@ -29,6 +29,7 @@ namespace Security.Tests.Server
             Environment.CurrentDirectory = folder;
             string store = Path.Combine(folder, "store.ldif");
             File.Delete(store);
+            previousStore = Environment.GetEnvironmentVariable("DIRECTORY_STANDIN_STORE");
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", store);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
             {
@@ -44,24 +45,16 @@ namespace Security.Tests.Server
             configSet = new GalteMexConfigurationSet(Instance);
             // With a SoftCrypto key, imported seeds are stored AES-encrypted (TokensContainer.Import).
             AddRequest softCrypto = new AddRequest("CN=SoftCrypto,CN=Keys,CN=GalteMex,CN=Services," + configSet.ConfigurationDN, "galtemexKey");
-            softCrypto.Attributes.Add(new DirectoryAttribute("galtemexBlob", RandomBytes(32)));
+            softCrypto.Attributes.Add(new DirectoryAttribute("galtemexBlob", TestOtp.RandomBytes(32)));
             configSet.Connection.SendRequest(softCrypto);
             TokensContainer tokens = Partition.GetRootTokensContainer();
-            tokens.Import(new HostedSoftTokensKeyImportRecord(RandomBytes(24)));
+            tokens.Import(new HostedSoftTokensKeyImportRecord(TestOtp.RandomBytes(24)));
             tokens.Import(new HostedSoftTokensKeyImportRecord("customer-1"));
         }
 
         private GalteMexPartition Partition
         {
             get { return configSet.Partitions.First(); }
-        }
-
-        public static byte[] RandomBytes(int count)
-        {
-            byte[] data = new byte[count];
-            using (var rng = new RNGCryptoServiceProvider())
-                rng.GetBytes(data);
-            return data;
         }
 
         /// <summary>
@@ -116,6 +109,23 @@ namespace Security.Tests.Server
                 new GalteMex.ActiveDirectory.Library.Licensing.Licensing(configSet).UpdateLicensingStatus();
             else
                 configSet.Connection.SendRequest(new ModifyRequest("CN=License,CN=GalteMex,CN=Services," + configSet.ConfigurationDN, DirectoryAttributeOperation.Replace, "galtemexLicensingStatus"));
+        }
+
+        /// <summary>Clears the user's failure count in the server's AppDomain (009's LockoutManager).</summary>
+        public void ClearLockout(string user)
+        {
+            GalteMex.API.Library.LockoutManager.ClearLockout(user);
+        }
+
+        /// <summary>Puts back the store setting and removes the lockout values PrepareDirectory wrote.</summary>
+        private void RestoreDirectory()
+        {
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
+            {
+                key.DeleteValue("Lockout Threshold", false);
+                key.DeleteValue("Lockout Timeframe", false);
+            }
         }
 
         public bool ValidateCredentials(string user, string password)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
@@ -103,12 +102,7 @@ namespace Security.Tests.Server
         public string Start(string root)
         {
             PrepareDirectory(root);
-            int port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string baseUrl = "http://127.0.0.1:" + port + "/";
+            string baseUrl = "http://127.0.0.1:" + TestNet.FreePort() + "/";
             host = new WebServiceHost(typeof(GalteMexAuthenticationServiceImpl), new Uri(baseUrl));
             host.AddServiceEndpoint(typeof(IGalteMexAuthenticationOverRawHttp), new WebHttpBinding(), "");
             host.Open();
@@ -121,6 +115,7 @@ namespace Security.Tests.Server
                 host.Close();
             if (previousDirectory != null)
                 Environment.CurrentDirectory = previousDirectory;
+            RestoreDirectory();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -30,16 +29,6 @@ namespace Security.Tests.Server
         }
 
         #region helpers
-        private static string Hotp(byte[] key, long counter, int digits = 6)
-        {
-            byte[] message = BitConverter.GetBytes(counter);
-            Array.Reverse(message);
-            byte[] hash = new HMACSHA1(key).ComputeHash(message);
-            int offset = hash[19] & 0x0f;
-            long binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
-            return (binary % (long)Math.Pow(10, digits)).ToString().PadLeft(digits, '0');
-        }
-
         private static long UnixNow
         {
             get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }
@@ -85,7 +74,7 @@ namespace Security.Tests.Server
 
         private string ManagementSession()
         {
-            byte[] key = ServerSide.RandomBytes(32);
+            byte[] key = TestOtp.RandomBytes(32);
             string name = "manager-" + Guid.NewGuid().ToString("N");
             server.Remote.AddApiClient(name, key, true);
             return OpenSession(name, key);
@@ -100,11 +89,7 @@ namespace Security.Tests.Server
 
             public Site(Func<HttpListenerRequest, string, string> answer)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Url = "http://127.0.0.1:" + port + "/";
+                Url = "http://127.0.0.1:" + TestNet.FreePort() + "/";
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 new Thread(() =>
@@ -180,6 +165,7 @@ namespace Security.Tests.Server
         [Fact]
         public void TotpVectorWithEpochDriftAndReplay()
         {
+            server.Remote.ClearLockout("bob");
             long epoch = UnixNow - 1234567890 - 30;
             server.Remote.AddToken("galtemexTOTPToken", "totp-bob", RfcSeed, "galtemexUserID", server.Remote.UserGuid("bob"),
                 "galtemexTimeStep", "30", "galtemexEpoch", epoch.ToString());
@@ -192,7 +178,7 @@ namespace Security.Tests.Server
         [Fact]
         public void BlankOtpAllowedOnlyForUsersWithoutTokens()
         {
-            server.Remote.AddToken("galtemexHOTPToken", "hotp-blank", ServerSide.RandomBytes(20), "galtemexUserID", "raw-with-token");
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-blank", TestOtp.RandomBytes(20), "galtemexUserID", "raw-with-token");
             Assert.Equal(200, server.Get("anonVerifyBlankOTP?username=Administrator").Status);
             Assert.Equal(401, server.Get("anonVerifyBlankOTP?username=raw-with-token&usertype=raw").Status);
             Assert.Equal(200, server.Get("anonVerifyBlankOTP?username=raw-without-token&usertype=raw").Status);
@@ -206,7 +192,7 @@ namespace Security.Tests.Server
         [Fact]
         public void SessionsGuardProtectedCalls()
         {
-            byte[] key = ServerSide.RandomBytes(32);
+            byte[] key = TestOtp.RandomBytes(32);
             server.Remote.AddApiClient("client-a", key, false);
             Reply refused = server.Get("getVersion");
             Assert.Equal(403, refused.Status);
@@ -225,24 +211,24 @@ namespace Security.Tests.Server
         [Fact]
         public void VerifyChecksOtpAndDomainPassword()
         {
-            byte[] seed = ServerSide.RandomBytes(20);
+            byte[] seed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexHOTPToken", "hotp-carol", seed, "galtemexUserID", server.Remote.UserGuid("carol"));
             string session = ManagementSession();
-            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&otp=" + Hotp(seed, 0) + "&password=" + Q("Carol#2024")).Status);
-            Reply wrong = server.Get("verify?session=" + session + "&username=carol&otp=" + Hotp(seed, 1) + "&password=wrong");
+            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&otp=" + TestOtp.Hotp(seed, 0) + "&password=" + Q("Carol#2024")).Status);
+            Reply wrong = server.Get("verify?session=" + session + "&username=carol&otp=" + TestOtp.Hotp(seed, 1) + "&password=wrong");
             Assert.Equal(401, wrong.Status);
             Assert.Equal("Invalid password", Details(wrong));
-            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&usertype=GALTEMEX&otp=" + Hotp(seed, 2)).Status);
-            Assert.Equal(403, server.Get("verify?username=carol&otp=" + Hotp(seed, 3)).Status);
+            Assert.Equal(200, server.Get("verify?session=" + session + "&username=carol&usertype=GALTEMEX&otp=" + TestOtp.Hotp(seed, 2)).Status);
+            Assert.Equal(403, server.Get("verify?username=carol&otp=" + TestOtp.Hotp(seed, 3)).Status);
         }
 
         [Fact]
         public void TokenManagementOverRest()
         {
             string s = "session=" + ManagementSession();
-            byte[] seed = ServerSide.RandomBytes(20);
+            byte[] seed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexHOTPToken", "hotp-managed", seed);
-            server.Remote.AddToken("galtemexHOTPToken", "hotp-spare", ServerSide.RandomBytes(20));
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-spare", TestOtp.RandomBytes(20));
             Assert.Contains("hotp-managed", server.Get("listunassigned?" + s).Body);
             Assert.Contains("hotp-managed", server.Get("findSerial?" + s + "&serial=hotp-managed").Body);
             Assert.Equal(404, server.Get("findSerial?" + s + "&serial=none").Status);
@@ -255,11 +241,11 @@ namespace Security.Tests.Server
 
             string verify = "verify?" + s + "&username=" + Q("zoë") + "&usertype=raw&otp=";
             Assert.Equal(200, server.Get("disable?" + s + "&token=hotp-managed&reason=lost").Status);
-            Assert.Contains("Disabled", (string)Details(server.Get(verify + Hotp(seed, 0))));
+            Assert.Contains("Disabled", (string)Details(server.Get(verify + TestOtp.Hotp(seed, 0))));
             Assert.Equal(200, server.Get("enable?" + s + "&token=hotp-managed").Status);
             Assert.Equal(200, server.Get("setPIN?" + s + "&token=hotp-managed&pin=4711").Status);
-            Assert.Contains("ErrorInvalidPin", (string)Details(server.Get(verify + "1234" + Hotp(seed, 0))));
-            Assert.Equal(200, server.Get(verify + "4711" + Hotp(seed, 0)).Status);
+            Assert.Contains("ErrorInvalidPin", (string)Details(server.Get(verify + "1234" + TestOtp.Hotp(seed, 0))));
+            Assert.Equal(200, server.Get(verify + "4711" + TestOtp.Hotp(seed, 0)).Status);
 
             Assert.Equal(409, server.Get("deleteUnassigned?" + s + "&token=hotp-managed").Status);
             Assert.Equal(200, server.Get("unassign?" + s + "&token=hotp-managed").Status);
@@ -301,7 +287,7 @@ namespace Security.Tests.Server
                 string data = HttpUtility.ParseQueryString(post.Substring(post.IndexOf(' ', 5) + 1))["data"];
                 byte[] seed = device.Decrypt(FromB64u(data), true);
                 Assert.Equal(200, server.Get("assign?" + s + "&token=" + serial + "&username=softuser&usertype=raw").Status);
-                Assert.Equal(200, server.Get("verify?" + s + "&username=softuser&usertype=raw&otp=" + Hotp(seed, UnixNow / 30)).Status);
+                Assert.Equal(200, server.Get("verify?" + s + "&username=softuser&usertype=raw&otp=" + TestOtp.Hotp(seed, UnixNow / 30)).Status);
                 // The provisioning site's id must be 8 characters.
                 Assert.Equal(500, server.Get("createsofttoken?" + s + "&version=5&init=short").Status);
             }
@@ -348,7 +334,7 @@ namespace Security.Tests.Server
             Assert.Equal("Helpdesk", helpdesk["name"]);
             Assert.Equal(domainSid + "1110", helpdesk["sid"]);
             Assert.Equal(new object[] { domainSid + "1111" }, (object[])Details(server.Get("AnonGetGroupSID?username=" + Q("bob@galtemex.test"))));
-            server.Remote.AddToken("galtemexHOTPToken", "hotp-check", ServerSide.RandomBytes(20), "galtemexUserID", "checked-user");
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-check", TestOtp.RandomBytes(20), "galtemexUserID", "checked-user");
             var check = (Dictionary<string, object>)Details(server.Get("checkUser?" + s + "&username=checked-user&usertype=raw"));
             Assert.Equal(true, check["exists"]);
             Assert.Equal(1, check["tokens"]);
@@ -369,12 +355,12 @@ namespace Security.Tests.Server
             Version.Parse((string)Details(server.Get("getVersion?" + s)));
             var licence = (Dictionary<string, object>)Details(server.Get("getLicenseStatus?" + s));
             Assert.Equal(true, licence["valid"]);
-            byte[] seed = ServerSide.RandomBytes(20);
+            byte[] seed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexHOTPToken", "hotp-graph", seed, "galtemexUserID", "graph-user");
-            server.Remote.AddToken("galtemexHOTPToken", "hotp-unused", ServerSide.RandomBytes(20));
+            server.Remote.AddToken("galtemexHOTPToken", "hotp-unused", TestOtp.RandomBytes(20));
             var before = (Dictionary<string, object>)Details(server.Get("tokenLastUsedGraph?" + s));
             Thread.Sleep(1100);
-            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 0)).Status);
+            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + TestOtp.Hotp(seed, 0)).Status);
             var after = (Dictionary<string, object>)Details(server.Get("tokenLastUsedGraph?" + s));
             Assert.Equal((int)before["day"] + 1, after["day"]);
             Assert.Equal((int)before["never"] - 1, after["never"]);
@@ -384,13 +370,13 @@ namespace Security.Tests.Server
                 licence = (Dictionary<string, object>)Details(server.Get("getLicenseStatus?" + s));
                 Assert.Equal("UNLICENSED", licence["state"]);
                 Assert.Equal(false, licence["valid"]);
-                Assert.Equal(401, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 1)).Status);
+                Assert.Equal(401, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + TestOtp.Hotp(seed, 1)).Status);
             }
             finally
             {
                 server.Remote.ComputeLicensingStatus(false);
             }
-            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + Hotp(seed, 1)).Status);
+            Assert.Equal(200, server.Get("verify?" + s + "&username=graph-user&usertype=raw&otp=" + TestOtp.Hotp(seed, 1)).Status);
         }
 
         /// <summary>
@@ -401,7 +387,8 @@ namespace Security.Tests.Server
         [Fact]
         public void DesktopLoginPacketAndOtpCache()
         {
-            byte[] seed = ServerSide.RandomBytes(20);
+            server.Remote.ClearLockout("bob");
+            byte[] seed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexHOTPToken", "hotp-desktop", seed, "galtemexUserID", server.Remote.UserGuid("bob"));
             byte[] table = new byte[12];
             BitConverter.GetBytes(1398100034).CopyTo(table, 0);
@@ -412,7 +399,7 @@ namespace Security.Tests.Server
             RSAParameters key = new RSACryptoServiceProvider(1024).ExportParameters(false);
             string rsa = "&exp=" + B64u(key.Exponent) + "&mod=" + B64u(key.Modulus);
 
-            Reply reply = server.Get("anonVerifyOTPEx?username=bob&otp=" + Hotp(seed, 0) + rsa + "&totpSteps=5&hotpSteps=3");
+            Reply reply = server.Get("anonVerifyOTPEx?username=bob&otp=" + TestOtp.Hotp(seed, 0) + rsa + "&totpSteps=5&hotpSteps=3");
             Assert.Equal(200, reply.Status);
             var packet = (Dictionary<string, object>)Details(reply);
             Assert.Equal(B64u(table), packet["bypass"]);
@@ -423,25 +410,25 @@ namespace Security.Tests.Server
             Assert.Equal(4 + 20 * BitConverter.ToInt32(hashes, 0), hashes.Length);
             var entries = Enumerable.Range(0, (hashes.Length - 4) / 20).Select(i => Convert.ToBase64String(hashes, 4 + 20 * i, 20)).ToList();
             foreach (int counter in new[] { 1, 2, 3 })
-                Assert.Contains(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(Hotp(seed, counter)))), entries);
-            Assert.DoesNotContain(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(Hotp(seed, 4)))), entries);
+                Assert.Contains(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(TestOtp.Hotp(seed, counter)))), entries);
+            Assert.DoesNotContain(Convert.ToBase64String(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes(TestOtp.Hotp(seed, 4)))), entries);
             Assert.True(server.Remote.ValidateCredentials("bob", (string)packet["password"]));
             string keyFile = Path.Combine(server.Remote.WorkingDirectory, "GalteMex", "GalteMex Desktop Login", "Keys", "bob.key");
             byte[] written = File.ReadAllBytes(keyFile);
             Assert.Equal(24 + key.Exponent.Length + key.Modulus.Length, written.Length);
 
-            Reply refresh = server.Get("AnonVerifyOTPCached?username=bob&exp=!!!" + "&mod=" + B64u(key.Modulus) + "&totpSteps=5&hotpSteps=2");
+            Reply refresh = server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 1) + "&exp=!!!" + "&mod=" + B64u(key.Modulus) + "&totpSteps=5&hotpSteps=2");
             Assert.Equal(200, refresh.Status);
             Assert.Equal(4, ((Dictionary<string, object>)Details(refresh))["version"]);
             Assert.Equal(written, File.ReadAllBytes(keyFile));
             server.Remote.SetPublicSetting("AllowTokenCaching", new byte[] { 0 });
-            Assert.Equal(403, server.Get("AnonVerifyOTPCached?username=bob" + rsa).Status);
+            Assert.Equal(403, server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 2) + rsa).Status);
         }
 
         [Fact]
         public void BlePairingChallengeAndResponse()
         {
-            byte[] seed = ServerSide.RandomBytes(20);
+            byte[] seed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexBLEToken", "ble-1", seed);
             var first = (Dictionary<string, object>)Details(server.Get("AnonGenerateBLEHash?token=ble-1"));
             string challenge = (string)first["challenge"];
@@ -460,15 +447,16 @@ namespace Security.Tests.Server
         [Fact]
         public void AnonAutoAssignmentFlow()
         {
-            byte[] open = ServerSide.RandomBytes(20), closed = ServerSide.RandomBytes(20);
+            server.Remote.ClearLockout("bob");
+            byte[] open = TestOtp.RandomBytes(20), closed = TestOtp.RandomBytes(20);
             server.Remote.AddToken("galtemexHOTPToken", "hotp-self", open, "galtemexEnableSelfAssignment", "1");
             server.Remote.AddToken("galtemexHOTPToken", "hotp-closed", closed);
-            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(open, 0)).Status);
+            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + TestOtp.Hotp(open, 0)).Status);
             Assert.Equal(200, server.Get("AnonAutoInit?session=s1&baseUname=GALTEMEX").Status);
             Assert.Equal("initialised", Details(server.Get("AnonStatus?session=s1")));
-            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(closed, 0)).Status);
+            Assert.Equal(401, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + TestOtp.Hotp(closed, 0)).Status);
             Assert.Null(server.Remote.TokenAttribute("hotp-closed", "galtemexUserID"));
-            Assert.Equal(200, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + Hotp(open, 0)).Status);
+            Assert.Equal(200, server.Get("AnonAutoRequest?session=s1&username=bob&otp=" + TestOtp.Hotp(open, 0)).Status);
             Assert.Equal("assigned hotp-self", Details(server.Get("AnonStatus?session=s1")));
             Assert.Equal(server.Remote.UserGuid("bob"), server.Remote.TokenAttribute("hotp-self", "galtemexUserID"));
             Assert.Equal(404, server.Get("AnonStatus?session=unknown").Status);

@@ -17,6 +17,25 @@ namespace Security.Tests.Service
     {
         private readonly List<KeyValuePair<X509Certificate2, string>> added = new List<KeyValuePair<X509Certificate2, string>>();
 
+        /// <summary>Fails when LocalMachine\My already holds a valid certificate with the text in its subject.</summary>
+        public static void EnsureNone(string subjectPart)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindBySubjectName, subjectPart, false)
+                    .Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+                if (found.Count > 0)
+                    throw new InvalidOperationException("LocalMachine\\My (Mono: /usr/share/.mono/certs/My) already holds a certificate with \"" + subjectPart
+                        + "\" in its subject (" + found[0].Subject + ", " + found[0].Thumbprint + "); it would compete with the test's own. Remove it, then run the tests again.");
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
         public X509Certificate2 Add(string commonName)
         {
             byte[] privateKey;

@@ -31,7 +31,7 @@ namespace Security.Tests.Service
                 if (file.EndsWith(".dll") || file.EndsWith(".exe") || file.EndsWith(".exe.config"))
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
 
-            Port = FreePort();
+            Port = TestNet.FreePort();
             string config = Path.Combine(folder, ServiceExe + ".config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8731", "127.0.0.1:" + Port));
 
@@ -113,15 +113,6 @@ namespace Security.Tests.Service
         {
             if (!Stop())
                 process.Kill();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using GalteMex.ActiveDirectory.Library;
@@ -57,8 +56,13 @@ namespace Security.Tests.Service
                 // 003 reads "ADAM server", 006 "ADAM Server": Mono's value names are case-sensitive.
                 key.SetValue("ADAM server", AdamServer);
                 key.SetValue("ADAM Server", AdamServer);
+                // A lockout threshold left by another fixture would lock the user out across these tests.
+                key.DeleteValue("Lockout Threshold", false);
+                key.DeleteValue("Lockout Timeframe", false);
             }
 
+            // The service takes the first valid certificate with this in its subject: no other may compete.
+            MachineCertificates.EnsureNone("GalteMex API Server");
             Certificates.Add("GalteMex API Server on tests-" + Id);
             X509Certificate2 manager = Certificates.Add("GalteMex API Client manage-" + Id);
             X509Certificate2 authenticator = Certificates.Add("GalteMex API Client auth-" + Id);
@@ -79,14 +83,7 @@ namespace Security.Tests.Service
         /// <summary>The next HOTP value of the token (RFC 4226, 6 digits).</summary>
         public string NextOtp()
         {
-            byte[] message = BitConverter.GetBytes(counter++);
-            Array.Reverse(message);
-            byte[] hash;
-            using (var hmac = new HMACSHA1(Seed))
-                hash = hmac.ComputeHash(message);
-            int offset = hash[hash.Length - 1] & 0x0f;
-            int binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
-            return (binary % 1000000).ToString("D6");
+            return TestOtp.Hotp(Seed, counter++);
         }
 
         /// <summary>
@@ -128,10 +125,16 @@ namespace Security.Tests.Service
 
         public void Dispose()
         {
-            if (Service != null)
-                Service.Dispose();
-            Certificates.Dispose();
-            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
+            try
+            {
+                if (Service != null)
+                    Service.Dispose();
+            }
+            finally
+            {
+                Certificates.Dispose();
+                Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
+            }
         }
     }
 

@@ -13,16 +13,23 @@ namespace Security.Tests.Tools
     /// store get a temp folder as that store (ToolRun); directory runs use a freshly installed stand-in.
     /// </summary>
     [Collection("Serial")]
-    public class CertificateUtilsTests
+    public class CertificateUtilsTests : IDisposable
     {
         private const string Exe = "GalteMex.API.CertificateUtils.exe";
         private readonly string certStore;
+        private readonly string previousStore;
 
         public CertificateUtilsTests()
         {
             TestEnvironment.Init();
+            previousStore = ToolDirectory.StoreFile;
             certStore = Path.Combine(TestEnvironment.Root, "certstore-" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(certStore);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
         }
 
         private X509Certificate2[] StoredCerts()

@@ -10,15 +10,23 @@ namespace Security.Tests.Tools
     /// C2: 014 GalteMex.RADIUS.HeartbeatHelper.exe, run with mono against the installed directory stand-in.
     /// </summary>
     [Collection("Serial")]
-    public class HeartbeatHelperTests
+    public class HeartbeatHelperTests : IDisposable
     {
         private const string Exe = "GalteMex.RADIUS.HeartbeatHelper.exe";
         private const string PluginKey = @"SOFTWARE\GalteMex\RADIUS Plugin";
         private const string Flag = "User count exceeds license";
 
+        private readonly string previousStore;
+
         public HeartbeatHelperTests()
         {
             TestEnvironment.Init();
+            previousStore = ToolDirectory.StoreFile;
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
         }
 
         private static LicensingStatus StoredStatus()

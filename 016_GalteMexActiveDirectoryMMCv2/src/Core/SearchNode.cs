@@ -103,7 +103,7 @@ namespace GalteMex.ActiveDirectory.MMCv2.Core {
 				// The GUID is written in "D" form in lower case, e.g.
 				// "0f8fad5b-d9cb-469f-a165-70867728950e", to match galtemexUserID exactly. A raw
 				// user name (no GUID) is stored as typed, so it is searched as such, escaped.
-				string userId = user.GUID != null ? user.GUID.Value.ToString("D").ToLower() : System.Text.RegularExpressions.Regex.Replace(user.AccountName, @"[\\*()\x00]", m => "\\" + ((int)m.Value[0]).ToString("x2"));
+				string userId = user.GUID != null ? user.GUID.Value.ToString("D").ToLower() : GalteMex.ActiveDirectory.Library.Utils.EscapeLdapFilterValue(user.AccountName);
 				string filter = "(galtemexUserID={0})".F(userId);
 				ShowSearchResults(filter, "for tokens assigned to " + user.DisplayName);
 			}

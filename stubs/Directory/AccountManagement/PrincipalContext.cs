@@ -6,9 +6,9 @@ using DirectoryStandIn;
 
 namespace System.DirectoryServices.AccountManagement
 {
-	public enum ContextType { Machine = 0, Domain = 1, ApplicationDirectory = 2 }
+	public enum ContextType { Domain = 1 }
 
-	public enum IdentityType { SamAccountName = 0, Name = 1, UserPrincipalName = 2, DistinguishedName = 3, Sid = 4, Guid = 5 }
+	public enum IdentityType { Name = 1, UserPrincipalName = 2, DistinguishedName = 3, Sid = 4, Guid = 5 }
 
 	[Serializable]
 	public class PrincipalException : Exception

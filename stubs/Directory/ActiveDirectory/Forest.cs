@@ -7,7 +7,7 @@ using DirectoryStandIn;
 namespace System.DirectoryServices.ActiveDirectory
 {
 	[Flags]
-	public enum LocatorOptions : long { ForceRediscovery = 0x1, KdcRequired = 0x400, TimeServerRequired = 0x800, WriteableRequired = 0x1000, AvoidSelf = 0x4000 }
+	public enum LocatorOptions : long { ForceRediscovery = 0x1 }
 
 	public class Forest : IDisposable
 	{
@@ -47,7 +47,5 @@ namespace System.DirectoryServices.ActiveDirectory
 	public class GlobalCatalogCollection : ReadOnlyCollectionBase
 	{
 		internal GlobalCatalogCollection(GlobalCatalog[] gcs) { InnerList.AddRange(gcs); }
-
-		public GlobalCatalog this[int index] { get { return (GlobalCatalog)InnerList[index]; } }
 	}
 }

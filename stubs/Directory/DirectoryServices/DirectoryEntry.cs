@@ -30,8 +30,6 @@ namespace System.DirectoryServices
 
 		public DirectoryEntry(string path) : this(path, null, null, AuthenticationTypes.Secure) { }
 
-		public DirectoryEntry(string path, string username, string password) : this(path, username, password, AuthenticationTypes.Secure) { }
-
 		public DirectoryEntry(string path, string username, string password, AuthenticationTypes authenticationType)
 		{
 			Path = path;

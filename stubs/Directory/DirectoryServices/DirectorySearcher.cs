@@ -60,8 +60,6 @@ namespace System.DirectoryServices
 
 		public int Count { get { return results.Length; } }
 
-		public SearchResult this[int index] { get { return results[index]; } }
-
 		public IEnumerator GetEnumerator() { return results.GetEnumerator(); }
 
 		public void Dispose() { }

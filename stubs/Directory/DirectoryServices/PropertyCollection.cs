@@ -42,12 +42,6 @@ namespace System.DirectoryServices
 		}
 
 		internal IEnumerable<PropertyValueCollection> Changed() { return values.Values.Where(v => v.changed).ToList(); }
-
-		public int Count { get { Load(); return values.Values.Count(v => v.Count > 0); } }
-
-		public bool Contains(string propertyName) { Load(); PropertyValueCollection v; return values.TryGetValue(propertyName, out v) && v.Count > 0; }
-
-		void Load() { if (!loaded && !entry.isNew) entry.Load(null); }
 	}
 
 	public class PropertyValueCollection : CollectionBase
@@ -72,11 +66,7 @@ namespace System.DirectoryServices
 			}
 		}
 
-		public object this[int index] { get { return List[index]; } set { List[index] = value; } }
-
 		public int Add(object value) { return List.Add(value); }
-
-		public bool Contains(object value) { return List.Contains(value); }
 
 		public void Remove(object value) { List.Remove(value); }
 

@@ -15,8 +15,6 @@ namespace System.DirectoryServices.Protocols
 	{
 		public DirectoryControlCollection() { }
 
-		public DirectoryControl this[int index] { get { return (DirectoryControl)List[index]; } }
-
 		public int Add(DirectoryControl control) { return List.Add(control); }
 
 		public void AddRange(DirectoryControlCollection controlCollection) { foreach (DirectoryControl c in controlCollection) Add(c); }

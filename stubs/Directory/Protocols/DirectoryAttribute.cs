@@ -98,8 +98,6 @@ namespace System.DirectoryServices.Protocols
 	{
 		public DirectoryAttributeCollection() { }
 
-		public DirectoryAttribute this[int index] { get { return (DirectoryAttribute)List[index]; } }
-
 		public int Add(DirectoryAttribute attribute) { return List.Add(attribute); }
 
 		public void AddRange(DirectoryAttributeCollection attributeCollection) { foreach (DirectoryAttribute a in attributeCollection) Add(a); }
@@ -110,8 +108,6 @@ namespace System.DirectoryServices.Protocols
 	public class DirectoryAttributeModificationCollection : CollectionBase
 	{
 		public DirectoryAttributeModificationCollection() { }
-
-		public DirectoryAttributeModification this[int index] { get { return (DirectoryAttributeModification)List[index]; } }
 
 		public int Add(DirectoryAttributeModification attribute) { return List.Add(attribute); }
 	}

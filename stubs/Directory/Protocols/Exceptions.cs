@@ -5,7 +5,6 @@ namespace System.DirectoryServices.Protocols
 	[Serializable]
 	public class DirectoryException : Exception
 	{
-		public DirectoryException() { }
 		public DirectoryException(string message) : base(message) { }
 	}
 
@@ -23,7 +22,6 @@ namespace System.DirectoryServices.Protocols
 		{
 			switch (code)
 			{
-				case 1: return "An operation error occurred.";
 				case 2: return "A protocol error occurred.";
 				case 4: return "The size limit was exceeded";
 				case 16: return "The attribute does not exist.";

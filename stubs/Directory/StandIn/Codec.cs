@@ -41,8 +41,6 @@ namespace DirectoryStandIn
 			return b;
 		}
 
-		public static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", ""); }
-
 		public static bool Same(byte[] a, byte[] b)
 		{
 			if (a.Length != b.Length) return false;

@@ -3,8 +3,6 @@
 // and prints what the console shows. ConsoleWindow is its window.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -407,7 +405,7 @@ namespace MmcHost
 		/// <summary>
 		/// Commands (one argument each): tree | view | select:PATH | expand:PATH | rows:I,J or names | open:ROW | action:NAME[/SUB] |
 		/// refresh | delete | rename:NEW | copy | cut | paste | drop:PATH | properties | page:TITLE | apply | ok | cancel |
-		/// set:CONTROL=VALUE | click:CONTROL | show | shot:FILE.png | wait:SECONDS | ds:LDAP-URL.
+		/// set:CONTROL=VALUE | click:CONTROL | show | wait:SECONDS | ds:LDAP-URL.
 		/// PATH is display names from the top node joined by '/', a trailing '*' matching a prefix.
 		/// </summary>
 		public void Execute(string command)
@@ -443,7 +441,6 @@ namespace MmcHost
 				case "set": int eq = arg.IndexOf('='); Driver.Set(Driver.Find(Target(), arg.Substring(0, eq)), arg.Substring(eq + 1)); break;
 				case "click": Driver.Click(Driver.Find(Target(), arg)); break;
 				case "show": Control t = Target(); Out.WriteLine("{0} \"{1}\"", t.GetType().Name, t.Text); Driver.Print(Out, t, "  "); break;
-				case "shot": Driver.Shot(TopForm() ?? (Control)Window, arg); break;
 				case "wait": resumeAt = DateTime.Now.AddSeconds(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); break;
 				case "ds": Publish("DsObjectNames", DsObjectNames(arg)); PrintState(); break;
 				default: throw new ArgumentException("unknown command " + verb);
@@ -706,18 +703,6 @@ namespace MmcHost
 			if (c is DataGridView) return string.Join(" | ", ((DataGridView)c).Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => string.Join(", ", r.Cells.Cast<DataGridViewCell>().Select(x => x.FormattedValue))));
 			if (c is TextBoxBase || c is ComboBox || c is ButtonBase || c is Label || c is GroupBox || c is DateTimePicker) return c.Text;
 			return null;
-		}
-
-		/// <summary>Screenshot of a window from the screen (DrawToBitmap paints only the background under Mono).</summary>
-		public static void Shot(Control window, string file)
-		{
-			Application.DoEvents();
-			Rectangle r = window.RectangleToScreen(window.ClientRectangle);
-			using (var bmp = new Bitmap(r.Width, r.Height))
-			{
-				using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(r.Location, Point.Empty, r.Size);
-				bmp.Save(file, ImageFormat.Png);
-			}
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace MmcHost
   --log LEVEL           log4net threshold, to stderr (default WARN);  --log-file FILE;  --log-config FILE.xml
   --no-window           no console window;  --stay  keep the window open after the commands
 commands: tree view select:PATH expand:PATH rows:I,J open:ROW action:NAME[/SUB] refresh delete rename:NEW copy cut paste
-  drop:PATH properties page:TITLE apply ok cancel set:CONTROL=VALUE click:CONTROL show shot:FILE.png wait:SECONDS ds:LDAP-URL";
+  drop:PATH properties page:TITLE apply ok cancel set:CONTROL=VALUE click:CONTROL show wait:SECONDS ds:LDAP-URL";
 
 		[STAThread]
 		public static int Main(string[] args)

@@ -56,12 +56,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         private static readonly object s_gcLock = new object();
         private static LdapConnection s_globalCatalog;
 
-        static GalteMexAuthenticationServiceImpl()
-        {
-            // Never signalled: every wait registered on it ends by its timeout (Module1.HandleTimerTimeout).
-            s_dummyEvent = new ManualResetEvent(false);
-        }
-
         public GalteMexAuthenticationServiceImpl()
         {
             var id = _dummy;
@@ -101,8 +95,8 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         private static void Remember<T>(ConcurrentDictionary<string, T> map, string key, T value, int seconds)
         {
             map[key] = value;
-            Action expire = () => ((ICollection<KeyValuePair<string, T>>)map).Remove(new KeyValuePair<string, T>(key, value));
-            ThreadPool.RegisterWaitForSingleObject(s_dummyEvent, Module1.HandleTimerTimeout, expire, TimeSpan.FromSeconds(seconds), true);
+            Timer timer = null;
+            timer = new Timer(_ => { timer.Dispose(); ((ICollection<KeyValuePair<string, T>>)map).Remove(new KeyValuePair<string, T>(key, value)); }, null, TimeSpan.FromSeconds(seconds), Timeout.InfiniteTimeSpan);
         }
 
         private static string RandomText(int bytes)
@@ -1044,6 +1038,9 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 User user = ResolveUser(items["username"], items["usertype"]);
                 if (user == null)
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
+                VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
+                if (result.Result != VerificationResult.Success)
+                    return VerifyReply(result);
                 object cache = BuildOtpCache(user, items["usertype"], session, items);
                 return cache == null ? Fail("Token caching is not allowed", HttpStatusCode.Forbidden) : Ok(cache);
             });

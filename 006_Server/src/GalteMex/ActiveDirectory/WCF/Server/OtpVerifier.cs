@@ -216,9 +216,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         /// </summary>
         private static Match FindYubiKeyOtp(IToken token, Stored stored, string otp)
         {
-            string publicId = otp.Substring(0, otp.Length - 32);
-            string hexId = new string(publicId.Select(c => "0123456789abcdef"[ModHex.IndexOf(c)]).ToArray());
-            if (publicId.Length > 0 && !string.Equals(hexId, token.Serial, StringComparison.OrdinalIgnoreCase))
+            if (otp.Length > 32 && !string.Equals(YubiKeyToken.ExtractHexSerial(otp), token.Serial, StringComparison.OrdinalIgnoreCase))
                 return null;
             byte[] cipher = new byte[16];
             for (int i = 0; i < 16; i++)
