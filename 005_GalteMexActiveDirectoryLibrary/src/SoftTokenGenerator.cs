@@ -181,13 +181,7 @@ namespace GalteMex.ActiveDirectory.Library
             if (!DirectoryUtils.DoesExist(containerDN, conn))
                 conn.SendRequest(new AddRequest(containerDN, ObjectClass.container));
 
-            byte[] random = new byte[TEMP_TOKEN_DIGITS];
-            using (var rng = new RNGCryptoServiceProvider())
-                rng.GetBytes(random);
-            char[] digits = new char[TEMP_TOKEN_DIGITS];
-            for (int i = 0; i < digits.Length; i++)
-                digits[i] = (char)('0' + random[i] % 10);
-            string code = new string(digits);
+            string code = Utils.RandomDigits(TEMP_TOKEN_DIGITS);
 
             string serial = Guid.NewGuid().ToString("D");
             DateTime now = DateTime.UtcNow;

@@ -16,6 +16,21 @@ namespace GalteMex.ActiveDirectory.Library
                 return new SHA1Managed();
         }
 
+        // random decimal digits; bytes of 250 and above are skipped so every digit is equally likely
+        public static string RandomDigits(int count)
+        {
+            StringBuilder digits = new StringBuilder(count);
+            byte[] one = new byte[1];
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                while (digits.Length < count)
+                {
+                    rng.GetBytes(one);
+                    if (one[0] < 250)
+                        digits.Append((char)('0' + one[0] % 10));
+                }
+            return digits.ToString();
+        }
+
         // escapes the characters that carry meaning inside an LDAP search filter value
         public static string EscapeLdapFilterValue(string value)
         {

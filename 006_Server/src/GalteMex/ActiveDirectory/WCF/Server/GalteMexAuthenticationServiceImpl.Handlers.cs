@@ -107,14 +107,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             return Helpers.URLencode(data);
         }
 
-        private static string RandomDigits(int digits)
-        {
-            byte[] data = new byte[digits];
-            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
-                rng.GetBytes(data);
-            return new string(data.Select(b => (char)('0' + b % 10)).ToArray());
-        }
-
         private static bool PublicSettingOn(string name)
         {
             byte[] value = ConfigSet.GetPublicSetting(name);
@@ -555,7 +547,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         private static string SendCode(string key, string phone, string userGuid)
         {
             Dictionary<string, string[]> settings = SmsSettings();
-            string code = RandomDigits(ConfigurationSettings.GenerateOtpLen());
+            string code = GalteMex.ActiveDirectory.Library.Utils.RandomDigits(ConfigurationSettings.GenerateOtpLen());
             int timeout;
             if (!int.TryParse(Setting(settings, "Timeout", "120"), out timeout))
                 timeout = 120;
