@@ -17,6 +17,22 @@ namespace Security.Tests
             probe.Stop();
             return port;
         }
+
+        /// <summary>Sends the request with the body (if any); the response also when its status is an error.</summary>
+        public static HttpWebResponse Send(HttpWebRequest request, byte[] body)
+        {
+            if (body != null)
+                using (System.IO.Stream s = request.GetRequestStream())
+                    s.Write(body, 0, body.Length);
+            try
+            {
+                return (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                return (HttpWebResponse)ex.Response;
+            }
+        }
     }
 
     /// <summary>Token values the test classes share.</summary>

@@ -121,19 +121,7 @@ namespace Security.Tests.Owa
             request.AllowAutoRedirect = false;
             request.ContentType = "application/x-www-form-urlencoded";
             request.UserAgent = userAgent;
-            byte[] body = Encoding.ASCII.GetBytes(form);
-            using (Stream s = request.GetRequestStream())
-                s.Write(body, 0, body.Length);
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
-            using (response)
+            using (HttpWebResponse response = TestNet.Send(request, Encoding.ASCII.GetBytes(form)))
             using (var reader = new StreamReader(response.GetResponseStream()))
                 return Tuple.Create((int)response.StatusCode, response.Headers["Location"] ?? reader.ReadToEnd());
         }

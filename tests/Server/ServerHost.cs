@@ -66,22 +66,7 @@ namespace Security.Tests.Server
 
         private static Reply Send(HttpWebRequest request, string body)
         {
-            if (body != null)
-            {
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
-                using (Stream s = request.GetRequestStream())
-                    s.Write(bytes, 0, bytes.Length);
-            }
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
-            using (response)
+            using (HttpWebResponse response = TestNet.Send(request, body == null ? null : Encoding.UTF8.GetBytes(body)))
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 return new Reply { Status = (int)response.StatusCode, Description = response.StatusDescription, ContentType = response.ContentType, Body = reader.ReadToEnd() };
         }
