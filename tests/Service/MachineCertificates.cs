@@ -36,7 +36,39 @@ namespace Security.Tests.Service
             }
         }
 
+        /// <summary>
+        /// Mono 6.8 shows some stored certificates without their key although the key container
+        /// holds it (about one in thirty here, always the same for a given certificate): such a
+        /// certificate is taken out again and another one is made.
+        /// </summary>
         public X509Certificate2 Add(string commonName)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                X509Certificate2 cert = AddOnce(commonName);
+                if (StoredWithKey(cert) || attempt == 5)
+                    return cert;
+                Remove(added[added.Count - 1]);
+                added.RemoveAt(added.Count - 1);
+            }
+        }
+
+        private static bool StoredWithKey(X509Certificate2 cert)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false);
+                return found.Count == 1 && found[0].HasPrivateKey;
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        private X509Certificate2 AddOnce(string commonName)
         {
             byte[] privateKey;
             X509Certificate2 cert;
@@ -67,18 +99,21 @@ namespace Security.Tests.Service
         public void Dispose()
         {
             foreach (var entry in added)
-            {
-                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Remove(entry.Key);
-                store.Close();
-                using (var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = entry.Value, Flags = CspProviderFlags.UseMachineKeyStore }))
-                {
-                    rsa.PersistKeyInCsp = false;
-                    rsa.Clear();
-                }
-            }
+                Remove(entry);
             added.Clear();
+        }
+
+        private static void Remove(KeyValuePair<X509Certificate2, string> entry)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(entry.Key);
+            store.Close();
+            using (var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = entry.Value, Flags = CspProviderFlags.UseMachineKeyStore }))
+            {
+                rsa.PersistKeyInCsp = false;
+                rsa.Clear();
+            }
         }
 
         private static string KeyContainerName(X509Certificate2 cert)
