@@ -73,6 +73,18 @@ namespace Security.Tests.Owa
                 .Select(i => "<add key=\"" + pairs[2 * i] + "\" value=\"" + pairs[2 * i + 1] + "\" />")) + "</appSettings></configuration>";
         }
 
+        /// <summary>The module's log once it holds the text (the module appends asynchronously), or after 10 s.</summary>
+        public string LogWith(string text)
+        {
+            string log = Log;
+            for (int i = 0; i < 100 && !log.Contains(text); i++)
+            {
+                Thread.Sleep(100);
+                log = Log;
+            }
+            return log;
+        }
+
         public string Log
         {
             get { return File.ReadAllText(Path.Combine(settings, "Log", "OWA Integration.log")); }
@@ -236,7 +248,8 @@ namespace Security.Tests.Owa
             for (int i = 0; i < 3; i++)
                 Assert.Equal(302, owa.Logon("carol", "00000" + i).Item1);
             Assert.Equal(302, owa.Logon("carol", owa.RightOtp("carol")).Item1);
-            Assert.Contains("OTP verification failed for user carol. The user has been locked out", owa.Log);
+            string expected = "OTP verification failed for user carol. The user has been locked out";
+            Assert.Contains(expected, owa.LogWith(expected));
         }
 
         /// <summary>O2: an Exchange health probe from this machine passes without an OTP.</summary>
@@ -259,7 +272,8 @@ namespace Security.Tests.Owa
                 owa.SaveSettings(true, "LogLevel", "Info", "ApiServers", owa.DeadServer);
                 string otp = owa.RightOtp("bob");
                 Assert.Equal(302, owa.Logon("bob", otp).Item1);
-                Assert.Contains("OTP verification failed for user bob. Network connectivity problem", owa.Log);
+                string expected = "OTP verification failed for user bob. Network connectivity problem";
+                Assert.Contains(expected, owa.LogWith(expected));
             }
             finally
             {
