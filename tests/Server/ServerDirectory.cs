@@ -38,7 +38,8 @@ namespace Security.Tests.Server
                 key.SetValue("Lockout Threshold", 3, RegistryValueKind.DWord);
                 key.SetValue("Lockout Timeframe", 600, RegistryValueKind.DWord);
                 key.SetValue("Generate OTP Length", 6, RegistryValueKind.DWord);
-                foreach (string name in new[] { "Skip Verification", "Raw Mode Default", "OTP Cache V5", "Default Partition", "Mobile Provisioning Site" })
+                key.SetValue("OTP Cache V5", 1, RegistryValueKind.DWord);
+                foreach (string name in new[] { "Skip Verification", "Raw Mode Default", "Default Partition", "Mobile Provisioning Site" })
                     key.DeleteValue(name, false);
             }
             Installer.Install(Instance, TextWriter.Null);
@@ -83,9 +84,9 @@ namespace Security.Tests.Server
             return userGrabber.GetGUID(samAccountName);
         }
 
-        public void AddApiClient(string name, byte[] key, bool allowManagement)
+        public void AddApiClient(string name, byte[] key, bool allowManagement, bool allowAuthentication = true)
         {
-            configSet.ApiClients.Add(new ApiClient { SymmetricCert = true, SymmetricName = name, SymmetricKey = key, AllowManagementCalls = allowManagement });
+            configSet.ApiClients.Add(new ApiClient { SymmetricCert = true, SymmetricName = name, SymmetricKey = key, AllowManagementCalls = allowManagement, AllowAuthenticationCalls = allowAuthentication });
         }
 
         public void SetPublicSetting(string name, byte[] value)
@@ -111,13 +112,13 @@ namespace Security.Tests.Server
                 configSet.Connection.SendRequest(new ModifyRequest("CN=License,CN=GalteMex,CN=Services," + configSet.ConfigurationDN, DirectoryAttributeOperation.Replace, "galtemexLicensingStatus"));
         }
 
-        /// <summary>Clears the user's failure count in the server's AppDomain (009's LockoutManager).</summary>
+        /// <summary>Clears a directory user's failure count in the server's AppDomain (009's LockoutManager, keyed by partition and user id).</summary>
         public void ClearLockout(string user)
         {
-            GalteMex.API.Library.LockoutManager.ClearLockout(user);
+            GalteMex.API.Library.LockoutManager.ClearLockout(Partition.DN + "|" + new Guid(UserGuid(user)).ToString("D"));
         }
 
-        /// <summary>Puts back the store setting and removes the lockout values PrepareDirectory wrote.</summary>
+        /// <summary>Puts back the store setting and removes the lockout and cache values PrepareDirectory wrote.</summary>
         private void RestoreDirectory()
         {
             Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
@@ -125,6 +126,7 @@ namespace Security.Tests.Server
             {
                 key.DeleteValue("Lockout Threshold", false);
                 key.DeleteValue("Lockout Timeframe", false);
+                key.DeleteValue("OTP Cache V5", false);
             }
         }
 

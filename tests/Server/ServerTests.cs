@@ -138,7 +138,8 @@ namespace Security.Tests.Server
 
         /// <summary>
         /// RFC 4226 vectors through AnonVerifyOTP: counter 0, a jump inside the look-ahead window,
-        /// a replayed older counter refused, then the lockout after 3 failures refuses even a good OTP.
+        /// a replayed older counter refused, then the lockout after 3 failures (one count for every
+        /// spelling of the user, none shared with another user) refuses even a good OTP.
         /// </summary>
         [Fact]
         public void AnonVerifyOtpHotpVectorsWindowReplayAndLockout()
@@ -149,11 +150,12 @@ namespace Security.Tests.Server
             Assert.Equal(200, server.Get("AnonVerifyOTP?username=GALTEMEX%5Calice&otp=359152").Status);
             Assert.Equal("2", server.Remote.TokenAttribute("hotp-alice", "galtemexLastUsedCounter"));
             Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=287082").Status);
-            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=000000").Status);
-            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice&otp=000001").Status);
-            Reply locked = server.Get("AnonVerifyOTP?username=alice&otp=969429");
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=GALTEMEX%5Calice&otp=000000").Status);
+            Assert.Equal(401, server.Get("AnonVerifyOTP?username=alice%40galtemex.test&otp=000001").Status);
+            Reply locked = server.Get("AnonVerifyOTP?username=GALTEMEX%5Calice&otp=969429");
             Assert.Equal(401, locked.Status);
             Assert.Contains("locked out", (string)Details(locked));
+            Assert.DoesNotContain("locked out", (string)Details(server.Get("AnonVerifyOTP?username=bob&otp=000000")));
             Assert.Equal("2", server.Remote.TokenAttribute("hotp-alice", "galtemexLastUsedCounter"));
             Assert.Equal(401, server.Get("AnonVerifyOTP?username=nobody&otp=969429").Status);
         }
@@ -187,7 +189,8 @@ namespace Security.Tests.Server
 
         /// <summary>
         /// The session handshake (newsession over POST); a protected call needs the session, a wrong
-        /// response gets none, a closed session is refused.
+        /// response gets none, a closed session is refused; a client without authentication rights
+        /// still closes its own session.
         /// </summary>
         [Fact]
         public void SessionsGuardProtectedCalls()
@@ -206,6 +209,13 @@ namespace Security.Tests.Server
             Assert.Equal(401, server.Get("list?session=" + session).Status);
             Assert.Equal(200, server.Get("closesession?session=" + session).Status);
             Assert.Equal(403, server.Get("getVersion?session=" + session).Status);
+            byte[] managerKey = TestOtp.RandomBytes(32);
+            server.Remote.AddApiClient("client-m", managerKey, true, false);
+            string managed = OpenSession("client-m", managerKey);
+            Assert.Equal(401, server.Get("getVersion?session=" + managed).Status);
+            Assert.Equal(200, server.Get("closesession?session=" + managed).Status);
+            Assert.Equal(403, server.Get("list?session=" + managed).Status);
+            Assert.Equal(403, server.Get("closesession?session=" + managed).Status);
         }
 
         [Fact]
@@ -380,9 +390,9 @@ namespace Security.Tests.Server
         }
 
         /// <summary>
-        /// The desktop-login packet: central bypass table, OTP cache for the client's RSA key (key
-        /// file written) and a dynamic AD password; the cache refresh alone; a bad key leaves the
-        /// key file as it was; no caching when the setting is off.
+        /// The desktop-login packet: central bypass table, version 5 OTP cache for the client's RSA
+        /// key (key file written) and a dynamic AD password; a key that can't be decoded is refused
+        /// before the OTP is used; the cache refresh alone; no caching when the setting is off.
         /// </summary>
         [Fact]
         public void DesktopLoginPacketAndOtpCache()
@@ -396,7 +406,8 @@ namespace Security.Tests.Server
             server.Remote.SetPublicSetting("BypassHashTable", table);
             foreach (string setting in new[] { "UseCentralBypass", "AllowTokenCaching", "AuthWithDynamicPassword" })
                 server.Remote.SetPublicSetting(setting, new byte[] { 1 });
-            RSAParameters key = new RSACryptoServiceProvider(1024).ExportParameters(false);
+            RSACryptoServiceProvider client = new RSACryptoServiceProvider(1024);
+            RSAParameters key = client.ExportParameters(false);
             string rsa = "&exp=" + B64u(key.Exponent) + "&mod=" + B64u(key.Modulus);
 
             Reply reply = server.Get("anonVerifyOTPEx?username=bob&otp=" + TestOtp.Hotp(seed, 0) + rsa + "&totpSteps=5&hotpSteps=3");
@@ -404,9 +415,11 @@ namespace Security.Tests.Server
             var packet = (Dictionary<string, object>)Details(reply);
             Assert.Equal(B64u(table), packet["bypass"]);
             var cache = (Dictionary<string, object>)packet["cache"];
-            Assert.Equal(4, cache["version"]);
-            // bob's other tokens add their own entries; this token's next 3 codes are among them.
+            Assert.Equal(5, cache["version"]);
             byte[] hashes = FromB64u((string)cache["cache"]);
+            using (var aes = new AesManaged { Key = client.Decrypt(FromB64u((string)cache["key"]), true), IV = FromB64u((string)cache["iv"]) })
+                hashes = aes.CreateDecryptor().TransformFinalBlock(hashes, 0, hashes.Length);
+            // bob's other tokens add their own entries; this token's next 3 codes are among them.
             Assert.Equal(4 + 20 * BitConverter.ToInt32(hashes, 0), hashes.Length);
             var entries = Enumerable.Range(0, (hashes.Length - 4) / 20).Select(i => Convert.ToBase64String(hashes, 4 + 20 * i, 20)).ToList();
             foreach (int counter in new[] { 1, 2, 3 })
@@ -417,10 +430,13 @@ namespace Security.Tests.Server
             byte[] written = File.ReadAllBytes(keyFile);
             Assert.Equal(24 + key.Exponent.Length + key.Modulus.Length, written.Length);
 
-            Reply refresh = server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 1) + "&exp=!!!" + "&mod=" + B64u(key.Modulus) + "&totpSteps=5&hotpSteps=2");
-            Assert.Equal(200, refresh.Status);
-            Assert.Equal(4, ((Dictionary<string, object>)Details(refresh))["version"]);
+            Reply malformed = server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 1) + "&exp=!!!" + "&mod=" + B64u(key.Modulus));
+            Assert.Equal(400, malformed.Status);
+            Assert.Equal("error", Json(malformed)["result"]);
             Assert.Equal(written, File.ReadAllBytes(keyFile));
+            Reply refresh = server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 1) + rsa + "&totpSteps=5&hotpSteps=2");
+            Assert.Equal(200, refresh.Status);
+            Assert.Equal(5, ((Dictionary<string, object>)Details(refresh))["version"]);
             server.Remote.SetPublicSetting("AllowTokenCaching", new byte[] { 0 });
             Assert.Equal(403, server.Get("AnonVerifyOTPCached?username=bob&otp=" + TestOtp.Hotp(seed, 2) + rsa).Status);
         }

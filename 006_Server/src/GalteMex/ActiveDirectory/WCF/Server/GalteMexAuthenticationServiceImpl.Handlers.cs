@@ -35,7 +35,8 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         private const int SessionSeconds = 1800;
         private const int AutoSessionSeconds = 600;
 
-        private enum Access { None, Authentication, Management }
+        /// <summary>Session: any client with a valid session, whatever its rights.</summary>
+        private enum Access { None, Authentication, Management, Session }
 
         private class ApiSession
         {
@@ -153,7 +154,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 {
                     if (session == null)
                         return Fail("Valid session required", HttpStatusCode.Forbidden);
-                    if (access == Access.Management ? !session.Client.AllowManagementCalls : !session.Client.AllowAuthenticationCalls)
+                    if (access == Access.Management ? !session.Client.AllowManagementCalls : access == Access.Authentication && !session.Client.AllowAuthenticationCalls)
                         return Fail("The settings for this API client do not allow it to perform this operation", HttpStatusCode.Unauthorized);
                 }
                 Stream reply = work(session);
@@ -353,21 +354,31 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         }
 
         /// <summary>
+        /// The key of 009's lockout for a user: the partition and the resolved id, so every
+        /// spelling of one user (DOMAIN\user, UPN, sAMAccountName) shares one count.
+        /// </summary>
+        private static string LockoutKey(GalteMexPartition partition, User user)
+        {
+            return partition.DN + "|" + user.Id;
+        }
+
+        /// <summary>
         /// Verifies an OTP (with its PIN in front, if the token has one) for a user, with the
-        /// lockout of 009 keyed by the name the caller gave.
+        /// lockout of 009 keyed by the resolved user.
         /// </summary>
         private VerifyResult VerifyUserOtp(ApiSession session, User user, string usertype, string otp)
         {
-            if (LockoutManager.IsLockout(user.Name))
-                return new VerifyResult { Result = VerificationResult.Lockout, Details = "The user has been locked out" };
             GalteMexPartition partition = PartitionFor(session, user.PartitionDN);
             if (partition == null)
                 return new VerifyResult { Result = VerificationResult.AdDomainNotEnabled };
+            string lockoutKey = LockoutKey(partition, user);
+            if (LockoutManager.IsLockout(lockoutKey))
+                return new VerifyResult { Result = VerificationResult.Lockout, Details = "The user has been locked out" };
             VerifyResult result = new OtpVerifier(ConfigSet).Verify(TokensOf(partition, user, usertype), otp, false, null);
             if (result.Result == VerificationResult.Success)
-                LockoutManager.ClearLockout(user.Name);
+                LockoutManager.ClearLockout(lockoutKey);
             else if (result.Result == VerificationResult.TokenErrors)
-                LockoutManager.SetLockout(user.Name);
+                LockoutManager.SetLockout(lockoutKey);
             return result;
         }
 
@@ -715,7 +726,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
 
         public virtual Stream closesession(NameValueCollection items)
         {
-            return Run(APIFunctionID.closesession, items, Access.Authentication, session =>
+            return Run(APIFunctionID.closesession, items, Access.Session, session =>
             {
                 ApiSession removed;
                 s_sessions.TryRemove(items["session"] ?? "", out removed);
@@ -982,6 +993,30 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             }
         }
 
+        /// <summary>
+        /// False when BuildOtpCache would encrypt version 5 for a client key (exp, mod) that can't be
+        /// decoded; checked before the OTP, so such a request doesn't use the OTP up.
+        /// </summary>
+        private static bool ClientKeyDecodes(NameValueCollection items)
+        {
+            if (!ConfigurationSettings.OtpCacheV5() || !PublicSettingOn("AllowTokenCaching") || string.IsNullOrEmpty(items["exp"]) || string.IsNullOrEmpty(items["mod"]))
+                return true;
+            try
+            {
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+                    rsa.ImportParameters(new RSAParameters { Exponent = Helpers.URLdecode(items["exp"]), Modulus = Helpers.URLdecode(items["mod"]) });
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (CryptographicException)
+            {
+                return false;
+            }
+        }
+
         private static int SettingInt(string name)
         {
             byte[] value = ConfigSet.GetPublicSetting(name);
@@ -1008,6 +1043,8 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 User user = ResolveUser(items["username"], items["usertype"]);
                 if (user == null)
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
+                if (!ClientKeyDecodes(items))
+                    return Fail("The client key (exp, mod) can't be decoded", HttpStatusCode.BadRequest);
                 VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
                 if (result.Result != VerificationResult.Success)
                     return VerifyReply(result);
@@ -1030,6 +1067,8 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 User user = ResolveUser(items["username"], items["usertype"]);
                 if (user == null)
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
+                if (!ClientKeyDecodes(items))
+                    return Fail("The client key (exp, mod) can't be decoded", HttpStatusCode.BadRequest);
                 VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
                 if (result.Result != VerificationResult.Success)
                     return VerifyReply(result);
@@ -1123,19 +1162,20 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                     state.Value = "failed: unknown user";
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
                 }
-                if (LockoutManager.IsLockout(user.Name))
-                    return Fail("The user has been locked out", HttpStatusCode.Unauthorized);
                 GalteMexPartition partition = PartitionFor(null, user.PartitionDN);
+                string lockoutKey = LockoutKey(partition, user);
+                if (LockoutManager.IsLockout(lockoutKey))
+                    return Fail("The user has been locked out", HttpStatusCode.Unauthorized);
                 List<IToken> open = partition.GetTokens("(&(galtemexSerialNumber=*)(!(galtemexUserID=*)))").OfType<Token>().Where(t => t.AutoAssignmentEnabled).Cast<IToken>().ToList();
                 VerifyResult result = new OtpVerifier(ConfigSet).Verify(open, otp, false, user.Id);
                 if (result.Result != VerificationResult.Success)
                 {
                     if (result.Result == VerificationResult.TokenErrors)
-                        LockoutManager.SetLockout(user.Name);
+                        LockoutManager.SetLockout(lockoutKey);
                     state.Value = "failed: " + result.Result;
                     return VerifyReply(result);
                 }
-                LockoutManager.ClearLockout(user.Name);
+                LockoutManager.ClearLockout(lockoutKey);
                 state.Value = "assigned " + result.RelevantTokens.Last().TokenSerial;
                 return Ok(state.Value);
             });
