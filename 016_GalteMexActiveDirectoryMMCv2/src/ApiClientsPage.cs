@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using GalteMex.ActiveDirectory.Library;
@@ -10,8 +11,9 @@ using log4net;
 namespace GalteMex.ActiveDirectory.MMCv2
 {
 	/// <summary>
-	/// The API clients of the configuration set (configSet.ApiClients): add a client by its certificate file,
-	/// remove one, and choose which calls each may make. Changes are written on Apply.
+	/// The API clients of the configuration set (configSet.ApiClients): add a client by its certificate file, or a
+	/// REST client by name with a new random shared key (shown base64 for its caller, the key of the session
+	/// handshake), remove one, and choose which calls each may make. Changes are written on Apply.
 	/// </summary>
 	public class ApiClientsPage : UserControl, IPropertyPageControl
 	{
@@ -25,6 +27,8 @@ namespace GalteMex.ActiveDirectory.MMCv2
 		readonly CheckBox chkMgmt = new CheckBox { Name = "chkMgmt", Text = "Management calls", AutoSize = true };
 		readonly CheckBox chkAdLookup = new CheckBox { Name = "chkAdLookup", Text = "User lookup in AD", AutoSize = true };
 		readonly TextBox txtCertificate = new TextBox { Name = "txtCertificate", Width = 220 };
+		readonly TextBox txtClientName = new TextBox { Name = "txtClientName", Width = 140 };
+		readonly TextBox txtKey = new TextBox { Name = "txtKey", Width = 330, ReadOnly = true };
 
 		public ApiClientsPage(GalteMexConfigurationSet configSet)
 		{
@@ -33,7 +37,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
 				lstClients.Columns.Add(c, c == "Thumbprint" ? 180 : c == "Client" ? 140 : 60);
 			var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
 			bottom.Controls.AddRange(new Control[] { chkAuth, chkMgmt, chkAdLookup, new Label { Text = "Certificate file:", AutoSize = true }, txtCertificate,
-				MakeButton("btnBrowse", "Browse...", Browse), MakeButton("btnAdd", "Add", Add), MakeButton("btnRemove", "Remove", Remove) });
+				MakeButton("btnBrowse", "Browse...", Browse), MakeButton("btnAdd", "Add", Add), MakeButton("btnRemove", "Remove", Remove),
+				new Label { Text = "Shared-key client:", AutoSize = true }, txtClientName, MakeButton("btnAddKey", "Add with key", AddWithKey),
+				new Label { Text = "Key:", AutoSize = true }, txtKey });
 			Controls.Add(lstClients);
 			Controls.Add(bottom);
 			lstClients.SelectedIndexChanged += delegate { ShowFlags(); };
@@ -91,6 +97,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
 			chkAuth.Checked = c != null && c.AllowAuthenticationCalls;
 			chkMgmt.Checked = c != null && c.AllowManagementCalls;
 			chkAdLookup.Checked = c != null && c.AllowUserAdLookup;
+			txtKey.Text = c != null && c.SymmetricCert && c.SymmetricKey != null ? Convert.ToBase64String(c.SymmetricKey) : "";
 			loading = false;
 		}
 
@@ -122,17 +129,37 @@ namespace GalteMex.ActiveDirectory.MMCv2
 			try
 			{
 				var cert = new X509Certificate2(File.ReadAllBytes(txtCertificate.Text.Trim()));
-				var c = new ApiClient { SymmetricCert = false, ClientCertificate = cert.RawData };
-				added.Add(c);
-				AddItem(c);
-				lstClients.Items[lstClients.Items.Count - 1].Selected = true;
+				AddClient(new ApiClient { SymmetricCert = false, ClientCertificate = cert.RawData });
 				txtCertificate.Text = "";
-				page.Dirty = true;
 			}
 			catch (Exception e)
 			{
 				ExceptionMessageBoxWrapper.Show(e, "Could not read the certificate", log, this);
 			}
+		}
+
+		/// <summary>A REST client (getchallenge/newsession by name) with a new random 256-bit key.</summary>
+		void AddWithKey()
+		{
+			string name = txtClientName.Text.Trim();
+			if (name.Length == 0)
+				return;
+			byte[] key = new byte[32];
+			using (var rng = new RNGCryptoServiceProvider())
+				rng.GetBytes(key);
+			AddClient(new ApiClient { SymmetricCert = true, SymmetricName = name, SymmetricKey = key });
+			txtClientName.Text = "";
+		}
+
+		void AddClient(ApiClient c)
+		{
+			added.Add(c);
+			AddItem(c);
+			lstClients.Items[lstClients.Items.Count - 1].Selected = true;
+			// The boxes are set for the new client here, not left to SelectedIndexChanged, which Mono's list
+			// doesn't always raise for a selection made in code; else they keep the last client's rights.
+			ShowFlags();
+			page.Dirty = true;
 		}
 
 		void Remove()

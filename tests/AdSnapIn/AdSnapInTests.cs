@@ -283,7 +283,7 @@ namespace Security.Tests.AdSnapIn
             Assert.DoesNotContain(RootContainer.GetSubcontainers(), c => c.DisplayName == "Moved " + id);
         }
 
-        /// <summary>J7: every property page opens and applies; what the pages write reads back.</summary>
+        /// <summary>J7: every property page opens and applies; what the pages write reads back; a shared-key API client shows its own rights and key.</summary>
         [Fact]
         public void PropertyPagesOpenApplyAndReadBack()
         {
@@ -296,8 +296,9 @@ namespace Security.Tests.AdSnapIn
                 output.ToString().Split('\n').First(l => l.StartsWith("sheet ")).Split(new[] { "pages: " }, StringSplitOptions.None)[1].Trim().Split(new[] { " | " }, StringSplitOptions.None));
             Run("page:Miscellaneous", "set:checkPINsReversable=true", "apply",
                 "page:Desktop Login", "set:checkDynamicPasswords=true", "apply",
-                "page:API Clients", "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "apply",
-                "page:Security Roles", "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
+                "page:API Clients", "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "set:txtClientName=crm" + id, "click:btnAddKey", "page:API Clients");
+            string apiClients = output.ToString().Substring(output.ToString().LastIndexOf("page: API Clients"));
+            Run("apply", "page:Security Roles", "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
                 "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply");
             foreach (string page in new[] { "General", "Installation Info", "Security Permissions", "Domain Settings", "Configuration Set" })
                 Run("page:" + page, "apply");
@@ -308,6 +309,10 @@ namespace Security.Tests.AdSnapIn
             Assert.Equal(new byte[] { 1 }, configSet.GetPublicSetting("ReversableEncryptionPINs"));
             Assert.Equal(new byte[] { 1 }, configSet.GetPublicSetting("AuthWithDynamicPassword"));
             Assert.Contains(configSet.ApiClients, c => c.AllowManagementCalls && c.AllowAuthenticationCalls);
+            ApiClient crm = configSet.ApiClients.Single(c => c.SymmetricCert && c.SymmetricName == "crm" + id);
+            Assert.True(crm.AllowAuthenticationCalls && !crm.AllowManagementCalls && crm.SymmetricKey.Length == 32);
+            Assert.Contains("chkMgmt (CheckBox): [ ] Management calls", apiClients);
+            Assert.Contains("txtKey (TextBox): " + Convert.ToBase64String(crm.SymmetricKey), apiClients);
             Assert.Contains(configSet.GetAllRoles(), r => r.name == "Auditors" + id);
             using (RegistryKey limits = Registry.LocalMachine.OpenSubKey(@"Software\GalteMex\Rate Limits"))
                 Assert.Equal(new object[] { 10, 600, 3600 }, new[] { "Limit4", "Time4", "Lockout4" }.Select(n => limits.GetValue(n)));

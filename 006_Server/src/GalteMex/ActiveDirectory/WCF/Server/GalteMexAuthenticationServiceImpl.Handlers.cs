@@ -1044,7 +1044,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 if (user == null)
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
                 if (!ClientKeyDecodes(items))
-                    return Fail("The client key (exp, mod) can't be decoded", HttpStatusCode.BadRequest);
+                    return Fail("The client key (exp, mod) cannot be decoded", HttpStatusCode.BadRequest);
                 VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
                 if (result.Result != VerificationResult.Success)
                     return VerifyReply(result);
@@ -1068,7 +1068,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 if (user == null)
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
                 if (!ClientKeyDecodes(items))
-                    return Fail("The client key (exp, mod) can't be decoded", HttpStatusCode.BadRequest);
+                    return Fail("The client key (exp, mod) cannot be decoded", HttpStatusCode.BadRequest);
                 VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
                 if (result.Result != VerificationResult.Success)
                     return VerifyReply(result);
