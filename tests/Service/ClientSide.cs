@@ -22,9 +22,10 @@ namespace Security.Tests.Service
             return (ClientSide)domain.CreateInstanceAndUnwrap(typeof(ClientSide).Assembly.FullName, typeof(ClientSide).FullName);
         }
 
+        /// <summary>VerifyOTP through the named endpoint, or with none through CreateBasedOnGalteMexConfiguration.</summary>
         public string[] Verify(string endpoint, string user, string input)
         {
-            var client = new GalteMexAuthenticationClient(endpoint);
+            var client = endpoint == null ? GalteMexAuthenticationClient.CreateBasedOnGalteMexConfiguration() : new GalteMexAuthenticationClient(endpoint);
             try
             {
                 VerifyResult result = client.VerifyOTP(new VerifyRequest { TokenLookupKey = user, TokenLookupKeyType = TokenLookupKeyType.DirectoryUsername, InputWithOTP = input, EnsureInputIsOtpOnly = false });

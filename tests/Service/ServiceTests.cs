@@ -88,19 +88,22 @@ namespace Security.Tests.Service
 
         /// <summary>
         /// The client configuration an application gets from the config-help page: its client
-        /// endpoint sample for each contract, with the stand-in extensions Mono needs in front.
+        /// endpoint sample for each contract and its galtemexAuthentication section, with the
+        /// stand-in extensions Mono needs in front.
         /// </summary>
         private string WriteClientConfig()
         {
             string page = System.Net.WebUtility.HtmlDecode(Service.Get("ConfigHelp/html"));
             string[] samples = page.Split(new[] { "<pre>", "</pre>" }, StringSplitOptions.None).Where((s, i) => i % 2 == 1).ToArray();
-            string authentication = samples[0], management = samples[3];
+            string authentication = samples[0], section = samples[1], management = samples[3];
             string endpoints = Between(authentication, "<client>", "</client>")
                 + Between(management, "<client>", "</client>").Replace("name=\"GalteMex Management Endpoint\"", "name=\"Manager\"")
                 + Between(management, "<client>", "</client>").Replace("name=\"GalteMex Management Endpoint\"", "name=\"NotManager\"").Replace("behaviorConfiguration=\"GalteMexApiClient\"", "behaviorConfiguration=\"AuthOnly\"");
             string bindings = Between(authentication, "<bindings>", "</bindings>");
             string behavior = Between(authentication, "<behavior name=\"GalteMexApiClient\">", "</behavior>");
             string config = "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration>"
+                + "<configSections>" + Between(section, "<configSections>", "</configSections>") + "</configSections>"
+                + section.Substring(section.IndexOf("<galtemexAuthentication>", StringComparison.Ordinal))
                 + "<connectionStrings><add name=\"Directory\" connectionString=\"" + ServiceDirectory.ConnectionString + "\" /></connectionStrings>"
                 + "<system.serviceModel>"
                 + "<extensions><bindingExtensions><remove name=\"wsHttpBinding\" /><add name=\"wsHttpBinding\" type=\"WcfConfig.StandIn.WSHttpBindingCollectionElement, WcfConfig.StandIn\" /></bindingExtensions>"
@@ -174,7 +177,7 @@ namespace Security.Tests.Service
             }
         }
 
-        /// <summary>S17: VerifyOTP through GalteMexAuthenticationClient, configured from the help page.</summary>
+        /// <summary>S17: VerifyOTP through GalteMexAuthenticationClient, configured from the help page (named endpoint, galtemexAuthentication section).</summary>
         [Fact]
         public void VerifyOtpThroughTheAuthenticationClient()
         {
@@ -186,6 +189,7 @@ namespace Security.Tests.Service
                 Assert.Equal(new[] { "Success", "secret" }, good);
                 string[] bad = client.Verify("GalteMex Authentication Endpoint", ServiceDirectory.UserName, "secret000000");
                 Assert.NotEqual("Success", bad[0]);
+                Assert.Equal("Success", client.Verify(null, ServiceDirectory.UserName, "secret" + fixture.NextOtp())[0]);
             }
             finally
             {

@@ -31,7 +31,9 @@ namespace GalteMex.API.Authentication {
               Mode = IsConfigured(config.httpEndpoint) ? SecurityMode.Message : SecurityMode.TransportWithMessageCredential,
               Message = {
                 ClientCredentialType = MessageCredentialType.Certificate,
-                EstablishSecurityContext = true,
+                // As the service's binding (007 App.config) and the help page's client sample: no
+                // secure-conversation session, which Mono's WCF lacks (IRequestSessionChannel).
+                EstablishSecurityContext = false,
                 NegotiateServiceCredential = false
               }
             }
