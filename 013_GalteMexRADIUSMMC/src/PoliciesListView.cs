@@ -287,11 +287,17 @@ namespace GalteMex.RADIUS.MMC
                                     sid.GetBinaryForm(array, 0);
                                     key.SetValue(REQUIRED_GROUP_VALUE, array, RegistryValueKind.Binary);
 
-                                    // Translation can throw if the SID has no account name; the
-                                    // exception then reaches the outer handler after the value has
-                                    // already been saved.
-                                    var ntAccount = (NTAccount)sid.Translate(typeof(NTAccount));
-                                    node.SubItemDisplayNames[1] = ntAccount.ToString();
+                                    // A SID with no account name shows as its string form, as when
+                                    // the list is rebuilt.
+                                    try
+                                    {
+                                        var ntAccount = (NTAccount)sid.Translate(typeof(NTAccount));
+                                        node.SubItemDisplayNames[1] = ntAccount.ToString();
+                                    }
+                                    catch (IdentityNotMappedException)
+                                    {
+                                        node.SubItemDisplayNames[1] = sid.ToString() + " (translation unavailable)";
+                                    }
 
                                     action.DisplayName = ACTION_DONT_REQUIRE_GROUP;
                                 }

@@ -7,6 +7,7 @@ using GalteMex.RADIUS.MMC;
 using Microsoft.ManagementConsole;
 using Microsoft.Win32;
 using MmcHost;
+using Security.Tests.Gui;
 using Xunit;
 
 namespace Security.Tests.RadiusMmc
@@ -43,8 +44,7 @@ namespace Security.Tests.RadiusMmc
 
         private void Run(params string[] commands)
         {
-            foreach (string c in commands)
-                console.Execute(c);
+            console.RunScript(commands);
             Assert.True(console.Errors == 0, output.ToString());
         }
 
@@ -78,7 +78,8 @@ namespace Security.Tests.RadiusMmc
         }
 
         /// <summary>Policies come from NPS's configuration; each action writes its value and the row shows it.
-        /// The policy name has capitals, which Mono's registry returns lower-cased: it still shows once.</summary>
+        /// The policy name has capitals, which Mono's registry returns lower-cased: it still shows once.
+        /// Mono names no domain group's SID: the row shows the picked group's SID.</summary>
         [Fact]
         public void PolicyActionsWriteTheRegistryAndTheRowShowsThem()
         {
@@ -97,11 +98,18 @@ namespace Security.Tests.RadiusMmc
                 Assert.Equal(1, key.GetValue("Enable Bypass"));
                 Assert.Equal(0, key.GetValue("Enable rate limiting"));
             }
-            Assert.NotNull(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GalteMex\RADIUS plugin").GetValue("Config cookie"));
+            object cookie = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GalteMex\RADIUS plugin").GetValue("Config cookie");
+            Assert.NotNull(cookie);
+
+            string group = GuiFixture.HelpdeskSid + " (translation unavailable)";
+            Run("action:Require users to be in a group...", "set:txtName=Helpdesk", "click:btnFind", "click:btnOK");
+            Assert.Equal(group, Row(policy).SubItemDisplayNames[1]);
+            Assert.Contains("Don't check Windows groups", console.ListView.SelectionData.ActionsPaneItems.Cast<SyncAction>().Select(a => a.DisplayName));
+            Assert.NotEqual(cookie, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GalteMex\RADIUS plugin").GetValue("Config cookie"));
 
             Run("refresh");
             Assert.Equal(new[] { policy, "vpn" }, console.Rows.Select(r => r.DisplayName));
-            Assert.Equal(new[] { "yes", "", "yes", "yes", "no" }, Row(policy).SubItemDisplayNames);
+            Assert.Equal(new[] { "yes", group, "yes", "yes", "no" }, Row(policy).SubItemDisplayNames);
             Assert.Equal(0, Row(policy).ImageIndex);
 
             Run("rows:" + policy, "action:Disable GalteMex");
