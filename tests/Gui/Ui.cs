@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -20,6 +21,11 @@ namespace Security.Tests.Gui
             {
                 try
                 {
+                    // Mono's WindowsFormsSynchronizationContext posts (e.g. a BackgroundWorker's completion) to the
+                    // control its type made on the first thread that used it: give it one on this thread.
+                    var invoke = new Control();
+                    invoke.CreateControl();
+                    typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoke);
                     scenario();
                 }
                 catch (Exception e)
