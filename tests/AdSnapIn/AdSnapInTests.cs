@@ -283,7 +283,8 @@ namespace Security.Tests.AdSnapIn
             Assert.DoesNotContain(RootContainer.GetSubcontainers(), c => c.DisplayName == "Moved " + id);
         }
 
-        /// <summary>J7: every property page opens and applies; what the pages write reads back.</summary>
+        /// <summary>J7: every property page opens and applies; what the pages write reads back. A missing certificate's
+        /// error box blocks until its OK.</summary>
         [Fact]
         public void PropertyPagesOpenApplyAndReadBack()
         {
@@ -296,7 +297,8 @@ namespace Security.Tests.AdSnapIn
                 output.ToString().Split('\n').First(l => l.StartsWith("sheet ")).Split(new[] { "pages: " }, StringSplitOptions.None)[1].Trim().Split(new[] { " | " }, StringSplitOptions.None));
             Run("page:Miscellaneous", "set:checkPINsReversable=true", "apply",
                 "page:Desktop Login", "set:checkDynamicPasswords=true", "apply",
-                "page:API Clients", "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "apply",
+                "page:API Clients", "set:txtCertificate=" + cert + ".missing", "click:btnAdd", "click:btnOK",
+                "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "apply",
                 "page:Security Roles", "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
                 "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply");
             foreach (string page in new[] { "General", "Installation Info", "Security Permissions", "Domain Settings", "Configuration Set" })

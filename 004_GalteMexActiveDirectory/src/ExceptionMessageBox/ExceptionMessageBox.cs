@@ -25,6 +25,14 @@ namespace GalteMex.ExceptionMessageBox
         }
 
         /// <summary>
+        /// Shows the box modally over the owner, as the exception message box its callers name does.
+        /// </summary>
+        public new DialogResult Show(IWin32Window owner)
+        {
+            return ShowDialog(owner);
+        }
+
+        /// <summary>
         /// The message of the exception, then each inner exception's message on its own line.
         /// </summary>
         private static string MessageChain(Exception exception)
