@@ -672,6 +672,8 @@ namespace MmcHost
 				if (i >= 0) ((ListControl)c).SelectedIndex = i;
 				else c.Text = value;
 			}
+			else if (c is System.Windows.Forms.ListView) // selects the items one of whose columns shows the value
+				foreach (ListViewItem i in ((System.Windows.Forms.ListView)c).Items) i.Selected = i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(x => x.Text == value);
 			else c.Text = value;
 		}
 
