@@ -236,7 +236,11 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 if (lstBxRoles.SelectedItem.ToString().Equals("Administrators"))
                 {
                     GalteMexRole adminsRole = roles["Administrators"];
-                    SUser su = SUser.getCurrentUser();
+                    // Mono's WindowsIdentity has no SIDs: the directory names the bound user (WhoAmI, its
+                    // objectSid from the global catalog) and the groups of its token (tokenGroups).
+                    List<SecurityIdentifier> mySids = configSet.Connection.GetMyGroups().ToList();
+                    using (var gc = DirectoryUtils.MakeConnectionToGlobalCatalog())
+                        mySids.Add(new SecurityIdentifier(DirectoryUtils.GetSingleBinaryAttribute("<GUID=" + userGrabber.GetGUID(configSet.Connection.WhoAmI().Substring(2)) + ">", gc, "objectSid"), 0));
 
                     // Builds the Administrators member set as it would be after the removal, so
                     // the lock-out check runs before anything is changed.
@@ -249,7 +253,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     // user's own SID nor any of their group SIDs is still listed in
                     // Administrators. This stops an administrator from locking themselves out. The
                     // check only looks at direct members of the role.
-                    if (!membersSidsAfterRemoval.Contains(su.userSID) && !su.groupSIDs.Any(membersSidsAfterRemoval.Contains))
+                    if (!mySids.Any(membersSidsAfterRemoval.Contains))
                         removeMemberIsOk = false;
                 }
                 if (removeMemberIsOk)

@@ -284,7 +284,7 @@ namespace Security.Tests.AdSnapIn
         }
 
         /// <summary>J7: every property page opens and applies; what the pages write reads back. A missing certificate's
-        /// error box blocks until its OK.</summary>
+        /// error box blocks until its OK; removing an Administrators member works, unless it is the one you are an admin through.</summary>
         [Fact]
         public void PropertyPagesOpenApplyAndReadBack()
         {
@@ -295,17 +295,22 @@ namespace Security.Tests.AdSnapIn
             Assert.Equal(new[] { "General", "Installation Info", "Security Roles", "Security Permissions", "Domain Settings", "API Clients", "Miscellaneous",
                 "Desktop Login", "Rate Limiting", "Configuration Set", "Two-Phase", "Proxy Settings", "RADIUS Attributes" },
                 output.ToString().Split('\n').First(l => l.StartsWith("sheet ")).Split(new[] { "pages: " }, StringSplitOptions.None)[1].Trim().Split(new[] { " | " }, StringSplitOptions.None));
-            Run("page:Miscellaneous", "set:checkPINsReversable=true", "apply",
+            Run(Script("page:Miscellaneous", "set:checkPINsReversable=true", "apply",
                 "page:Desktop Login", "set:checkDynamicPasswords=true", "apply",
                 "page:API Clients", "set:txtCertificate=" + cert + ".missing", "click:btnAdd", "click:btnOK",
                 "set:txtCertificate=" + cert, "click:btnAdd", "set:chkMgmt=true", "apply",
-                "page:Security Roles", "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
-                "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply");
+                "page:Security Roles", "set:lstVwRoleMembers=Domain Admins", "click:btnRemoveMember", "click:OK",
+                "click:btnAddMember", PickAlice, "set:lstVwRoleMembers=Alice Smith", "click:btnRemoveMember",
+                "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
+                "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply"));
             foreach (string page in new[] { "General", "Installation Info", "Security Permissions", "Domain Settings", "Configuration Set" })
                 Run("page:" + page, "apply");
             // Proxy Settings' Apply asks for an NPS restart from a worker thread: opened only.
             Run("page:Proxy Settings", "ok");
             Assert.DoesNotContain("apply refused", output.ToString());
+            Assert.Contains("You cannot remove your own administrative permissions.", output.ToString());
+            // Domain Admins and the provisioning sites' role stay; alice, added and removed, is not saved.
+            Assert.Equal(2, configSet.GetAllRoles().Single(r => r.name == "Administrators").MemberSids.Count());
 
             Assert.Equal(new byte[] { 1 }, configSet.GetPublicSetting("ReversableEncryptionPINs"));
             Assert.Equal(new byte[] { 1 }, configSet.GetPublicSetting("AuthWithDynamicPassword"));
