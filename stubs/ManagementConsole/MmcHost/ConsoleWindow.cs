@@ -183,6 +183,9 @@ namespace MmcHost
 				p.ParentSheet = Sheet;
 				tabs.TabPages.Add(new TabPage(p.Title));
 			}
+			// Each page shows whole: the sheet grows to fit its largest page.
+			Size room = tabs.DisplayRectangle.Size;
+			Size += new Size(Math.Max(Pages.Max(p => p.Control == null ? 0 : p.Control.Width) - room.Width, 0), Math.Max(Pages.Max(p => p.Control == null ? 0 : p.Control.Height) - room.Height, 0));
 			tabs.SelectedIndexChanged += delegate { if (tabs.SelectedIndex >= 0 && !initialised[tabs.SelectedIndex]) c.Execute("page:" + tabs.SelectedIndex); };
 			ok.Click += delegate { c.Execute("ok"); };
 			cancel.Click += delegate { c.Execute("cancel"); };
