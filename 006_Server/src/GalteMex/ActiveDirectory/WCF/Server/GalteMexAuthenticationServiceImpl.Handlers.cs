@@ -987,10 +987,16 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             using (AesManaged aes = new AesManaged())
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
-                rsa.ImportParameters(new RSAParameters { Exponent = Helpers.URLdecode(items["exp"]), Modulus = Helpers.URLdecode(items["mod"]) });
+                rsa.ImportParameters(ClientKey(items));
                 byte[] encrypted = aes.CreateEncryptor().TransformFinalBlock(cache, 0, cache.Length);
                 return new { version = 5, cache = Helpers.URLencode(encrypted), key = Helpers.URLencode(rsa.Encrypt(aes.Key, true)), iv = Helpers.URLencode(aes.IV) };
             }
+        }
+
+        /// <summary>The client's RSA public key for the version 5 cache: exp and mod, base64url.</summary>
+        private static RSAParameters ClientKey(NameValueCollection items)
+        {
+            return new RSAParameters { Exponent = Helpers.URLdecode(items["exp"]), Modulus = Helpers.URLdecode(items["mod"]) };
         }
 
         /// <summary>
@@ -1004,7 +1010,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             try
             {
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
-                    rsa.ImportParameters(new RSAParameters { Exponent = Helpers.URLdecode(items["exp"]), Modulus = Helpers.URLdecode(items["mod"]) });
+                    rsa.ImportParameters(ClientKey(items));
                 return true;
             }
             catch (FormatException)
