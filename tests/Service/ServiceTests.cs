@@ -56,9 +56,9 @@ namespace Security.Tests.Service
                 // 003 reads "ADAM server", 006 "ADAM Server": Mono's value names are case-sensitive.
                 key.SetValue("ADAM server", AdamServer);
                 key.SetValue("ADAM Server", AdamServer);
-                // A lockout threshold left by another fixture would lock the user out across these tests.
-                key.DeleteValue("Lockout Threshold", false);
-                key.DeleteValue("Lockout Timeframe", false);
+                // 009's lockout, which the service reads once at start; Dispose removes it.
+                key.SetValue("Lockout Threshold", 3, RegistryValueKind.DWord);
+                key.SetValue("Lockout Timeframe", 600, RegistryValueKind.DWord);
             }
 
             // The service takes the first valid certificate with this in its subject: no other may compete.
@@ -71,6 +71,7 @@ namespace Security.Tests.Service
                 configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = manager.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true, AllowManagementCalls = true, TokensPartitionToIsolateIn = partitionDN });
                 configSet.ApiClients.Add(new ApiClient { SymmetricCert = false, ClientCertificate = authenticator.RawData, AllowAuthenticationCalls = true, AllowUserAdLookup = true });
                 ServiceDirectory.AddHotpToken(configSet, partitionDN, TokenSerial, Seed, ServiceDirectory.UserName);
+                ServiceDirectory.AddHotpToken(configSet, partitionDN, TokenSerial + "-bob", Seed, "bob");
                 ServiceDirectory.AddSoftTokenKek(configSet, partitionDN);
             }
 
@@ -137,6 +138,11 @@ namespace Security.Tests.Service
             {
                 Certificates.Dispose();
                 Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_STORE", previousStore);
+                using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GalteMex\API Service"))
+                {
+                    key.DeleteValue("Lockout Threshold", false);
+                    key.DeleteValue("Lockout Timeframe", false);
+                }
             }
         }
     }
@@ -177,7 +183,10 @@ namespace Security.Tests.Service
             }
         }
 
-        /// <summary>S17: VerifyOTP through GalteMexAuthenticationClient, configured from the help page (named endpoint, galtemexAuthentication section).</summary>
+        /// <summary>
+        /// S17: VerifyOTP through GalteMexAuthenticationClient, configured from the help page (named endpoint,
+        /// galtemexAuthentication section); three wrong OTPs lock bob out under every spelling of his name, not alice.
+        /// </summary>
         [Fact]
         public void VerifyOtpThroughTheAuthenticationClient()
         {
@@ -190,6 +199,13 @@ namespace Security.Tests.Service
                 string[] bad = client.Verify("GalteMex Authentication Endpoint", ServiceDirectory.UserName, "secret000000");
                 Assert.NotEqual("Success", bad[0]);
                 Assert.Equal("Success", client.Verify(null, ServiceDirectory.UserName, "secret" + fixture.NextOtp())[0]);
+
+                string endpoint = "GalteMex Authentication Endpoint";
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal("TokenErrors", client.Verify(endpoint, "bob", "x00000" + i)[0]);
+                foreach (string bob in new[] { "bob", "GALTEMEX\\bob", "bob@galtemex.test" })
+                    Assert.Equal("Lockout", client.Verify(endpoint, bob, "x" + TestOtp.Hotp(fixture.Seed, 0))[0]);
+                Assert.Equal("Success", client.Verify(endpoint, ServiceDirectory.UserName, "secret" + fixture.NextOtp())[0]);
             }
             finally
             {

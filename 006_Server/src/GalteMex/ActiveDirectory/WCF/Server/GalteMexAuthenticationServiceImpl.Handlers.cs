@@ -357,9 +357,9 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         /// The key of 009's lockout for a user: the partition and the resolved id, so every
         /// spelling of one user (DOMAIN\user, UPN, sAMAccountName) shares one count.
         /// </summary>
-        private static string LockoutKey(GalteMexPartition partition, User user)
+        private static string LockoutKey(GalteMexPartition partition, string userId)
         {
-            return partition.DN + "|" + user.Id;
+            return partition.DN + "|" + userId;
         }
 
         /// <summary>
@@ -371,7 +371,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             GalteMexPartition partition = PartitionFor(session, user.PartitionDN);
             if (partition == null)
                 return new VerifyResult { Result = VerificationResult.AdDomainNotEnabled };
-            string lockoutKey = LockoutKey(partition, user);
+            string lockoutKey = LockoutKey(partition, user.Id);
             if (LockoutManager.IsLockout(lockoutKey))
                 return new VerifyResult { Result = VerificationResult.Lockout, Details = "The user has been locked out" };
             VerifyResult result = new OtpVerifier(ConfigSet).Verify(TokensOf(partition, user, usertype), otp, false, null);
@@ -442,8 +442,6 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             try
             {
                 string key = request.TokenLookupKey ?? "";
-                if (LockoutManager.IsLockout(key))
-                    return new VerifyResult { Result = VerificationResult.Lockout, InputWithoutOTP = request.InputWithOTP };
                 string partitionDN = "";
                 string userId = key;
                 string filter;
@@ -468,11 +466,15 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                         break;
                 }
                 GalteMexPartition partition = PartitionFor(new ApiSession { Client = client }, partitionDN);
+                bool byUser = request.TokenLookupKeyType == TokenLookupKeyType.DirectoryUsername || request.TokenLookupKeyType == TokenLookupKeyType.UserId;
+                // A resolved user has one count for every spelling of the name, as in the REST handlers.
+                string lockoutKey = byUser ? LockoutKey(partition, userId) : key;
+                if (LockoutManager.IsLockout(lockoutKey))
+                    return new VerifyResult { Result = VerificationResult.Lockout, InputWithoutOTP = request.InputWithOTP };
                 OtpVerifier verifier = new OtpVerifier(ConfigSet);
                 bool withPassword = !request.EnsureInputIsOtpOnly;
                 List<IToken> tokens = partition.GetTokens(filter).Take(request.MaxTokensToConsider ?? 100).ToList();
                 VerifyResult result = verifier.Verify(tokens, request.InputWithOTP, withPassword, null);
-                bool byUser = request.TokenLookupKeyType == TokenLookupKeyType.DirectoryUsername || request.TokenLookupKeyType == TokenLookupKeyType.UserId;
                 if (result.Result != VerificationResult.Success && result.Result != VerificationResult.Error && request.EnableAutoAssignment && byUser)
                 {
                     // Self-assignment: an unassigned token open to it that accepts the OTP becomes the user's.
@@ -486,9 +488,9 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                 if (result.Result != VerificationResult.Success && request.EnableSMS)
                     result = VerifyBySms(key, userId, request.InputWithOTP, result);
                 if (result.Result == VerificationResult.Success)
-                    LockoutManager.ClearLockout(key);
+                    LockoutManager.ClearLockout(lockoutKey);
                 else if (result.Result == VerificationResult.TokenErrors)
-                    LockoutManager.SetLockout(key);
+                    LockoutManager.SetLockout(lockoutKey);
                 if (result.Result != VerificationResult.Success)
                     result.InputWithoutOTP = request.InputWithOTP;
                 return result;
@@ -1169,7 +1171,7 @@ namespace GalteMex.ActiveDirectory.WCF.Server
                     return Fail("Unknown user", HttpStatusCode.Unauthorized);
                 }
                 GalteMexPartition partition = PartitionFor(null, user.PartitionDN);
-                string lockoutKey = LockoutKey(partition, user);
+                string lockoutKey = LockoutKey(partition, user.Id);
                 if (LockoutManager.IsLockout(lockoutKey))
                     return Fail("The user has been locked out", HttpStatusCode.Unauthorized);
                 List<IToken> open = partition.GetTokens("(&(galtemexSerialNumber=*)(!(galtemexUserID=*)))").OfType<Token>().Where(t => t.AutoAssignmentEnabled).Cast<IToken>().ToList();
