@@ -1044,18 +1044,36 @@ namespace GalteMex.ActiveDirectory.WCF.Server
             return password;
         }
 
+        /// <summary>
+        /// The user of a request for an OTP cache, once the OTP verified; else null, with the reply:
+        /// unknown user, a client key that can't be decoded (checked first, so the OTP isn't used up),
+        /// or the OTP's result.
+        /// </summary>
+        private User UserWithVerifiedOtp(NameValueCollection items, out Stream failure)
+        {
+            failure = null;
+            User user = ResolveUser(items["username"], items["usertype"]);
+            if (user == null)
+                failure = Fail("Unknown user", HttpStatusCode.Unauthorized);
+            else if (!ClientKeyDecodes(items))
+                failure = Fail("The client key (exp, mod) cannot be decoded", HttpStatusCode.BadRequest);
+            else
+            {
+                VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
+                if (result.Result != VerificationResult.Success)
+                    failure = VerifyReply(result);
+            }
+            return failure == null ? user : null;
+        }
+
         public virtual Stream anonVerifyOTPEx(NameValueCollection items)
         {
             return Run(APIFunctionID.anonVerifyOTPEx, items, Access.None, session =>
             {
-                User user = ResolveUser(items["username"], items["usertype"]);
+                Stream failure;
+                User user = UserWithVerifiedOtp(items, out failure);
                 if (user == null)
-                    return Fail("Unknown user", HttpStatusCode.Unauthorized);
-                if (!ClientKeyDecodes(items))
-                    return Fail("The client key (exp, mod) cannot be decoded", HttpStatusCode.BadRequest);
-                VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
-                if (result.Result != VerificationResult.Success)
-                    return VerifyReply(result);
+                    return failure;
                 byte[] bypass = null;
                 GenerateBypassBlob(ref bypass);
                 return Ok(new
@@ -1072,14 +1090,10 @@ namespace GalteMex.ActiveDirectory.WCF.Server
         {
             return Run(APIFunctionID.AnonVerifyOTPCached, items, Access.None, session =>
             {
-                User user = ResolveUser(items["username"], items["usertype"]);
+                Stream failure;
+                User user = UserWithVerifiedOtp(items, out failure);
                 if (user == null)
-                    return Fail("Unknown user", HttpStatusCode.Unauthorized);
-                if (!ClientKeyDecodes(items))
-                    return Fail("The client key (exp, mod) cannot be decoded", HttpStatusCode.BadRequest);
-                VerifyResult result = VerifyUserOtp(null, user, items["usertype"], items["otp"]);
-                if (result.Result != VerificationResult.Success)
-                    return VerifyReply(result);
+                    return failure;
                 object cache = BuildOtpCache(user, items["usertype"], session, items);
                 return cache == null ? Fail("Token caching is not allowed", HttpStatusCode.Forbidden) : Ok(cache);
             });
