@@ -59,7 +59,22 @@ namespace GalteMex.ActiveDirectory.Library
         
         public bool AllowAuthenticationCalls { get; set; }
         public bool AllowManagementCalls { get; set; }
-        public bool SymmetricCert { get; set; }
+        [XmlIgnore]
+        bool _symmetricCert = false;
+
+        public bool SymmetricCert
+        {
+            get
+            {
+                return _symmetricCert;
+            }
+            set
+            {
+                _symmetricCert = value;
+                // Switching mode changes which bytes the cached hash must come from.
+                _thumbprint = null;
+            }
+        }
         public string SymmetricName { get; set; }
         public bool AllowUserAdLookup { get; set; }
         public string TokensPartitionToIsolateIn { get; set; }
@@ -114,7 +129,7 @@ namespace GalteMex.ActiveDirectory.Library
                                    "AllowUserAdLookup: {3}, TokensPartitionToIsolateIn: {4}, SymmetricCert: {5}, SymmetricName: {6}, " +
                                    "SymmetricKey: {7}", 
                                    ClientCertificate.ToHexString(), AllowAuthenticationCalls, AllowManagementCalls, 
-                                   AllowUserAdLookup, TokensPartitionToIsolateIn, SymmetricCert, SymmetricName ?? "", SymmetricKey.ToHexString());
+                                   AllowUserAdLookup, TokensPartitionToIsolateIn, SymmetricCert, SymmetricName ?? "", SymmetricKey == null ? "null" : "****");
         }
 
         /// <summary>
