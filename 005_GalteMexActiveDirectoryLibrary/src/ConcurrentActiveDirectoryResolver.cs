@@ -302,7 +302,8 @@ namespace GalteMex.ActiveDirectory.Library
                                 {
                                     found = true;
                                     log.DebugFormat("   reporting found: {0}", os2.userObject);
-                                    OnObjectFound(os2.userObject, entry);
+                                    if (OnObjectFound != null)
+                                        OnObjectFound(os2.userObject, entry);
                                     // Set after the callback. Other threads read this flag under
                                     // the list lock and stop batching the object.
                                     os2.finishedProcessing = true;
