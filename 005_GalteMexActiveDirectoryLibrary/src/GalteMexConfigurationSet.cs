@@ -143,10 +143,10 @@ namespace GalteMex.ActiveDirectory.Library {
 					conn.SendRequest(bindRequest);
 				} catch (Exception checkException) {
 					try {
-						// The missing-object case is detected by comparing the exception message
-						// text. Only then is the settings object created with the value; other
+						// The missing-object case is detected by the directory result code. Only
+						// then is the settings object created with the value; other
 						// modify failures still return 0.
-						if (checkException.Message == "The object does not exist.") {
+						if (checkException is DirectoryOperationException && ((DirectoryOperationException)checkException).Response != null && ((DirectoryOperationException)checkException).Response.ResultCode == ResultCode.NoSuchObject) {
 							AddRequest ar = new AddRequest(dn, "galtemexGlobalSettings");
 							ar.Attributes.Add(new DirectoryAttribute("galtemexBlob", data));
 							conn.SendRequest(ar);
@@ -275,6 +275,7 @@ namespace GalteMex.ActiveDirectory.Library {
 					// providers never share or overwrite one another's key container.
 					RSACryptoServiceProvider ret = new RSACryptoServiceProvider(new CspParameters() { KeyContainerName = String.Format("MT{{{0}}}",Guid.NewGuid()) });
 					ret.ImportCspBlob(encoded);
+					ret.PersistKeyInCsp = false;
 					return ret;
                 } catch (ObjectNotFound) {
                     log.WarnFormat("InstallationPrivateKey: ObjectNotFound ({0})", publicKeyDN);
