@@ -161,9 +161,8 @@ namespace GalteMex.ActiveDirectory.Library
 
         public override int GetHashCode()
         {
-            // ToString keeps the hostname's case, so two instances that are Equal but differ in
-            // case get different hash codes, and hashed collections can treat them as distinct.
-            return this.ToString().GetHashCode();
+            // The hostname is hashed case-insensitively to match Equals.
+            return (this.Hostname == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(this.Hostname)) ^ this.Port.GetHashCode();
         }
 
         public override string ToString()
