@@ -213,8 +213,8 @@ namespace GalteMex.ActiveDirectory.Library
             }
             else
             {
-                sid = GetRoleSid(adamPrefix + dn);
-                log.Info(string.Format("Role at {0} with SID {1} doesn't exist.", cn, sid.ToString()));
+                sid = null;
+                log.Info(string.Format("Role at {0} doesn't exist.", cn));
                 success = false;
             }
 
