@@ -309,6 +309,9 @@ internal partial class Module1
         }
         catch (Exception)
         {
+            file.Close();
+            File.Delete(keyPath);
+            throw;
         }
         file.Close();
     }
