@@ -47,7 +47,7 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
 
             // Finds placeholders like "Sample.xml" or "Sample.xml-IFoo". The part after '-' picks
             // the service whose values fill the sample.
-            foreach (Match m in Regex.Matches(response.ToString(), @"[\w ]+\.xml(-\w+)?"))
+            foreach (Match m in Regex.Matches(response.ToString(), @"[\w ]+\.xml(-\w+)?").Cast<Match>().Reverse())
             {
                 // Trim strips spaces that the pattern allows around the name.
                 string[] toInclude = m.Value.Trim().Split('-');
@@ -78,7 +78,7 @@ namespace GalteMex.ActiveDirectory.WCF.WindowsService
                     }
 
                     // Encoded so the XML shows as visible text instead of markup.
-                    response.Replace(m.Value, HttpUtility.HtmlEncode(resourceContent.ToString()));
+                    response.Replace(m.Value, HttpUtility.HtmlEncode(resourceContent.ToString()), m.Index, m.Length);
                 }
             }
 
