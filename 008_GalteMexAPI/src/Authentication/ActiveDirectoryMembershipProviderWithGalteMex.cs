@@ -27,9 +27,6 @@ namespace GalteMex.API.Authentication
             // Turned off here because the input carries the Windows password ahead of the one-time
             // password.
             request.EnsureInputIsOtpOnly = false;
-            // The lookup key is always the username here, overriding any type set in
-            // configuration.
-            request.TokenLookupKeyType = TokenLookupKeyType.DirectoryUsername;
 
             // A faulted or closed client cannot be reused, so a new one is built from the
             // configured endpoint instead.
