@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using log4net;
@@ -80,12 +81,12 @@ namespace GalteMex.API.Library
                     evt_s,
                     (o, b) =>
                     {
-                        Lockout x;
-                        // Only the entry under this name is removed; if ClearLockout already
-                        // removed it, the callback does nothing. Removal resets the count, so a
+                        Lockout x = this;
+                        // Only this entry is removed; if ClearLockout already removed it or a
+                        // newer entry took its name, the callback does nothing. Removal resets the count, so a
                         // user is locked for what remains of the window counted from the first
                         // failure, not the last.
-                        if (dic.TryRemove(((string) o).ToLower(), out x) && (b == false) && (x.Second != null))
+                        if (((ICollection<KeyValuePair<string, Lockout>>) dic).Remove(new KeyValuePair<string, Lockout>(((string) o).ToLower(), x)) && (b == false) && (x.Second != null))
                         {
                             // Due to the call to unregister is asynchronous, the parameter (RegisteredWaitHandle)null 
                             // in Unregister() call might result in a IOException subsequently - but since this IOException only 

@@ -90,11 +90,15 @@ namespace Security.Tests.Core
         [Fact]
         public void ClearLockoutResetsTheCount()
         {
-            InFreshDomain<object>(2, 600, p =>
+            InFreshDomain<object>(2, 2, p =>
             {
                 Assert.Equal(new[] { false, true }, p.FailAndCheck("carol", 2));
                 p.Clear("carol");
+                Thread.Sleep(1000);
                 Assert.Equal(new[] { false }, p.FailAndCheck("carol", 1));
+                // The cleared entry's timer runs out now and leaves the newer count alone.
+                Thread.Sleep(1300);
+                Assert.Equal(new[] { true }, p.FailAndCheck("carol", 1));
                 return null;
             });
         }
