@@ -3,7 +3,7 @@ namespace GalteMex.API.Management {
     using System.ServiceModel;
     
     
-    public class GalteMexManagementClient : System.ServiceModel.ClientBase<GalteMex.API.Management.IGalteMexManagement>, GalteMex.API.Management.IGalteMexManagement {
+    public class GalteMexManagementClient : System.ServiceModel.ClientBase<GalteMex.API.Management.IGalteMexManagement>, GalteMex.API.Management.IGalteMexManagement, System.IDisposable {
         
         /// <summary>
         /// The name must match a client endpoint in the application configuration.
