@@ -239,6 +239,16 @@ namespace GalteMex.RADIUS.MMC
                             throw new ApplicationException("failed to create/open policy registry key: " + polName);
                         }
 
+                        // A newly created key keeps the enabled and rate limiting states the row shows.
+                        if (key.GetValue(DISABLED_VALUE) == null && node.SubItemDisplayNames[0] == "no")
+                        {
+                            key.SetValue(DISABLED_VALUE, 1);
+                        }
+                        if (key.GetValue(ENABLE_RL_VALUE) == null && node.SubItemDisplayNames[4] == "yes")
+                        {
+                            key.SetValue(ENABLE_RL_VALUE, 1);
+                        }
+
                         switch (action.DisplayName)
                         {
                             case ACTION_REMOVE_TEXT:

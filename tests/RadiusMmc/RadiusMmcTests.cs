@@ -111,6 +111,9 @@ namespace Security.Tests.RadiusMmc
             Assert.Equal(new[] { policy, "vpn" }, console.Rows.Select(r => r.DisplayName));
             Assert.Equal(new[] { "yes", group, "yes", "yes", "no" }, Row(policy).SubItemDisplayNames);
             Assert.Equal(0, Row(policy).ImageIndex);
+            // The first action on a policy without a key keeps the states its row showed.
+            Run("rows:vpn", "action:Enable SMS authentication", "refresh");
+            Assert.Equal(new[] { "no", "", "yes", "no", "yes" }, Row("vpn").SubItemDisplayNames);
 
             Run("rows:" + policy, "action:Disable GalteMex");
             Assert.Equal("no", Row(policy).SubItemDisplayNames[0]);
