@@ -258,7 +258,7 @@ namespace GalteMex.ActiveDirectory.MMCv2 {
                 // configuration set. Anything else falls back to Retry.
                 string errorAction;
                 ErrorAction errorFunctor = ErrorActionRetry;
-                if (step1_DsObjectNames == null) {
+                if (step1_DsObjectNames == null && this.step2_DomainContext == null) {
                     errorAction = "Retry";
                 } else if (this.step2_DomainContext == null) {
                     errorAction = "Retry";
