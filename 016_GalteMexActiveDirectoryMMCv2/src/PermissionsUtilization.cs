@@ -22,7 +22,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
             
             Uri uri = new Uri(name);
             this.DirectoryServer = uri.Host + ":" + uri.Port;
-            this.DirectoryPath =uri.AbsolutePath.TrimStart('/');
+            this.DirectoryPath =Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'));
         }
 
         internal int Flags { get; private set; }
