@@ -273,8 +273,14 @@ namespace GalteMex.ActiveDirectory.MMCv2
             
             if (e.ColumnIndex == 4)
             {
-                // The port cell holds a string, so a non-numeric port makes Convert.ToInt32 throw.
-                ProxyTestResults ptr = new ProxyTestResults((string)r.Cells[0].Value, Convert.ToInt32((string)r.Cells[1].Value), (string)r.Cells[2].Tag);
+                // The port cell holds a string, so a non-numeric port is reported and no test runs.
+                int port;
+                if (!int.TryParse((string)r.Cells[1].Value, out port))
+                {
+                    MessageBox.Show(this, "The port must be a number.", "GalteMex Proxy Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
+                ProxyTestResults ptr = new ProxyTestResults((string)r.Cells[0].Value, port, (string)r.Cells[2].Tag);
                 ptr.ShowDialog();
                 // The Enabled cell is colored green or red only when a result is known. Otherwise
                 // its color is left unchanged.
