@@ -71,13 +71,19 @@ namespace GalteMex.ActiveDirectory.MMCv2
         {
             try
             {
-                button1.Enabled = false;
-                button1.Text = "[Testing]";
                 string message = "";
                 bool success = false;
-                detailsText.Text = "Testing...";
-                resultsText.Text = "Testing...";
-                resultsText.ForeColor = Color.Black;
+                string user = null, pass = null;
+                this.Invoke((MethodInvoker)delegate
+                {
+                    button1.Enabled = false;
+                    button1.Text = "[Testing]";
+                    detailsText.Text = "Testing...";
+                    resultsText.Text = "Testing...";
+                    resultsText.ForeColor = Color.Black;
+                    user = textBox1.Text;
+                    pass = textBox2.Text;
+                });
                 try
                 {
                     RadiusClient c;
@@ -91,7 +97,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     {
                         c = new RadiusClient(server, port, port + 1, sharedsecret, 1);
                     }
-                    RadiusPacket access = c.Authenticate(textBox1.Text, textBox2.Text);
+                    RadiusPacket access = c.Authenticate(user, pass);
 
                     RadiusPacket response = c.SendAndReceivePacket(access, 2);
                     // A null response is turned into an exception so it is reported as a failure
@@ -138,25 +144,37 @@ namespace GalteMex.ActiveDirectory.MMCv2
                         message = message + eq2.ToString() + "\n";
                     }
                 }
-                detailsText.Text = message;
-                if (success)
+                this.Invoke((MethodInvoker)delegate
                 {
-                    resultsText.Text = "Test Successful!";
-                    resultsText.ForeColor = Color.Green;
-                }
-                else
-                {
-                    resultsText.Text = "Test Failed.";
-                    resultsText.ForeColor = Color.Red;
-                }
-                lastSuccess = success;
-                button1.Enabled = true;
-                button1.Text = "Go";
+                    detailsText.Text = message;
+                    if (success)
+                    {
+                        resultsText.Text = "Test Successful!";
+                        resultsText.ForeColor = Color.Green;
+                    }
+                    else
+                    {
+                        resultsText.Text = "Test Failed.";
+                        resultsText.ForeColor = Color.Red;
+                    }
+                    lastSuccess = success;
+                    button1.Enabled = true;
+                    button1.Text = "Go";
+                });
             }
             catch (Exception)
             {
-                button1.Enabled = true;
-                button1.Text = "Go";
+                try
+                {
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        button1.Enabled = true;
+                        button1.Text = "Go";
+                    });
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }
