@@ -18,11 +18,6 @@ namespace GalteMex.ActiveDirectory.MMCv2
         private static int[] secondCount = new int[] { 1, 60, 3600, 86400, 604800 };
         public GalteMexConfigurationSet configSet;
         private bool dirty;
-        /// <summary>
-        /// This is static, so it is shared by every page instance. It is only set while it is still
-        /// null or empty, so the span it holds is the first one seen.
-        /// </summary>
-        private static String lockoutSpanBeforeChange;
 
         public TokenPropertyPage page { get; set; }
 
@@ -132,6 +127,11 @@ namespace GalteMex.ActiveDirectory.MMCv2
         {
             if (this.dirty)
             {
+                if (!rowsAreNumeric())
+                {
+                    MessageBox.Show("Failures and spans must be numbers.");
+                    return false;
+                }
                 using (RegistryKey rateKey = Registry.LocalMachine.CreateSubKey(@"Software\GalteMex\Rate Limits", RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
                     if (rateKey != null)
@@ -210,6 +210,31 @@ namespace GalteMex.ActiveDirectory.MMCv2
        
         #endregion
 
+        private bool rowsAreNumeric()
+        {
+            try
+            {
+                foreach (DataGridViewRow row in this.rateLimitView.Rows)
+                {
+                    if ((string)row.Cells["Action"].Value != "Permanent")
+                    {
+                        Convert.ToDouble((string)row.Cells["LockoutSpan"].Value);
+                    }
+                    Convert.ToDouble((string)row.Cells["TimeSpan"].Value);
+                    Convert.ToInt32((string)row.Cells["Failures"].Value);
+                }
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (OverflowException)
+            {
+                return false;
+            }
+            return true;
+        }
+
         #region dataGridView events
 
         private void rateLimitView_CellContentClick(object sender, DataGridViewCellEventArgs e)
@@ -258,9 +283,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
             DataGridViewComboBoxEditingControl cb = sender as DataGridViewComboBoxEditingControl;
             DataGridViewTextBoxCell lockoutCell = (DataGridViewTextBoxCell)this.rateLimitView.Rows[selected.Y].Cells["LockoutSpan"];
 
-            if (lockoutSpanBeforeChange.IsNullOrEmpty())
+            if (!lockoutCell.ReadOnly)
             {
-                lockoutSpanBeforeChange = (string)lockoutCell.Value;
+                lockoutCell.Tag = lockoutCell.Value;
             }
 
             if (cb.EditingControlFormattedValue.ToString() == "Permanent")
@@ -271,7 +296,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
             }
             else
             {
-                lockoutCell.Value = lockoutSpanBeforeChange;
+                lockoutCell.Value = lockoutCell.Tag;
                 lockoutCell.ReadOnly = false;
             }
         }
@@ -285,13 +310,13 @@ namespace GalteMex.ActiveDirectory.MMCv2
             DataGridViewComboBoxCell secUnits = (DataGridViewComboBoxCell)this.rateLimitView.Rows[selected.Y].Cells["TimeUnit"];
             //secundModifier is the "time unit" being used before
             //the combobox was changed
-            int previoutSecondModifier = secondCount[secUnits.Items.IndexOf(secUnits.Value)];
-            // The old unit is read from the cell's stored value, which still holds the previous
-            // unit while the editing combo is open, so both spans are first converted back to
+            int previoutSecondModifier = secUnits.Tag != null ? (int)secUnits.Tag : secondCount[secUnits.Items.IndexOf(secUnits.Value)];
+            // The old unit is the one last applied to the spans, kept in the cell's Tag, or else
+            // the cell's stored value, so both spans are first converted back to
             // seconds before being divided by the newly chosen unit.
             double oldTime = Convert.ToDouble((string)timeCell.Value) * previoutSecondModifier;
             //Taking into account Time Span and Lockout Span
-            double oldLockout = Convert.ToDouble((string)lockoutCell.Value) * previoutSecondModifier;
+            double oldLockout = String.IsNullOrEmpty((string)lockoutCell.Value) ? 0 : Convert.ToDouble((string)lockoutCell.Value) * previoutSecondModifier;
 
             switch (cb.EditingControlFormattedValue.ToString())
             {
@@ -299,22 +324,27 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     //The value should be the same but based on second unit
                     timeCell.Value = Convert.ToString(oldTime);
                     lockoutCell.Value = Convert.ToString(oldLockout);
+                    secUnits.Tag = secondCount[0];
                     break;
                 case "Minutes":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[1]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[1]);
+                    secUnits.Tag = secondCount[1];
                     break;
                 case "Hours":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[2]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[2]);
+                    secUnits.Tag = secondCount[2];
                     break;
                 case "Days":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[3]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[3]);
+                    secUnits.Tag = secondCount[3];
                     break;
                 case "Weeks":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[4]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[4]);
+                    secUnits.Tag = secondCount[4];
                     break;
             }
         }
