@@ -21,10 +21,10 @@ namespace GalteMex.ActiveDirectory.MMCv2
 
         /// <summary>
         /// Minutes a temporary access code stays valid, read from the "TemporaryTokens" setting;
-        /// zero or less hides the action. Static, so it holds the value last loaded by any root
-        /// node.
+        /// zero or less hides the action. Held per root node, so each partition keeps its own
+        /// value.
         /// </summary>
-        private static int tempTokens;
+        private int tempTokens;
 
         internal RootTokensNode()
             : base(false)
