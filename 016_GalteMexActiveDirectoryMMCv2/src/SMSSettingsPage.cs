@@ -76,7 +76,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 // setting exists.
                 byte[] settings = tokensContainer.Partition.ConfigSet.GetPublicSetting("SMS-settings");
                 if (settings != null)
-                    data = System.Text.Encoding.Default.GetString(settings).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    data = System.Text.Encoding.UTF8.GetString(settings).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 else
                     data = File.ReadAllLines(@"C:\Program Files\GalteMex\RADIUS Plugin\SMS-settings.txt");
 
@@ -168,11 +168,12 @@ namespace GalteMex.ActiveDirectory.MMCv2
             checkBox1_CheckedChanged(null, null);
             dirty = false;
             page.Dirty = false;
-            // Index 2 is "AccessChallenge", so after loading this selection always replaces
-            // whatever ResponseCode held. Changing it also raises
+            // Index 2 is "AccessChallenge", which is selected only when ResponseCode left no
+            // selection. Changing it also raises
             // responseType_SelectedIndexChanged, which marks the page dirty again after the reset
             // just above.
-            responseType.SelectedIndex = 2;
+            if (responseType.SelectedIndex < 0)
+                responseType.SelectedIndex = 2;
             // checkBox1_CheckedChanged unticks the box when the service cannot be found. The page
             // then shows a different state from the stored one, so it is marked dirty and Apply
             // writes the corrected value.

@@ -290,6 +290,7 @@ namespace Security.Tests.AdSnapIn
         {
             string cert = Path.Combine(TestEnvironment.Root, id + ".cer");
             File.WriteAllBytes(cert, configSet.InstallationCertificate);
+            configSet.SetPublicSetting("SMS-settings", Encoding.UTF8.GetBytes("ResponseCode|AccessReject\r\n"));
             Load();
             Run("select:" + Root, "properties");
             Assert.Equal(new[] { "General", "Installation Info", "Security Roles", "Security Permissions", "Domain Settings", "API Clients", "Miscellaneous",
@@ -324,7 +325,9 @@ namespace Security.Tests.AdSnapIn
             using (RegistryKey limits = Registry.LocalMachine.OpenSubKey(@"Software\GalteMex\Rate Limits"))
                 Assert.Equal(new object[] { 10, 600, 3600 }, new[] { "Limit4", "Time4", "Lockout4" }.Select(n => limits.GetValue(n)));
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\GalteMex\Rate Limits", false);
-            Assert.Contains("DestPhoneADSource|[mobile]", Encoding.Default.GetString(configSet.GetPublicSetting("SMS-settings")));
+            string sms = Encoding.UTF8.GetString(configSet.GetPublicSetting("SMS-settings"));
+            Assert.Contains("DestPhoneADSource|[mobile]", sms);
+            Assert.Contains("ResponseCode|AccessReject", sms);
             foreach (ApiClient c in configSet.ApiClients.ToList())
                 configSet.ApiClients.Remove(c);
             configSet.SetPublicSetting("ReversableEncryptionPINs", null);
