@@ -222,7 +222,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 lstBxRoles.SelectedItem.ToString());
             RefreshPermissionsListView();
             // The Administrators role is shown but cannot be edited.
-            if (lstBxRoles.SelectedItem.ToString().Equals("Administrators"))
+            if (lstBxRoles.SelectedItem.ToString().Equals("Administrators") || !roles.ContainsKey(lstBxRoles.SelectedItem.ToString()))
             {
                 lstVwPermissions.Enabled = false;
             }
@@ -292,7 +292,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
 
                 // clicked item has a checkbox
                 Rectangle clickableRegion = new Rectangle(clickedItem.Bounds.X, clickedItem.Bounds.Y, 12, clickedItem.Bounds.Height);
-                if (clickableRegion.Contains(pt))
+                if (clickableRegion.Contains(pt) && lstVwPermissions.HitTest(e.X, e.Y).Item.SubItems.IndexOf(clickedItem) >= lstVwPermissions.Columns.Count - 2)
                 {
                     chkBxList[index].CurrentState = !(chkBxList[index].CurrentState);
                     lstVwPermissions.Invalidate();
