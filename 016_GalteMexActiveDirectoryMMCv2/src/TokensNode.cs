@@ -194,10 +194,11 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 {
                     // The search starts at the root because a deleted container may be anywhere in
                     // the tree, not only below this node. If FindSubcontainer returns null,
-                    // node.Parent throws.
+                    // no scope node was loaded for it and there is nothing to remove.
                     RootTokensNode root = GetRootTokensNode(this);
 					TokensNode node = FindSubcontainer(deletedContainerDN, root);
-                    node.Parent.Children.Remove(node);
+                    if (node != null && node.Parent != null)
+                        node.Parent.Children.Remove(node);
                 }
             }
 
