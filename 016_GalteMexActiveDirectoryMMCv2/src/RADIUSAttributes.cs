@@ -53,7 +53,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 {
                     // Trailing NULs are trimmed because the stored buffer can be longer than the
                     // text it holds.
-                    lines = System.Text.Encoding.Default.GetString(oldConf).TrimEnd('\0').Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    lines = System.Text.Encoding.UTF8.GetString(oldConf).TrimEnd('\0').Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 }
                 else
                 {
