@@ -114,7 +114,7 @@ namespace Security.Tests.AdSnapIn
 
         private string[] RowNames { get { return console.Rows.Select(r => r.DisplayName).ToArray(); } }
 
-        /// <summary>J0, J9: the root node is named after the instance and shows the token list; the load warns that the installation is unlicensed.</summary>
+        /// <summary>The root node is named after the instance and shows the token list; the load warns that the installation is unlicensed.</summary>
         [Fact]
         public void LoadsUnderTheDomainNodeAsTheInstancesTokens()
         {
@@ -126,7 +126,7 @@ namespace Security.Tests.AdSnapIn
             Assert.Equal("TokensListView", console.View.GetType().Name);
         }
 
-        /// <summary>J0a: a domain controller that cannot be reached gives the error view; its Retry reloads.</summary>
+        /// <summary>A domain controller that cannot be reached gives the error view; its Retry reloads.</summary>
         [Fact]
         public void AnUnreachableDomainControllerShowsTheErrorViewWhoseRetryReloads()
         {
@@ -148,7 +148,7 @@ namespace Security.Tests.AdSnapIn
             }
         }
 
-        /// <summary>J0a: a domain without a GalteMex server offers "Connect manually..."; the chosen server becomes the domain's.</summary>
+        /// <summary>A domain without a GalteMex server offers "Connect manually..."; the chosen server becomes the domain's.</summary>
         [Fact]
         public void ADomainWithoutServerIsConnectedManuallyAndKeepsTheChoice()
         {
@@ -172,7 +172,7 @@ namespace Security.Tests.AdSnapIn
             }
         }
 
-        /// <summary>J1: the root lists Licensing, Search and Mobile Soft Tokens, then its containers by name.</summary>
+        /// <summary>The root lists Licensing, Search and Mobile Soft Tokens, then its containers by name.</summary>
         [Fact]
         public void ExpandListsLicensingSearchMobileSoftTokensThenContainersByName()
         {
@@ -188,7 +188,7 @@ namespace Security.Tests.AdSnapIn
             Assert.Contains("Zulu " + id, names);
         }
 
-        /// <summary>J4, J5: a container made, renamed and deleted in the console is made, renamed and deleted in the directory.</summary>
+        /// <summary>A container made, renamed and deleted in the console is made, renamed and deleted in the directory.</summary>
         [Fact]
         public void NewRenameAndDeleteContainer()
         {
@@ -205,7 +205,7 @@ namespace Security.Tests.AdSnapIn
             Assert.DoesNotContain(console.Find(Root).Children, c => c.DisplayName.EndsWith(id));
         }
 
-        /// <summary>J2: each action on a selected token is written to the directory.</summary>
+        /// <summary>Each action on a selected token is written to the directory.</summary>
         [Fact]
         public void TokenListActionsAreWrittenToTheDirectory()
         {
@@ -234,7 +234,7 @@ namespace Security.Tests.AdSnapIn
             Assert.DoesNotContain(serial, RowNames);
         }
 
-        /// <summary>J3: Import... runs the import wizard on the container; the list shows the result.</summary>
+        /// <summary>Import... runs the import wizard on the container; the list shows the result.</summary>
         [Fact]
         public void ImportThroughTheWizardAssignsFromAnAssignmentList()
         {
@@ -266,7 +266,7 @@ namespace Security.Tests.AdSnapIn
             Assert.Contains("Alice Smith", console.Rows.Single(r => r.DisplayName == serial).SubItemDisplayNames[1]);
         }
 
-        /// <summary>J6: tokens move by cut and paste, containers by drag and drop.</summary>
+        /// <summary>Tokens move by cut and paste, containers by drag and drop.</summary>
         [Fact]
         public void CutAndPasteMovesTokensAndDropMovesContainers()
         {
@@ -283,7 +283,7 @@ namespace Security.Tests.AdSnapIn
             Assert.DoesNotContain(RootContainer.GetSubcontainers(), c => c.DisplayName == "Moved " + id);
         }
 
-        /// <summary>J7: every property page opens and applies; what the pages write reads back; a shared-key API client shows its own
+        /// <summary>Every property page opens and applies; what the pages write reads back; a shared-key API client shows its own
         /// rights and key. A missing certificate's error box blocks until its OK; removing an Administrators member works, unless it is the one you are an admin through.</summary>
         [Fact]
         public void PropertyPagesOpenApplyAndReadBack()
@@ -334,7 +334,7 @@ namespace Security.Tests.AdSnapIn
             configSet.SetPublicSetting("AuthWithDynamicPassword", null);
         }
 
-        /// <summary>J8: with temporary tokens enabled, the root makes a temporary access code for a picked user.</summary>
+        /// <summary>With temporary tokens enabled, the root makes a temporary access code for a picked user.</summary>
         [Fact]
         public void TemporaryTokenIsMadeForThePickedUser()
         {
@@ -354,7 +354,7 @@ namespace Security.Tests.AdSnapIn
         }
 
         /// <summary>
-        /// J11, J11a: Generate soft-token picks the user, shows the link in the NewSoftToken dialog, sends it by SMS
+        /// Generate soft-token picks the user, shows the link in the NewSoftToken dialog, sends it by SMS
         /// through the gateway (a listener here) and on Assign stores the user's mobile soft token. A link expiry
         /// over 24 hours (1441 minutes) is refused.
         /// </summary>
@@ -409,7 +409,7 @@ namespace Security.Tests.AdSnapIn
             }
         }
 
-        /// <summary>J12: searches by serial (started from the root, which then shows the Search node) and by user.</summary>
+        /// <summary>Searches by serial (started from the root, which then shows the Search node) and by user.</summary>
         [Fact]
         public void SearchFindsTokensBySerialAndByUser()
         {
@@ -424,7 +424,7 @@ namespace Security.Tests.AdSnapIn
             Assert.Contains(serial, RowNames);
         }
 
-        /// <summary>J10: the Licensing node shows the stored status: the installation is unlicensed.</summary>
+        /// <summary>The Licensing node shows the stored status: the installation is unlicensed.</summary>
         [Fact]
         public void LicensingNodeShowsUnlicensed()
         {

@@ -13,7 +13,7 @@ using Xunit;
 namespace Security.Tests.Gui
 {
     /// <summary>
-    /// 004's windows (G1-G5) opened through their own constructors under Xvfb, on the installed
+    /// 004's windows opened through their own constructors under Xvfb, on the installed
     /// directory stand-in, and driven through their controls.
     /// </summary>
     [Collection("Serial")]
@@ -83,7 +83,7 @@ namespace Security.Tests.Gui
             });
         }
 
-        /// <summary>G1: Add opens the picker, Apply stores API-Groups-RADIUS, reopening shows the group.</summary>
+        /// <summary>Add opens the picker, Apply stores API-Groups-RADIUS, reopening shows the group.</summary>
         [Fact]
         public void ApiGroupSettingsAddsAGroupAndShowsItWhenReopened()
         {
@@ -167,7 +167,7 @@ namespace Security.Tests.Gui
             return wizard;
         }
 
-        /// <summary>G2: a batch assignment list assigns the listed tokens to the listed users.</summary>
+        /// <summary>A batch assignment list assigns the listed tokens to the listed users.</summary>
         [Fact]
         public void ImportWizardAssignsTokensFromABatchAssignmentList()
         {
@@ -220,7 +220,7 @@ namespace Security.Tests.Gui
             + "muotsRPJThHYsw==\r\n"
             + "-----END PKCS7-----\r\n";
 
-        /// <summary>G2: a licence that the vendor did not sign is refused and nothing is stored.</summary>
+        /// <summary>A licence that the vendor did not sign is refused and nothing is stored.</summary>
         [Fact]
         public void ImportWizardRefusesALicenseThatIsNotVendorSigned()
         {
@@ -296,7 +296,7 @@ namespace Security.Tests.Gui
             }
         }
 
-        /// <summary>G3: the grid lists the domain; "Configure GalteMex..." maps it to the partition.</summary>
+        /// <summary>The grid lists the domain; "Configure GalteMex..." maps it to the partition.</summary>
         [Fact]
         public void DomainGridListsTheDomainAndDomainSettingsMapsItToThePartition()
         {
@@ -331,7 +331,7 @@ namespace Security.Tests.Gui
             }
         }
 
-        /// <summary>G4: the dialog shows the installation certificate the setup made.</summary>
+        /// <summary>The dialog shows the installation certificate the setup made.</summary>
         [Fact]
         public void InstallationCertificateDialogShowsTheInstallationCertificate()
         {
@@ -348,7 +348,7 @@ namespace Security.Tests.Gui
             }
         }
 
-        /// <summary>G5: the message box shows the messages of an exception and its details.</summary>
+        /// <summary>The message box shows the messages of an exception and its details.</summary>
         [Fact]
         public void ExceptionMessageBoxShowsTheExceptionAndItsDetails()
         {

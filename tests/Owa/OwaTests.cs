@@ -211,7 +211,7 @@ namespace Security.Tests.Owa
         }
 
         /// <summary>
-        /// O1: a wrong OTP goes back to the logon page (reason=2); the right one, with a UPN that
+        /// A wrong OTP goes back to the logon page (reason=2); the right one, with a UPN that
         /// the module maps through the global catalog, reaches OWA. The first API server in the
         /// settings is down, so the check fails over to the next.
         /// </summary>
@@ -252,7 +252,7 @@ namespace Security.Tests.Owa
             Assert.Contains(expected, owa.LogWith(expected));
         }
 
-        /// <summary>O2: an Exchange health probe from this machine passes without an OTP.</summary>
+        /// <summary>An Exchange health probe from this machine passes without an OTP.</summary>
         [Fact]
         public void HealthProbePasses()
         {
@@ -261,7 +261,7 @@ namespace Security.Tests.Owa
         }
 
         /// <summary>
-        /// O3: settings saved by rename are reloaded: with no reachable server the right OTP fails, then passes again.
+        /// Settings saved by rename are reloaded: with no reachable server the right OTP fails, then passes again.
         /// It logs on as bob, whom no other test fails, so the final logon does not depend on other tests' lockout counts.
         /// </summary>
         [Fact]
@@ -283,7 +283,7 @@ namespace Security.Tests.Owa
         }
 
         /// <summary>
-        /// O4: settings that cannot be read make the module non-operational (500 for every logon);
+        /// Settings that cannot be read make the module non-operational (500 for every logon);
         /// the critical entry is mailed to the admins with the settings of Smtp.config.
         /// </summary>
         [Fact]

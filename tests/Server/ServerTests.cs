@@ -14,7 +14,7 @@ using Xunit;
 namespace Security.Tests.Server
 {
     /// <summary>
-    /// The REST API of 006 (jobs S3-S16) through GalteMexAuthenticationServiceImpl as WCF hosts it,
+    /// The REST API of 006 through GalteMexAuthenticationServiceImpl as WCF hosts it,
     /// on the installed directory stand-in.
     /// </summary>
     [Collection("Serial")]

@@ -157,7 +157,7 @@ namespace Security.Tests.Service
             this.fixture = fixture;
         }
 
-        /// <summary>S1, S2: mono-service runs OnStart (three hosts on the configured port) and, on SIGTERM, OnStop.</summary>
+        /// <summary>mono-service runs OnStart (three hosts on the configured port) and, on SIGTERM, OnStop.</summary>
         [Fact]
         public void ServiceStartsServesPingAndHelpPageAndStops()
         {
@@ -184,7 +184,7 @@ namespace Security.Tests.Service
         }
 
         /// <summary>
-        /// S17: VerifyOTP through GalteMexAuthenticationClient, configured from the help page (named endpoint,
+        /// VerifyOTP through GalteMexAuthenticationClient, configured from the help page (named endpoint,
         /// galtemexAuthentication section); three wrong OTPs lock bob out under every spelling of his name, not alice.
         /// </summary>
         [Fact]
@@ -213,7 +213,7 @@ namespace Security.Tests.Service
             }
         }
 
-        /// <summary>S19: the membership provider wants the directory password followed by the OTP.</summary>
+        /// <summary>The membership provider wants the directory password followed by the OTP.</summary>
         [Fact]
         public void MembershipProviderChecksPasswordAndOtp()
         {
@@ -238,7 +238,7 @@ namespace Security.Tests.Service
             }
         }
 
-        /// <summary>S18: each management call through GalteMexManagementClient, confined to the client's partition.</summary>
+        /// <summary>Each management call through GalteMexManagementClient, confined to the client's partition.</summary>
         [Fact]
         public void ManagementCallsThroughTheManagementClient()
         {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Security.Tests.Tools
 {
     /// <summary>
-    /// C1: 015 GalteMex.API.CertificateUtils.exe, run with mono. Runs that use the machine certificate
+    /// 015 GalteMex.API.CertificateUtils.exe, run with mono. Runs that use the machine certificate
     /// store get a temp folder as that store (ToolRun); directory runs use a freshly installed stand-in.
     /// </summary>
     [Collection("Serial")]

@@ -7,7 +7,7 @@ using Xunit;
 namespace Security.Tests.Tools
 {
     /// <summary>
-    /// C2: 014 GalteMex.RADIUS.HeartbeatHelper.exe, run with mono against the installed directory stand-in.
+    /// 014 GalteMex.RADIUS.HeartbeatHelper.exe, run with mono against the installed directory stand-in.
     /// </summary>
     [Collection("Serial")]
     public class HeartbeatHelperTests : IDisposable
