@@ -436,7 +436,7 @@ namespace Security.Tests.AdSnapIn
             Assert.Equal("LicenseFormView", ((FormView)console.View).Control.GetType().Name);
         }
 
-        /// <summary>§4.1, 4.2: new object names from the domain node reload the root as it was, with its actions once.</summary>
+        /// <summary>New object names from the domain node reload the root as it was, with its actions once.</summary>
         [Fact]
         public void NewObjectNamesReloadTheRootWithItsActionsOnce()
         {
@@ -458,7 +458,7 @@ namespace Security.Tests.AdSnapIn
             }
         }
 
-        /// <summary>§4.3: with raw user names, "Tokens by users..." searches for the typed name.</summary>
+        /// <summary>With raw user names, "Tokens by users..." searches for the typed name.</summary>
         [Fact]
         public void SearchByUserFindsTokensOfARawUserName()
         {
