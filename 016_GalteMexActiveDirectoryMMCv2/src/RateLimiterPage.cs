@@ -324,29 +324,26 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     //The value should be the same but based on second unit
                     timeCell.Value = Convert.ToString(oldTime);
                     lockoutCell.Value = Convert.ToString(oldLockout);
-                    secUnits.Tag = secondCount[0];
                     break;
                 case "Minutes":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[1]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[1]);
-                    secUnits.Tag = secondCount[1];
                     break;
                 case "Hours":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[2]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[2]);
-                    secUnits.Tag = secondCount[2];
                     break;
                 case "Days":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[3]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[3]);
-                    secUnits.Tag = secondCount[3];
                     break;
                 case "Weeks":
                     timeCell.Value = Convert.ToString(oldTime / secondCount[4]);
                     lockoutCell.Value = Convert.ToString(oldLockout / secondCount[4]);
-                    secUnits.Tag = secondCount[4];
                     break;
             }
+            // The unit now applied to the spans, for the next change within this edit.
+            secUnits.Tag = secondCount[secUnits.Items.IndexOf(cb.EditingControlFormattedValue)];
         }
 
         
