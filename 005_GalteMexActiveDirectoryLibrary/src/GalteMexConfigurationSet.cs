@@ -146,7 +146,7 @@ namespace GalteMex.ActiveDirectory.Library {
 						// The missing-object case is detected by the directory result code. Only
 						// then is the settings object created with the value; other
 						// modify failures still return 0.
-						if (checkException is DirectoryOperationException && ((DirectoryOperationException)checkException).Response != null && ((DirectoryOperationException)checkException).Response.ResultCode == ResultCode.NoSuchObject) {
+						if (checkException is DirectoryOperationException operationException && operationException.Response != null && operationException.Response.ResultCode == ResultCode.NoSuchObject) {
 							AddRequest ar = new AddRequest(dn, "galtemexGlobalSettings");
 							ar.Attributes.Add(new DirectoryAttribute("galtemexBlob", data));
 							conn.SendRequest(ar);
