@@ -403,8 +403,9 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 // Refresh the list of roles
                 {
                     List<GalteMexRole> allRoles = configSet.GetAllRoles();
-                    // The list is rebuilt from the directory so the new role appears. Existing
-                    // entries in "roles" are replaced only by modifiable, non-ignored roles.
+                    // The list is rebuilt from the directory so the new role appears. Modifiable,
+                    // non-ignored roles not yet in "roles" are added; those already there keep
+                    // their pending member changes.
                     lstBxRoles.Items.Clear();
                     foreach (GalteMexRole role in allRoles)
                     {
@@ -412,7 +413,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                         {
                             lstBxRoles.Items.Add(role.name); //Add all roles to the listbox
                         }
-                        if (role.CanModify && !ignoredRoles.Contains(role.name) && !roles.Equals(role.name))
+                        if (role.CanModify && !ignoredRoles.Contains(role.name) && !roles.ContainsKey(role.name))
                         {
                             roles[role.name] = role;
                         }
@@ -515,6 +516,7 @@ namespace GalteMex.ActiveDirectory.MMCv2
                     lstBxRoles.ClearSelected();
                 }
                 lstBxRoles.Items.Remove(selectedRole); // After we have taken the necessary actions update the listbox items          
+                roles.Remove(selectedRole);
             }
 
         } // method ends
