@@ -77,8 +77,11 @@ namespace GalteMex.ActiveDirectory.MMCv2
                 {
                     DataGridViewRow row = newDefaultRow();
                     // A line with fewer than five '|' fields throws an IndexOutOfRangeException
-                    // here. A secret that contains '|' shifts every later field.
+                    // here. A secret that contains '|' spans several fields, which are joined
+                    // back so that the last two stay the enabled flag and the origin IP.
                     string[] splittedLine = line.Split('|');
+                    if (splittedLine.Length > 5)
+                        splittedLine = new[] { splittedLine[0], splittedLine[1], string.Join("|", splittedLine, 2, splittedLine.Length - 4), splittedLine[splittedLine.Length - 2], splittedLine[splittedLine.Length - 1] };
                     row.Cells[0].Value = splittedLine[0];
                     row.Cells[1].Value = splittedLine[1];
                     row.Cells[2].Tag = splittedLine[2];
