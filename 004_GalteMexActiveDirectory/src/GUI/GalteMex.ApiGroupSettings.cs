@@ -224,12 +224,12 @@ namespace GalteMex.ActiveDirectory.GUI
         }
 
         /// <summary>
-        /// Only column 0 of a real group row opens the picker. A new row has no name yet, so it
-        /// passes the check.
+        /// Only column 0 of a real group row opens the picker, not its header. A new row has no
+        /// name yet, so it passes the check.
         /// </summary>
         private void groupActionGrid_CellMouseDoubleClick(object sender, DataGridViewCellMouseEventArgs e)
         {
-            if (e.ColumnIndex == 0 && !IsPseudoGroup(groupActionGrid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value as string))
+            if (e.ColumnIndex == 0 && e.RowIndex >= 0 && !IsPseudoGroup(groupActionGrid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value as string))
             {
                 string fullname = null;
                 string shortname = null;
@@ -282,8 +282,8 @@ namespace GalteMex.ActiveDirectory.GUI
         /// <summary>
         /// Serialises the grid as one count byte followed by 17 bytes per row: the 16-byte group
         /// GUID (16 zero bytes for the Default row, whose Tag is null) and the index of the chosen
-        /// mode. Three rows give 1 + 3*17 = 52 bytes. Any exception is swallowed, so a failed save
-        /// leaves the stored setting unchanged.
+        /// mode. Three rows give 1 + 3*17 = 52 bytes. Returns SetPublicSetting's result (1 when the
+        /// setting could not be created), or 1 on an exception, which leaves the setting unchanged.
         /// </summary>
         private int Save()
         {
@@ -313,11 +313,11 @@ namespace GalteMex.ActiveDirectory.GUI
                     // GetBuffer can be longer than the written data, so only Length bytes are
                     // copied.
                     Array.Copy(bS.GetBuffer(), bArray, bS.Length);
-                    confSet.SetPublicSetting("API-Groups-" + clientPrint, bArray);
+                    return confSet.SetPublicSetting("API-Groups-" + clientPrint, bArray);
                 }
                 catch (Exception)
                 {
-                    // left intential empty
+                    return 1;
                 }
             }
             return 0;
@@ -439,7 +439,11 @@ namespace GalteMex.ActiveDirectory.GUI
 
         private void butApply_Click(object sender, EventArgs e)
         {
-            Save();
+            if (Save() != 0)
+            {
+                MessageBox.Show("The group settings could not be stored");
+                return;
+            }
             butApply.Enabled = false;
             // Records that a save happened, so that closing asks for a restart.
             wasDirty = true;
