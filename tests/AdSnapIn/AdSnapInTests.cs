@@ -284,13 +284,15 @@ namespace Security.Tests.AdSnapIn
         }
 
         /// <summary>Every property page opens and applies; what the pages write reads back; a shared-key API client shows its own
-        /// rights and key. A missing certificate's error box blocks until its OK; removing an Administrators member works, unless it is the one you are an admin through.</summary>
+        /// rights and key. A missing certificate's error box blocks until its OK; removing an Administrators member works, unless it is the one you are an admin through;
+        /// a member added before another role is added and removed is saved; a proxy secret with '|' reads back whole.</summary>
         [Fact]
         public void PropertyPagesOpenApplyAndReadBack()
         {
             string cert = Path.Combine(TestEnvironment.Root, id + ".cer");
             File.WriteAllBytes(cert, configSet.InstallationCertificate);
             configSet.SetPublicSetting("SMS-settings", Encoding.UTF8.GetBytes("ResponseCode|AccessReject\r\n"));
+            configSet.SetPublicSetting("Proxy-settings", Encoding.Default.GetBytes("10.0.0.5|1812|se|cret|True|10.0.0.9\r\n"));
             Load();
             Run("select:" + Root, "properties");
             Assert.Equal(new[] { "General", "Installation Info", "Security Roles", "Security Permissions", "Domain Settings", "API Clients", "Miscellaneous",
@@ -304,6 +306,8 @@ namespace Security.Tests.AdSnapIn
             Run(Script("apply", "page:Security Roles", "set:lstVwRoleMembers=Domain Admins", "click:btnRemoveMember", "click:OK",
                 "click:btnAddMember", PickAlice, "set:lstVwRoleMembers=Alice Smith", "click:btnRemoveMember",
                 "click:btnAddRoles", "set:txtRole=Auditors" + id, "click:btnOK", "apply",
+                "set:lstBxRoles=Auditors" + id, "click:btnAddMember", PickAlice, "click:btnAddRoles", "set:txtRole=Temp" + id, "click:btnOK",
+                "set:lstBxRoles=Temp" + id, "click:btnRemoveRoles", "apply",
                 "page:Rate Limiting", "click:AddButton", "apply", "page:Two-Phase", "click:namedPipeSettingsButton", "click:btnOK", "apply", "page:RADIUS Attributes", "apply"));
             foreach (string page in new[] { "General", "Installation Info", "Security Permissions", "Domain Settings", "Configuration Set" })
                 Run("page:" + page, "apply");
@@ -321,7 +325,9 @@ namespace Security.Tests.AdSnapIn
             Assert.True(crm.AllowAuthenticationCalls && !crm.AllowManagementCalls && crm.SymmetricKey.Length == 32);
             Assert.Contains("chkMgmt (CheckBox): [ ] Management calls", apiClients);
             Assert.Contains("txtKey (TextBox): " + Convert.ToBase64String(crm.SymmetricKey), apiClients);
-            Assert.Contains(configSet.GetAllRoles(), r => r.name == "Auditors" + id);
+            Assert.Equal(new[] { Gui.GuiFixture.AliceSid }, configSet.GetAllRoles().Single(r => r.name == "Auditors" + id).MemberSids.Select(m => m.Value));
+            Assert.DoesNotContain(configSet.GetAllRoles(), r => r.name == "Temp" + id);
+            Assert.Contains("dataGridView1 (DataGridView): 10.0.0.5, 1812, *******, True, Test, 10.0.0.9", output.ToString());
             using (RegistryKey limits = Registry.LocalMachine.OpenSubKey(@"Software\GalteMex\Rate Limits"))
                 Assert.Equal(new object[] { 10, 600, 3600 }, new[] { "Limit4", "Time4", "Lockout4" }.Select(n => limits.GetValue(n)));
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\GalteMex\Rate Limits", false);

@@ -83,7 +83,8 @@ namespace Security.Tests.Gui
             });
         }
 
-        /// <summary>Add opens the picker, Apply stores API-Groups-RADIUS, reopening shows the group.</summary>
+        /// <summary>Add opens the picker, Apply stores API-Groups-RADIUS, reopening shows the group; a double click on the
+        /// name column's header (row -1) opens nothing.</summary>
         [Fact]
         public void ApiGroupSettingsAddsAGroupAndShowsItWhenReopened()
         {
@@ -94,6 +95,10 @@ namespace Security.Tests.Gui
                     var form = new ApiGroupSettings("RADIUS", configSet);
                     form.Show();
                     var grid = Ui.Find<DataGridView>(form, "groupActionGrid");
+                    Assert.Equal(new[] { "No Tokens Assigned", "Default" }, GroupNames(grid));
+                    // Windows raises CellMouseDoubleClick for a header with row -1, Mono does not: the handler is called as the event would.
+                    typeof(ApiGroupSettings).GetMethod("groupActionGrid_CellMouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(form, new object[] { grid, new DataGridViewCellMouseEventArgs(0, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0)) });
                     Assert.Equal(new[] { "No Tokens Assigned", "Default" }, GroupNames(grid));
 
                     Ui.WhenModalOpens("CObjectPickerDlg", f => Pick(f, "Helpdesk"));
